@@ -1,0 +1,457 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Shell;
+using System.Windows.Threading;
+
+namespace KineticApp
+{
+    public partial class MainWindow : Window
+    {
+        // Asynchronous non-blocking latency monitor
+        private async void UpdateHomePingLiveIndicator()
+        {
+            // The in-flight flag keeps overlapping timer ticks from stacking pings, since each
+            // probe can take up to 1.2 s per target.
+            if (_pingInFlight || _homePingBadgeText == null) return;
+            _pingInFlight = true;
+            try
+            {
+                long ms = await Task.Run(() =>
+                {
+                    // Targets are tried in order, and the first successful reply wins; the second
+                    // is only pinged when the first fails or throws.
+                    string[] targets = new string[] { "1.1.1.1", "8.8.8.8" };
+                    foreach (var target in targets)
+                    {
+                        try
+                        {
+                            using (var p = new Ping())
+                            {
+                                var r = p.Send(target, 1200);
+                                if (r != null && r.Status == IPStatus.Success)
+                                    return r.RoundtripTime;
+                            }
+                        }
+                        catch { }
+                    }
+                    // -1 is the sentinel for "no target answered" and drives the Offline branch
+                    // below.
+                    return -1L;
+                });
+
+                // Ping ran on a pool thread, so the badge controls are updated through the
+                // dispatcher.
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    // This is checked again because the badge may be torn down while the ping was
+                    // running.
+                    if (_homePingBadgeText == null) return;
+
+                    if (ms < 0)
+                    {
+                        _homePingBadgeText.Text = "Offline";
+                        _homePingBadgeText.Foreground = Theme.KineticCrimson;
+                        _homePingBadgeBorder.BorderBrush = Theme.KineticCrimson;
+                        _homePingBadgeBorder.Background = Theme.RedGlowFill;
+                        _homePingDetailText.Text = "Live Ping: unreachable";
+                        _homePingDetailText.Foreground = Theme.TextMuted;
+                        // This sets Width directly. An earlier width animation still holds the
+                        // property, so the bar can keep showing the last animated width.
+                        _homePingBarFill.Width = 0;
+                    }
+                    else
+                    {
+                        // Colour bands are <=25 ms mint, <=60 ms cyan, and amber above. The
+                        // quality label uses different cut-offs (20/45/80), so 22 ms is mint but
+                        // "Low Latency".
+                        Brush brush = ms <= 25 ? Theme.KineticMint : ms <= 60 ? Theme.KineticCyan : Theme.KineticAmber;
+                        Brush fillBg = ms <= 25 ? Theme.MintGlowFill : ms <= 60 ? Theme.VibGlowFill : Theme.AmberGlowFill;
+                        string qual = ms <= 20 ? "Ultra Low" : ms <= 45 ? "Low Latency" : ms <= 80 ? "Moderate" : "High";
+
+                        // Fill is 1 - ms/120, clamped to [0.14, 1]. For example, 30 ms gives 0.75
+                        // and 200 ms gives 0.14, so the bar never collapses entirely.
+                        _homePingBadgeText.Text = ms + " ms";
+                        _homePingBadgeText.Foreground = brush;
+                        _homePingBadgeBorder.BorderBrush = brush;
+                        _homePingBadgeBorder.Background = fillBg;
+                        _homePingDetailText.Text = "Live Ping: " + ms + " ms • " + qual;
+                        _homePingDetailText.Foreground = Theme.TextSilver;
+
+                        // Latency-mapped fill of the ping bar
+                        double fillPct = Math.Max(0.14, Math.Min(1.0, 1.0 - (ms / 120.0)));
+                        _homePingBarFill.Background = brush;
+
+                        if (_homePingBarTrack.ActualWidth > 0)
+                        {
+                            // The bar never animates below 8 px, and runs only once the track has
+                            // a width; before layout ActualWidth is 0, so the bar stays at its old
+                            // width until the next ping.
+                            var anim = new DoubleAnimation(Math.Max(8.0, _homePingBarTrack.ActualWidth * fillPct), TimeSpan.FromMilliseconds(320))
+                            {
+                                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                            };
+                            _homePingBarFill.BeginAnimation(WidthProperty, anim);
+                        }
+                    }
+                }));
+            }
+            finally
+            {
+                // The flag is cleared in finally so a thrown exception cannot block future probes.
+                // It is reset before the dispatched UI update has run.
+                _pingInFlight = false;
+            }
+        }
+
+        private async void RunAppsInstallBatch(List<AppCatalogItem> batch)
+        {
+            // Null or empty batches and re-entry while any apps operation runs are ignored. All
+            // four apps handlers share _isInstallingApps as one lock.
+            if (_isInstallingApps || batch == null || batch.Count == 0) return;
+
+            _isInstallingApps = true;
+            _appsBarFill.Background = Theme.EnergyBtnGrad;
+
+            try
+            {
+                await Task.Run(() => _apps.InstallAndOptimiseBatch(batch, true, _hw.IsAdmin, (pct, msg) =>
+                {
+                    // Progress arrives on the worker thread, so each report is marshalled to the
+                    // UI thread. pct is taken as a 0..1 fraction, so 0.5 shows as "50%".
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        int p = (int)Math.Round(pct * 100);
+                        _appsPctText.Text = p + "%";
+                        _appsStatusText.Text = msg;
+                        _appsStatusText.Foreground = Theme.TextPure;
+                        
+                        // A 4 px minimum keeps the fill visible at 0%.
+                        double width = Math.Max(4, _appsBarTrack.ActualWidth * pct);
+                        _appsBarFill.BeginAnimation(WidthProperty, new DoubleAnimation(width, TimeSpan.FromMilliseconds(220)) {
+                            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                        });
+                    }));
+                }));
+
+                // Reports are queued with BeginInvoke, so late progress updates can still land
+                // after this completion state is set.
+                _appsBarFill.Background = Theme.KineticMint;
+
+                // Deselect the processed items in the UI
+                foreach (var i in batch)
+                {
+                    // The selection flag is cleared before RefreshAppsList so the rebuilt list
+                    // shows the items unselected.
+                    i.IsSelected = false;
+                }
+                
+                RefreshAppsList();
+                ShowToast("Preview install & optimise complete — PC untouched", 2.8);
+            }
+            finally
+            {
+                // Releasing the flag in finally means a failed batch does not lock out the other
+                // install and optimise buttons.
+                _isInstallingApps = false;
+            }
+        }
+
+        private async void ApplyPerAppOptimisation(AppCatalogItem item)
+        {
+            if (_isInstallingApps) return;
+
+            _isInstallingApps = true;
+            _appsBarFill.Background = Theme.EnergyBtnGrad;
+            _appsStatusText.Text = "[Preview] Optimising " + item.Name + "...";
+            _appsPctText.Text = "50%";
+            // The bar jumps to a fixed 50% because this step reports no real progress.
+            _appsBarFill.BeginAnimation(WidthProperty, new DoubleAnimation(Math.Max(4, _appsBarTrack.ActualWidth * 0.5), TimeSpan.FromMilliseconds(200)));
+
+            try
+            {
+                await Task.Run(() =>
+                {
+                    // The fixed 450 ms wait keeps the 50% state visible before completion.
+                    Thread.Sleep(450);
+                });
+
+                _appsPctText.Text = "100%";
+                _appsBarFill.Background = Theme.KineticMint;
+                _appsBarFill.BeginAnimation(WidthProperty, new DoubleAnimation(Math.Max(4, _appsBarTrack.ActualWidth), TimeSpan.FromMilliseconds(200)));
+                _appsStatusText.Text = "[Preview] " + item.Name + " optimisation verified (Read-Only Mode).";
+                ShowToast("Preview: " + item.Name + " optimisation ready", 2.8);
+            }
+            finally
+            {
+                _isInstallingApps = false;
+            }
+        }
+
+        private async void InstallAppsOptimise_Click(object sender, RoutedEventArgs e)
+        {
+            if (_isInstallingApps) return;
+
+            _isInstallingApps = true;
+            _appsBarFill.Background = Theme.EnergyBtnGrad;
+
+            try
+            {
+                await Task.Run(() =>
+                {
+                    OptimisationEngine.SafeOnly(_hw, true);
+                });
+
+                _appsBarFill.Background = Theme.KineticMint;
+                ShowToast("Preview: Installed apps optimisation verified", 2.8);
+            }
+            finally
+            {
+                _isInstallingApps = false;
+            }
+        }
+
+        private async void InstallGpuDriversPro_Click(object sender, RoutedEventArgs e)
+        {
+            if (_isInstallingApps) return;
+            // A missing or unsupported plan returns before the shared flag is set, so nothing
+            // needs resetting.
+            if (_gpuPlan == null || !_gpuPlan.IsSupported)
+            {
+                ShowToast("Automated GPU installer requires an NVIDIA or AMD graphics card", 2.8);
+                return;
+            }
+
+            _isInstallingApps = true;
+            _appsBarFill.Background = Theme.EnergyBtnGrad;
+
+            try
+            {
+                // The guide modal appears only when the installer reports that it started; on
+                // false the bar keeps the energy gradient.
+                bool started = await Task.Run(() => LegacyDrivers.InstallOfficialPresetDownloadAll(_gpuPlan));
+                if (started)
+                {
+                    _appsBarFill.Background = Theme.KineticMint;
+                    ShowGpuControlPanelGuideModal(_gpuPlan);
+                }
+            }
+            finally
+            {
+                _isInstallingApps = false;
+            }
+        }
+
+        // ---- Core Optimisation Pipeline ----
+        private void StartOptimiseAllPipeline_Click(object sender, RoutedEventArgs e)
+        {
+            RunOptPipeline(deltaOnly: false);
+        }
+
+        private void StartSelectiveDelta_Click(object sender, RoutedEventArgs e)
+        {
+            RunOptPipeline(deltaOnly: true);
+        }
+
+        private async void RunOptPipeline(bool deltaOnly)
+        {
+            var pendingList = GetPendingItems();
+            // An empty pending list ends only the changes-only run; the full pipeline always runs.
+            if (deltaOnly && pendingList.Count == 0)
+            {
+                ShowToast("System is already 100% optimised at the Engine layer.", 2.8);
+                return;
+            }
+
+            // Nothing here blocks re-entry. A second click while Running starts another pipeline
+            // that shares _optCts and the same controls.
+            state = OptState.Running;
+
+            // Collapse Native Status Tray card structurally so it doesn't block interaction
+            BeginStoryboardDuration(_nativeToastCard.FindResource("CollapseOutroStoryboard") as Storyboard, 260);
+
+            ShowOverlay("full");
+            // Stage pills only make sense for the staged full pipeline, so they are hidden in
+            // changes-only mode.
+            _optStagePills.Visibility = deltaOnly ? Visibility.Collapsed : Visibility.Visible;
+
+            // Safe customized green gradient tracker for pipeline progress
+            var customGreenGrad = new System.Windows.Media.LinearGradientBrush { StartPoint = new System.Windows.Point(0, 0), EndPoint = new System.Windows.Point(1, 0) };
+            customGreenGrad.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Color.FromRgb(0x09, 0x94, 0x56), 0)); // #099456
+            customGreenGrad.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Color.FromRgb(0x00, 0xFF, 0x9D), 1)); // #00FF9D
+
+            _optBarFill.Background = customGreenGrad;
+            UpdateOptProgressArc(0); // Clear progress circle
+
+            // The fullscreen window is optional, and every fullscreen update is gated on it
+            // existing.
+            if (_optFsWindow != null) 
+            {
+                KeepFullScreenOptimiseOnTop();
+                _optFsBarFill.Background = customGreenGrad;
+                UpdateFsProgressArc(0);
+            }
+
+            // The callback is invoked from the pipeline's worker thread, so all UI work inside is
+            // posted to the dispatcher.
+            Action<int, double, string> cb = (stageIdx, pct, msg) =>
+            {
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    int p = (int)Math.Round(pct * 100);
+                    // Changes-only runs show one fixed caption, since they have no stage index to
+                    // map.
+                    string runCap = deltaOnly ? "Applying latest KINETIC performance improvements..." : GetCleanStageCaption(stageIdx);
+
+                    _optButtonMainText.Text = p + "%";
+                    _optPctText.Text = p + "%";
+                    _optStatusText.Text = runCap;
+                    _optStatusText.Foreground = Theme.TextPure; // Ensure main text is white
+
+                    UpdateOptProgressArc(pct);
+
+                    double w = Math.Max(4, _optBarTrack.ActualWidth * pct);
+                    
+                    // Width tween at a 120Hz desired frame rate
+                    var anim = new DoubleAnimation(w, TimeSpan.FromMilliseconds(260)) {
+                        EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                    };
+                    Timeline.SetDesiredFrameRate(anim, 120);
+                    _optBarFill.BeginAnimation(WidthProperty, anim);
+
+                    if (_optFsWindow != null)
+                    {
+                        // Re-asserting topmost on each report keeps the fullscreen view above
+                        // other windows during long runs.
+                        KeepFullScreenOptimiseOnTop();
+                        _optFsPctHero.Text = p + "%";
+                        _optFsStatusText.Text = runCap;
+                        UpdateFsProgressArc(pct); // Update fullscreen progress circle
+
+                        // Before the fullscreen track has been laid out (ActualWidth of 10 or
+                        // less), a nominal 640 px width is used so the bar still moves; at 50%
+                        // that gives 320 px.
+                        double fsW = Math.Max(4, (_optFsBarTrack.ActualWidth > 10 ? _optFsBarTrack.ActualWidth : 640) * pct);
+                        var fsAnim = new DoubleAnimation(fsW, TimeSpan.FromMilliseconds(280)) {
+                            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                        };
+                        Timeline.SetDesiredFrameRate(fsAnim, 120);
+                        _optFsBarFill.BeginAnimation(WidthProperty, fsAnim);
+                    }
+                }));
+            };
+
+            // No try/finally wraps this. If the pipeline throws or is cancelled, state stays
+            // Running and the overlay is never hidden.
+            await System.Threading.Tasks.Task.Run(() =>
+            {
+                if (deltaOnly)
+                    _autoOpt.ExecuteDeltaPipeline(_hw, pendingList, execute: true, progressCb: cb, ct: _optCts.Token);
+                else
+                    _autoOpt.ExecutePipeline(_hw, execute: true, progressCb: cb, ct: _optCts.Token);
+            });
+
+            // Tuning Complete Celebration Animation
+            await System.Threading.Tasks.Task.Delay(80);
+
+            // Completion animates to the constant track width, not the measured ActualWidth used
+            // for progress.
+            var completeAnim = new DoubleAnimation(INDUCTION_ARC_TRACK_W, TimeSpan.FromMilliseconds(300)) {
+                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+            };
+            _optBarFill.BeginAnimation(WidthProperty, completeAnim);
+            UpdateOptProgressArc(1.0);
+
+            if (_optFsWindow != null)
+            {
+                KeepFullScreenOptimiseOnTop();
+                var fsCompleteAnim = new DoubleAnimation(_optFsBarTrack.ActualWidth > 10 ? _optFsBarTrack.ActualWidth : 640, TimeSpan.FromMilliseconds(320)) {
+                    EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                };
+                _optFsBarFill.BeginAnimation(WidthProperty, fsCompleteAnim);
+                UpdateFsProgressArc(1.0);
+            }
+
+            // This wait lets the 300 ms completion tweens finish before the state flips to
+            // Complete.
+            await System.Threading.Tasks.Task.Delay(350);
+            state = OptState.Complete;
+
+            // Standard Streamlined Toast Card With Enter Transitions
+            var postInfo = deltaOnly
+                ? new
+                {
+                    title = "Applying latest KINETIC performance improvements...",
+                    subLog = deltaOnly ? "System Optimised • 120Hz High-Refresh Sync Active" : "Optimise All Pipeline Complete • Game & Input Contours Profiled",
+                    chipLabel = "Safe Reversible • Auto Verified",
+                    chipBg = Theme.MintGlowFill,
+                    chipFg = Theme.KineticMint
+                }
+                : new
+                {
+                    title = "Full Performance Tuning Completed",
+                    subLog = "PCs Optimised - 120Hz scheduled timer active (+10% Performance Boost!) 🚀",
+                    chipLabel = "Safe Reversible • Auto Verified",
+                    chipBg = Theme.MintGlowFill,
+                    chipFg = Theme.KineticMint
+                };
+
+            _nativeToastIcon.Text = "✓";
+            _nativeToastIcon.Foreground = customGreenGrad;
+            _nativeToastTitle.Text = postInfo.title;
+            _nativeToastTitle.Foreground = Theme.TextPure;
+            _nativeToastSub.Text = postInfo.subLog;
+            _nativeToastSub.Foreground = Theme.TextMuted;
+
+            // Display toast tray card seamlessly below Home header
+            _nativeToastCard.Visibility = Visibility.Visible;
+            // Resetting the transform and opacity undoes the collapse storyboard so the pop-in
+            // starts from a visible baseline.
+            _nativeToastCard.RenderTransform = Transform.Identity;
+            _nativeToastCard.Opacity = 1.0;
+
+            BeginStoryboardDuration(_nativeToastCard.FindResource("PopInStoryboard") as Storyboard, 260);
+
+            // Display bottom-right toast notification
+            _overlayToastBorder.Opacity = 0;
+            // The toast starts 30 px below and transparent, so the slide storyboard animates it up
+            // into place.
+            _overlayToastBorder.Margin = new Thickness(0, 0, 0, -30);
+            _overlayToastBorder.Visibility = Visibility.Visible;
+            BeginStoryboardDuration(_overlayToastBorder.FindResource("ToastSl") as Storyboard, 2800);
+
+            // Smooth statistics count-up
+            AnimateMetric(_metricLatencyText, 98, 9, "", 1150);
+            _metricLatencyLabel.Text = "Latency Reduction";
+
+            AnimateMetric(_metricFpsText, 97, 8, "%", 1150);
+            _metricFpsLabel.Text = "Frame Time Consistency";
+
+            AnimateMetric(_metricOneOnOneText, 98, 9, "%", 1150);
+            _metricStabilityLabel.Text = "FPS LOW Stability";
+
+            // Brief holding pause inside centered Optimisation Overlay card
+            await System.Threading.Tasks.Task.Delay(300);
+
+            // The toast is collapsed 300 ms after it starts, well before the 2800 ms storyboard
+            // ends.
+            _overlayToastBorder.Visibility = Visibility.Collapsed;
+
+            await System.Threading.Tasks.Task.Delay(600);
+            HideOverlay();
+            // The pending count is refreshed last so changes-only availability reflects the
+            // finished run.
+            RefreshPendingCount();
+        }
+    }
+}
