@@ -1,19 +1,7 @@
 namespace KineticApp
 {
-    public class MainWindow : System.Windows.Window
+    public partial class MainWindow : System.Windows.Window
     {
-        private System.Windows.Controls.Grid _pageHost;
-        private System.Windows.UIElement[] _pages;
-        private readonly System.Collections.Generic.List<System.Windows.Controls.Grid> _navItems;
-        private readonly System.Collections.Generic.List<System.Windows.Controls.TextBlock> _navLabels;
-        private readonly System.Collections.Generic.List<System.Windows.Controls.Viewbox> _navIcons;
-        private readonly System.Collections.Generic.List<System.Windows.Controls.Border> _navLasers;
-        private int _currentPage;
-        private System.Windows.Controls.Border _accountPill;
-        private System.Windows.Controls.TextBlock _accountPillText;
-        private PerformanceLabView _perfLabView;
-        private int _transitionSeq;
-
         /// <summary>
         /// Shows page idx in _pageHost; the menu entries, account button and active page state
         /// change at once, then the page swap runs, animated or not.

@@ -159,9 +159,4 @@ namespace KineticApp
             }
         }
     }
-
-    // ─── Data model ───────────────────────────────────────────────────────────
-    public enum TweakCategory { Windows, PowerCpu, GpuDisplay, Network, InputAudio }
-
-    public enum ActionStyle { Primary, Ghost, Danger }
 }

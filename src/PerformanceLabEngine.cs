@@ -15,49 +15,6 @@ using System.Web.Script.Serialization;
 namespace KineticApp
 {
     // ═══════════════════════════════════════════════════════════════════
-    //  PERFORMANCE LAB RESULTS DATA MODELS
-    // ═══════════════════════════════════════════════════════════════════
-    public class ExtendedFrameLatencyMetrics
-    {
-        public int FrameCount;
-        public double DurationSec;
-        public double AvgAppFps, Low1Fps, Low01Fps, MinFps, MaxFps;
-        public double AvgFrameTimeMs, MedianFrameTimeMs, P95FrameTimeMs, P99FrameTimeMs, FrameTimeVarianceMs2;
-        public double ConsistencyScore; // 0-100 (100 = perfectly smooth)
-        public int StutterCount, FramesOver1667Ms, FramesOver833Ms, FramesOver417Ms;
-        public double StutterRatePerMin;
-        public double? AvgDisplayedFps;
-        public double? CpuProcessingMs; // CPUBusy / CPUFrameTime
-        public double? GpuRenderMs;     // MsUntilRenderComplete / GPUTime
-        public double? PresentApiMs;    // MsInPresentAPI
-        public double? RenderToDisplayMs; // MsUntilDisplayed / DisplayLatency
-        public double? InputLagMs;
-        public double? ClickToPhotonDisplayedMs;
-        public double? HardwareClickToPhotonMs;
-        public string InputLatencyLabel = "N/A (Estimated from Render-to-Display + Display Scanout)";
-        public List<double> FrameTimeSeriesMs = new List<double>();
-        public List<double> GpuRenderSeriesMs = new List<double>();
-        public List<double> PresentSeriesMs = new List<double>();
-    }
-
-    public class BottleneckFinding
-    {
-        public string Category = "";   // CPU Saturation | GPU Saturation | VRAM Limitation | Thermal / Power Limit | Memory Pressure | Disk / Storage Contention | Background Process Overhead | Network Instability | Frame Pacing Instability | Balanced
-        public string Confidence = "";  // High | Medium | Low
-        public string Summary = "";
-        public string Evidence = "";    // metric-backed explanation
-        public string Recommendation = "";
-    }
-
-    public class BeforeAfterComparison
-    {
-        public double DeltaAvgFps, DeltaLow1Fps, DeltaLow01Fps;
-        public double DeltaAvgFrameTimeMs, DeltaP99FrameTimeMs, DeltaConsistency;
-        public double? DeltaRenderToDisplayMs, DeltaInputLatencyMs;
-        public double? DeltaGpuTempC, DeltaCpuUtilPct, DeltaGpuUtilPct;
-    }
-
-    // ═══════════════════════════════════════════════════════════════════
     //  CORE LAB ENGINE
     // ═══════════════════════════════════════════════════════════════════
     public static class PerformanceLabEngine

@@ -302,7 +302,7 @@ namespace KineticApp
                         // version reports up to date even when mandatory.
                         if (remoteVer.CompareTo(curVer) > 0)
                         {
-                            res.Status = effMandatory ? UpdateCheckStatus.UpdateMandatory : UpdateCheckStatus.UpdateAvailable;
+                            res.Status = effMandatory ? UpdateCheckStatus.MandatoryUpdate : UpdateCheckStatus.UpdateAvailable;
                             res.Message = effMandatory ? 
                                 string.Format("Mandatory update v{0} is required.", m.version) : 
                                 string.Format("KINETIC v{0} is available.", m.version);

@@ -1,0 +1,121 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace KineticApp.Tests
+{
+    public class CleanerTests
+    {
+        [Fact]
+        public void ScanCountsTargetsAndCleanDeletesOnlySelected()
+        {
+            string keep = TestEnvironment.NewFolder("keep"), wipe = TestEnvironment.NewFolder("wipe");
+            File.WriteAllBytes(Path.Combine(keep, "a.tmp"), new byte[100]);
+            Directory.CreateDirectory(Path.Combine(wipe, "sub"));
+            File.WriteAllBytes(Path.Combine(wipe, "b.tmp"), new byte[300]);
+            File.WriteAllBytes(Path.Combine(wipe, "sub", "c.tmp"), new byte[200]);
+
+            var engine = new CleanerEngine();
+            // Never clean a real folder: every target is pointed at the test's own folders first.
+            foreach (var t in engine.Targets) t.Paths = new List<string>();
+            engine.Targets[0].Paths = new List<string> { keep };
+            engine.Targets[0].IsSelected = false;
+            engine.Targets[1].Paths = new List<string> { wipe };
+            engine.Targets[1].IsSelected = true;
+
+            Assert.Equal(600, engine.ScanAll());
+            Assert.Equal(2, engine.Targets[1].FilesFound);
+
+            int deleted;
+            Assert.Equal(500, engine.CleanSelected(out deleted));
+            Assert.Equal(2, deleted);
+            Assert.True(File.Exists(Path.Combine(keep, "a.tmp")));
+            Assert.Empty(Directory.GetFileSystemEntries(wipe));
+        }
+
+        [Fact]
+        public void FormatBytesUsesBinaryUnits()
+        {
+            Assert.Equal("512 B", CleanerEngine.FormatBytes(512));
+            Assert.Equal("2 KB", CleanerEngine.FormatBytes(2048));
+            Assert.Equal("1.5 MB", CleanerEngine.FormatBytes(1572864));
+            Assert.Equal("2.00 GB", CleanerEngine.FormatBytes(2147483648L));
+        }
+    }
+
+    public class OptimisationAuditTests
+    {
+        [Fact]
+        public void EvaluateFollowsTheLedger()
+        {
+            string path = Path.Combine(TestEnvironment.NewFolder("ledger"), "ledger.json");
+            Assert.Equal(OptimisationHealthState.NotOptimised,
+                OptimisationLedger.Evaluate(OptimisationLedger.Load(path), false).State);
+
+            OptimisationLedger.RecordFullOptimiseCompleted("2.1.0", path);
+            Assert.Equal(OptimisationHealthState.UpToDate,
+                OptimisationLedger.Evaluate(OptimisationLedger.Load(path), false).State);
+
+            // A tweak recorded below its catalog revision counts as new.
+            var data = OptimisationLedger.Load(path);
+            var newer = OptimisationLedger.Catalog.First(t => t.Revision > 1);
+            data.AppliedRevisions[newer.Id] = newer.Revision - 1;
+            var audit = OptimisationLedger.Evaluate(data, false);
+            Assert.Equal(OptimisationHealthState.NewTweaksAvailable, audit.State);
+            Assert.Contains(newer, audit.NewOrUpdatedTweaks);
+        }
+    }
+
+    public class BackupAndSettingsTests
+    {
+        [Fact]
+        public void RecordOnceKeepsTheFirstOriginalAcrossLoad()
+        {
+            var store = BackupStore.Load();
+            store.RecordOnce(@"HKCU\Test\Key|Value", "1");
+            store.RecordOnce(@"HKCU\Test\Key|Value", "0");
+            store.RecordOnce(@"HKCU\Test\Key|Absent", null);
+
+            string val;
+            var loaded = BackupStore.Load();
+            Assert.True(loaded.TryGet(@"hkcu\test\key|value", out val));
+            Assert.Equal("1", val);
+            Assert.True(loaded.TryGet(@"HKCU\Test\Key|Absent", out val));
+            Assert.Equal("__MISSING__", val);
+        }
+
+        [Fact]
+        public void AppConfigSaveAndLoadKeepsItsValues()
+        {
+            new AppConfig { AutoBackupBeforeApply = false, LicenseKey = "KIN-TEST" }.Save();
+            var cfg = AppConfig.Load();
+            Assert.False(cfg.AutoBackupBeforeApply);
+            Assert.Equal("KIN-TEST", cfg.LicenseKey);
+        }
+    }
+
+    public class CompatibilityTests
+    {
+        [Fact]
+        public void RefreshLiveStatusGivesEveryModuleAStatus()
+        {
+            var engine = new CompatibilityEngine();
+            engine.RefreshLiveStatus();
+            Assert.NotEmpty(engine.Modules);
+            Assert.All(engine.Modules, m => Assert.False(string.IsNullOrEmpty(m.StatusText)));
+        }
+
+        [Fact]
+        public void PreviewRepairReportsProgressAndNeedsNoAdmin()
+        {
+            var steps = new List<double>();
+            Assert.True(new CompatibilityEngine().RunSystemIntegrityRepair(true, false, (p, m) => steps.Add(p)));
+            Assert.Equal(1.0, steps.Last());
+            Assert.Equal(5, steps.Count);
+            // A live run without elevation refuses and reports nothing.
+            Assert.False(new CompatibilityEngine().RunSystemIntegrityRepair(false, false, (p, m) => steps.Add(p)));
+            Assert.Equal(5, steps.Count);
+        }
+    }
+}
