@@ -32,6 +32,16 @@ namespace KineticApp.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
         }
 
+        /// <summary>A free TCP port on 127.0.0.1 for a stand-in server.</summary>
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
         /// <summary>A new empty folder under the test root.</summary>
         public static string NewFolder(string name)
         {
