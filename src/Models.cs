@@ -172,6 +172,87 @@ namespace KineticApp
 
         public bool TryGet(string key, out string val) { return _entries.TryGetValue(key, out val); }
 
+        private static readonly object InstanceLock = new object();
+        private static BackupStore _instance;
+
+        /// <summary>The one store every writer records into and Restore Defaults reads back.</summary>
+        public static BackupStore Instance { get { lock (InstanceLock) return _instance ?? (_instance = Load()); } }
+
+        /// <summary>
+        /// Writes a registry value after recording its original once, under the key format every
+        /// writer shares: "HKLM\sub\key|name" (or HKCU) = "Kind:value", or __MISSING__ when absent.
+        /// </summary>
+        public bool SetRegistryValue(Microsoft.Win32.RegistryKey root, string subKey, string name, object value, Microsoft.Win32.RegistryValueKind kind)
+        {
+            try
+            {
+                using (var k = root.CreateSubKey(subKey))
+                {
+                    object old = k.GetValue(name, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames);
+                    string hive = root.Name.StartsWith("HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase) ? "HKLM" : "HKCU";
+                    RecordOnce(hive + "\\" + subKey + "|" + name, old == null ? null : k.GetValueKind(name) + ":" + FormatRegistryValue(old));
+                    k.SetValue(name, value, kind);
+                }
+                return true;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// Writes every recorded original back (a __MISSING__ original deletes the value) and
+        /// returns how many it reverted. The originals stay recorded, so a later apply keeps them.
+        /// </summary>
+        public int ApplyAllDefaults()
+        {
+            int reverted = 0;
+            foreach (var kv in new List<KeyValuePair<string, string>>(_entries))
+                if (RestoreRegistryValue(kv.Key, kv.Value)) reverted++;
+            return reverted;
+        }
+
+        private static string FormatRegistryValue(object v)
+        {
+            if (v is byte[]) return BitConverter.ToString((byte[])v).Replace("-", "");
+            if (v is string[]) return string.Join("\0", (string[])v);
+            return Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private static bool RestoreRegistryValue(string key, string original)
+        {
+            int bar = key.LastIndexOf('|');
+            if (bar < 0 || !(key.StartsWith("HKLM\\") || key.StartsWith("HKCU\\"))) return false;
+            var root = key.StartsWith("HKLM") ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+            string subKey = key.Substring(5, bar - 5), name = key.Substring(bar + 1);
+            try
+            {
+                if (original == "__MISSING__")
+                {
+                    using (var k = root.OpenSubKey(subKey, true))
+                        if (k != null) k.DeleteValue(name, false);
+                    return true;
+                }
+                int colon = original.IndexOf(':');
+                var kind = (Microsoft.Win32.RegistryValueKind)Enum.Parse(typeof(Microsoft.Win32.RegistryValueKind), original.Substring(0, colon));
+                string text = original.Substring(colon + 1);
+                object value;
+                switch (kind)
+                {
+                    case Microsoft.Win32.RegistryValueKind.DWord: value = int.Parse(text, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case Microsoft.Win32.RegistryValueKind.QWord: value = long.Parse(text, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case Microsoft.Win32.RegistryValueKind.MultiString: value = text.Split('\0'); break;
+                    case Microsoft.Win32.RegistryValueKind.Binary:
+                        var bytes = new byte[text.Length / 2];
+                        for (int i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(text.Substring(i * 2, 2), 16);
+                        value = bytes;
+                        break;
+                    default: value = text; break;
+                }
+                using (var k = root.CreateSubKey(subKey)) k.SetValue(name, value, kind);
+                return true;
+            }
+            catch { return false; }
+        }
+
         public void Save()
         {
             try
