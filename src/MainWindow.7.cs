@@ -124,7 +124,7 @@ namespace KineticApp
             }
         }
 
-        private async System.Threading.Tasks.Task DownloadAndPrepareUpdateAsync(ReleaseManifest manifest, bool autoInstallWhenVerified)
+        private async System.Threading.Tasks.Task DownloadAndVerifyUpdateAsync(ReleaseManifest manifest, bool autoInstallWhenVerified)
         {
             // A null manifest or a busy flag ends the call silently, with no status text changed.
             if (manifest == null || _isUpdateBusy) return;

@@ -161,7 +161,7 @@ namespace KineticApp
         }
     }
 
-    public static class UpdateManager
+    public static partial class UpdateManager
     {
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         public const string DefaultApiBaseUrl = "https://updates.vendor.example";
