@@ -169,8 +169,8 @@ namespace KineticApp
                 (System.Action)(() =>
                 {
                     if (_transitionSeq != seq) return;
-                    if (idx == 4) RebuildCleanerList();
-                    else if (idx == 5) RefreshBackups();
+                    // The cleaner and the backups both live on the Tools page.
+                    if (idx == ToolsPageIndex) { RebuildCleanerList(); RefreshBackups(); }
                 }),
                 System.Windows.Threading.DispatcherPriority.Background);
         }

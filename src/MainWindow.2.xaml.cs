@@ -209,7 +209,7 @@ namespace KineticApp
             {
                 await Task.Run(() =>
                 {
-                    OptimisationEngine.SafeOnly(_hw, true);
+                    _autoOpt.ExecutePipeline(_hw, false, (stage, pct, msg) => { }, CancellationToken.None);
                 });
 
                 _appsBarFill.Background = Theme.KineticMint;
@@ -239,7 +239,7 @@ namespace KineticApp
             {
                 // The guide modal appears only when the installer reports that it started; on
                 // false the bar keeps the energy gradient.
-                bool started = await Task.Run(() => LegacyDrivers.InstallOfficialPresetDownloadAll(_gpuPlan));
+                bool started = await Task.Run(() => GpuDriverEngine.RunInstallScript(_gpuPlan) == 0);
                 if (started)
                 {
                     _appsBarFill.Background = Theme.KineticMint;
@@ -265,7 +265,7 @@ namespace KineticApp
 
         private async void RunOptPipeline(bool deltaOnly)
         {
-            var pendingList = GetPendingItems();
+            var pendingList = _optAudit.AllPendingTweaks;
             // An empty pending list ends only the changes-only run; the full pipeline always runs.
             if (deltaOnly && pendingList.Count == 0)
             {
@@ -273,17 +273,12 @@ namespace KineticApp
                 return;
             }
 
-            // Nothing here blocks re-entry. A second click while Running starts another pipeline
-            // that shares _optCts and the same controls.
-            state = OptState.Running;
+            // Nothing here blocks re-entry. A second click while running starts another pipeline
+            // that shares the same controls.
+            _isOptimising = true;
+            _optCts = new CancellationTokenSource();
 
-            // Collapse Native Status Tray card structurally so it doesn't block interaction
-            BeginStoryboardDuration(_nativeToastCard.FindResource("CollapseOutroStoryboard") as Storyboard, 260);
-
-            ShowOverlay("full");
-            // Stage pills only make sense for the staged full pipeline, so they are hidden in
-            // changes-only mode.
-            _optStagePills.Visibility = deltaOnly ? Visibility.Collapsed : Visibility.Visible;
+            ShowFullScreenOptimiseOverlay();
 
             // Safe customized green gradient tracker for pipeline progress
             var customGreenGrad = new System.Windows.Media.LinearGradientBrush { StartPoint = new System.Windows.Point(0, 0), EndPoint = new System.Windows.Point(1, 0) };
@@ -351,8 +346,8 @@ namespace KineticApp
                 }));
             };
 
-            // No try/finally wraps this. If the pipeline throws or is cancelled, state stays
-            // Running and the overlay is never hidden.
+            // No try/finally wraps this. If the pipeline throws or is cancelled, _isOptimising
+            // stays set and the overlay is never hidden.
             await System.Threading.Tasks.Task.Run(() =>
             {
                 if (deltaOnly)
@@ -364,9 +359,8 @@ namespace KineticApp
             // Tuning Complete Celebration Animation
             await System.Threading.Tasks.Task.Delay(80);
 
-            // Completion animates to the constant track width, not the measured ActualWidth used
-            // for progress.
-            var completeAnim = new DoubleAnimation(INDUCTION_ARC_TRACK_W, TimeSpan.FromMilliseconds(300)) {
+            // Completion animates to the full track width.
+            var completeAnim = new DoubleAnimation(_optBarTrack.ActualWidth, TimeSpan.FromMilliseconds(300)) {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
             _optBarFill.BeginAnimation(WidthProperty, completeAnim);
@@ -382,12 +376,12 @@ namespace KineticApp
                 UpdateFsProgressArc(1.0);
             }
 
-            // This wait lets the 300 ms completion tweens finish before the state flips to
-            // Complete.
+            // This wait lets the 300 ms completion tweens finish before the run is marked
+            // finished.
             await System.Threading.Tasks.Task.Delay(350);
-            state = OptState.Complete;
+            _isOptimising = false;
 
-            // Standard Streamlined Toast Card With Enter Transitions
+            // Completion message on the page's status text and the toast
             var postInfo = deltaOnly
                 ? new
                 {
@@ -406,52 +400,18 @@ namespace KineticApp
                     chipFg = Theme.KineticMint
                 };
 
-            _nativeToastIcon.Text = "✓";
-            _nativeToastIcon.Foreground = customGreenGrad;
-            _nativeToastTitle.Text = postInfo.title;
-            _nativeToastTitle.Foreground = Theme.TextPure;
-            _nativeToastSub.Text = postInfo.subLog;
-            _nativeToastSub.Foreground = Theme.TextMuted;
-
-            // Display toast tray card seamlessly below Home header
-            _nativeToastCard.Visibility = Visibility.Visible;
-            // Resetting the transform and opacity undoes the collapse storyboard so the pop-in
-            // starts from a visible baseline.
-            _nativeToastCard.RenderTransform = Transform.Identity;
-            _nativeToastCard.Opacity = 1.0;
-
-            BeginStoryboardDuration(_nativeToastCard.FindResource("PopInStoryboard") as Storyboard, 260);
-
-            // Display bottom-right toast notification
-            _overlayToastBorder.Opacity = 0;
-            // The toast starts 30 px below and transparent, so the slide storyboard animates it up
-            // into place.
-            _overlayToastBorder.Margin = new Thickness(0, 0, 0, -30);
-            _overlayToastBorder.Visibility = Visibility.Visible;
-            BeginStoryboardDuration(_overlayToastBorder.FindResource("ToastSl") as Storyboard, 2800);
-
-            // Smooth statistics count-up
-            AnimateMetric(_metricLatencyText, 98, 9, "", 1150);
-            _metricLatencyLabel.Text = "Latency Reduction";
-
-            AnimateMetric(_metricFpsText, 97, 8, "%", 1150);
-            _metricFpsLabel.Text = "Frame Time Consistency";
-
-            AnimateMetric(_metricOneOnOneText, 98, 9, "%", 1150);
-            _metricStabilityLabel.Text = "FPS LOW Stability";
+            _optStatusText.Text = postInfo.title;
+            ShowToast(postInfo.subLog, 2.8);
 
             // Brief holding pause inside centered Optimisation Overlay card
             await System.Threading.Tasks.Task.Delay(300);
 
-            // The toast is collapsed 300 ms after it starts, well before the 2800 ms storyboard
-            // ends.
-            _overlayToastBorder.Visibility = Visibility.Collapsed;
-
             await System.Threading.Tasks.Task.Delay(600);
-            HideOverlay();
-            // The pending count is refreshed last so changes-only availability reflects the
+            HideFullScreenOptimiseOverlay();
+            // The audit is re-read and shown last so changes-only availability reflects the
             // finished run.
-            RefreshPendingCount();
+            _optAudit = OptimisationLedger.Evaluate(null, true);
+            RefreshOptimisationAuditUi();
         }
     }
 }

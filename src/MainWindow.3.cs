@@ -172,8 +172,8 @@ namespace KineticApp
         }
 
         /// <summary>
-        /// Runs the optimisation suite off the UI thread and reports each step to the progress arc,
-        /// the status text and the activity log.
+        /// Runs the optimisation suite off the UI thread and reports each step to the progress arc
+        /// and the status text.
         /// </summary>
         private async void StartAutoOptimiseAsync(bool deltaOnly = false)
         {
@@ -182,10 +182,9 @@ namespace KineticApp
             if (_isOptimising) return;
             _isOptimising = true;
             if (_optDeltaCard != null) _optDeltaCard.Visibility = Visibility.Collapsed;
-            if (_activityLog != null) _activityLog.Clear();
 
             // Switch to Optimise page so user can watch progress
-            if (_contentHost != null) _contentHost.Content = GetPage(Page.Optimise);
+            SwitchPage(OptimisePageIndex, true);
 
             // Start spinning orb fast
             StartOptimiseOrbIdleSpin(true);
@@ -194,36 +193,27 @@ namespace KineticApp
 
             try
             {
-                // The expected step count sets the denominator for the percentage. For example, 3
-                // of 8 steps shows 38%.
-                int total = deltaOnly ? 8 : 12;
-                int done = 0;
-                Action<OptimisationStep> updateStep = (step) =>
+                // The pipeline reports its own fraction; each step is counted for the summary.
+                int total = 0;
+                Action<int, double, string> updateStep = (stage, frac, msg) =>
                 {
-                    // The callback runs on the worker thread. The fraction is computed here,
-                    // before queuing, so each queued UI update shows the value for its own step.
-                    done++;
-                    double frac = (double)done / total;
+                    // The callback runs on the worker thread; each queued UI update shows the
+                    // value for its own step.
+                    total++;
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
                         if (_optButtonSubText != null) _optButtonSubText.Text = Math.Round(frac * 100) + "%";
                         UpdateOptProgressArc(frac);
-                        if (_optStatusText != null) _optStatusText.Text = step.Action + " — " + step.Result;
-                        // Add a dot to activity log
-                        if (_activityLog != null)
-                        {
-                            var dot = new Border { Width = 7, Height = 7, CornerRadius = new CornerRadius(3.5), Background = Theme.ScoreGradLow, Margin = new Thickness(3), ToolTip = step.Action + ": " + step.Result };
-                            _activityLog.AddSnack(dot, 30);
-                        }
+                        if (_optStatusText != null) _optStatusText.Text = GetCleanStageCaption(stage) + " — " + msg;
                     }));
                 };
 
                 // Work happens in Task.Run. The code after the await resumes on the UI context, so
                 // _optAudit is assigned on the UI thread.
-                await Task.Run(() => PerformanceEngine.RunOptimisationSuite(updateStep, null));
+                await Task.Run(() => _autoOpt.ExecutePipeline(_hw, true, updateStep, System.Threading.CancellationToken.None));
 
-                // Done
-                _optAudit = OptimisationLedger.MarkOptimised(_optAudit);
+                // Done: the pipeline recorded the completion; the audit is read again.
+                _optAudit = OptimisationLedger.Evaluate(null, true);
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     if (_optButtonMainText != null) _optButtonMainText.Text = "Done";
@@ -238,8 +228,8 @@ namespace KineticApp
                     StartOptimiseOrbIdleSpin(false);
                     // Rebuilds the page only if the user is still on it, so navigating elsewhere
                     // is not interrupted.
-                    if (_contentHost != null && CurrentPage == Page.Optimise)
-                        _contentHost.Content = GetPage(Page.Optimise);
+                    if (_currentPage == OptimisePageIndex)
+                        SwitchPage(OptimisePageIndex, false);
                 }));
                 // A failing notification is swallowed so it cannot reach the catch below and
                 // report an error after a successful run.
@@ -345,10 +335,14 @@ namespace KineticApp
             var fixAllBtn = new KineticActionBtn("Fix All Disabled", ActionStyle.Primary, 11.5) { MinHeight = 28 };
             fixAllBtn.Clicked += delegate
             {
-                // Preview only: counts the disabled feature groups and reports them; the PC is not changed.
+                // In preview this only counts the disabled feature groups and reports them; the PC
+                // is not changed.
                 var apply = _compat.Modules.Where(m => !m.IsEnabledLive).ToList();
                 if (apply.Count == 0) { ShowToast("All 12 Windows features are already active", 2.8); return; }
-                ShowToast("Preview Mode — simulated fixing " + apply.Count + " disabled feature group(s) (PC untouched)", 4.0);
+                if (SafePreviewMode) { ShowToast("Preview Mode — simulated fixing " + apply.Count + " disabled feature group(s) (PC untouched)", 4.0); return; }
+                int n = apply.Sum(m => _compat.EnableAndFix(m, _hw.IsAdmin));
+                RefreshCompatibilityList();
+                ShowToast("Fixed " + apply.Count + " feature group(s) — " + n + " service(s) restored", 4.0);
             };
             heroRight.Children.Add(refreshBtn); heroRight.Children.Add(fixAllBtn);
             Grid.SetColumn(heroRight, 1); heroLeft.Children.Add(heroRight);
@@ -509,7 +503,6 @@ namespace KineticApp
                     {
                         // A successful repair always records a score of 100.
                         int trueHealScore = 100;
-                        _lastHealthScore = trueHealScore;
                         // The previous score is read before it is overwritten, so the toast can
                         // show old ⇒ new.
                         int savedScore = AppSettings.GetInt("LastHealthScore", 0);
@@ -517,7 +510,7 @@ namespace KineticApp
                         AppSettings.SetString("LastHealthScore", trueHealScore.ToString());
                         // The best score only ever increases.
                         if (trueHealScore > bestScore) AppSettings.SetString("BestHealthScore", trueHealScore.ToString());
-                        RefreshPerformanceHeaderCards();
+                        ScanSystemHealth();
 
                         if (savedScore != trueHealScore)
                         {
@@ -539,7 +532,7 @@ namespace KineticApp
                         {
                             var anim = new System.Windows.Media.Animation.DoubleAnimation(100, TimeSpan.FromMilliseconds(600));
                             _sysRepairBarFill.BeginAnimation(Border.WidthProperty, anim);
-                            _sysRepairBarFill.Background = new LinearGradientBrush(Theme.KineticMint, Theme.KineticCyan, 0);
+                            _sysRepairBarFill.Background = new LinearGradientBrush(Theme.KineticMint.Color, Theme.KineticCyan.Color, 0);
                         }
                     }
                     else
@@ -590,14 +583,14 @@ namespace KineticApp
                                 {
                                     var anim = new System.Windows.Media.Animation.DoubleAnimation(100, TimeSpan.FromMilliseconds(800));
                                     _sysRepairBarFill.BeginAnimation(Border.WidthProperty, anim);
-                                    _sysRepairBarFill.Background = new LinearGradientBrush(Theme.KineticMint, Theme.KineticCyan, 0);
+                                    _sysRepairBarFill.Background = new LinearGradientBrush(Theme.KineticMint.Color, Theme.KineticCyan.Color, 0);
                                 }
 
                                 var promptWindow = new Window
                                 {
                                     Title = "KINETIC — Repair Complete",
                                     Width = 480, Height = 240, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                                    Background = Theme.BgDeep, WindowStyle = WindowStyle.None, AllowsTransparency = true,
+                                    Background = Theme.VoidBlack, WindowStyle = WindowStyle.None, AllowsTransparency = true,
                                     ResizeMode = ResizeMode.NoResize, Owner = this
                                 };
                                 var pStack = new StackPanel { Margin = new Thickness(24), VerticalAlignment = VerticalAlignment.Center };
@@ -605,10 +598,9 @@ namespace KineticApp
                                 pStack.Children.Add(new TextBlock { Text = "Windows trusted files have been successfully repaired from local component store, and a post-repair integrity verification scan passed.\n\nWould you like to close this application, or wait a few seconds for the next comprehensive system scan to finish?", FontFamily = Theme.DisplayFont, FontSize = 12.5, Foreground = Theme.TextMuted, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 0, 22) });
                                 var pBtns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
                                 var closeBtnLocal = new KineticActionBtn("Close Software Now", ActionStyle.Danger, 11.5) { MinHeight = 32, Margin = new Thickness(0, 0, 14, 0) };
-                                // Settings are saved and the tray icon is hidden before Shutdown,
-                                // so the icon does not linger after exit. Each step's failure is
-                                // ignored so that shutdown still happens.
-                                closeBtnLocal.Clicked += delegate { promptWindow.Close(); try { AppSettings.SaveAllNow(); } catch { } try { if (_tray != null) _tray.Visible = false; } catch { } Application.Current.Shutdown(); };
+                                // Settings are saved before Shutdown; a failure there is ignored so
+                                // that shutdown still happens.
+                                closeBtnLocal.Clicked += delegate { promptWindow.Close(); try { AppSettings.SaveAllNow(); } catch { } Application.Current.Shutdown(); };
                                 var cancelBtnLocal = new KineticActionBtn("Wait for Scan to Finish", ActionStyle.Primary, 11.5) { MinHeight = 32 };
                                 // Closing only the prompt leaves the app running.
                                 cancelBtnLocal.Clicked += delegate { promptWindow.Close(); };
@@ -655,14 +647,14 @@ namespace KineticApp
                                 {
                                     var anim = new System.Windows.Media.Animation.DoubleAnimation(100, TimeSpan.FromMilliseconds(500));
                                     _sysRepairBarFill.BeginAnimation(Border.WidthProperty, anim);
-                                    _sysRepairBarFill.Background = new LinearGradientBrush(Theme.KineticAmber, Color.FromRgb(244, 63, 94), 0);
+                                    _sysRepairBarFill.Background = new LinearGradientBrush(Theme.KineticAmber.Color, Color.FromRgb(244, 63, 94), 0);
                                 }
 
                                 var promptWindow = new Window
                                 {
                                     Title = "KINETIC — Reboot Required",
                                     Width = 480, Height = 230, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                                    Background = Theme.BgDeep, WindowStyle = WindowStyle.None, AllowsTransparency = true,
+                                    Background = Theme.VoidBlack, WindowStyle = WindowStyle.None, AllowsTransparency = true,
                                     ResizeMode = ResizeMode.NoResize, Owner = this
                                 };
                                 var pStack = new StackPanel { Margin = new Thickness(24), VerticalAlignment = VerticalAlignment.Center };
@@ -670,7 +662,7 @@ namespace KineticApp
                                 pStack.Children.Add(new TextBlock { Text = "DISM successfully repaired your local Windows component store in memory, but certain Windows files are locked by Resource Protection and cannot be replaced until you restart.\n\nWould you like to close this application, or wait a few seconds for Windows to finish scanning other background files?", FontFamily = Theme.DisplayFont, FontSize = 12.5, Foreground = Theme.TextMuted, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 0, 22) });
                                 var pBtns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
                                 var closeBtnLocal = new KineticActionBtn("Close Software Now", ActionStyle.Danger, 11.5) { MinHeight = 32, Margin = new Thickness(0, 0, 14, 0) };
-                                closeBtnLocal.Clicked += delegate { promptWindow.Close(); try { AppSettings.SaveAllNow(); } catch { } try { if (_tray != null) _tray.Visible = false; } catch { } Application.Current.Shutdown(); };
+                                closeBtnLocal.Clicked += delegate { promptWindow.Close(); try { AppSettings.SaveAllNow(); } catch { } Application.Current.Shutdown(); };
                                 var cancelBtnLocal = new KineticActionBtn("Wait for Scan to Finish", ActionStyle.Primary, 11.5) { MinHeight = 32 };
                                 cancelBtnLocal.Clicked += delegate { promptWindow.Close(); };
                                 pBtns.Children.Add(closeBtnLocal); pBtns.Children.Add(cancelBtnLocal);
@@ -685,13 +677,13 @@ namespace KineticApp
                             {
                                 // Any other failure leaves the list enabled and shows
                                 // ErrorMessage, with a fallback when it is null.
-                                _sysRepairStatusText.Foreground = Problem_Theme_Colors();
+                                _sysRepairStatusText.Foreground = Theme.KineticCrimson;
                                 _sysRepairStatusText.Text = result.ErrorMessage ?? "Scan failed.";
                             }
                             if (_sysRepairPctText != null)
                             {
                                 _sysRepairPctText.Text = "BROKEN";
-                                _sysRepairPctText.Foreground = Problem_Theme_Colors();
+                                _sysRepairPctText.Foreground = Theme.KineticCrimson;
                             }
                             ShowToast("Repair Failed: " + (result.ErrorMessage ?? "Windows image corrupt"), 4.0);
                         }
@@ -704,7 +696,7 @@ namespace KineticApp
                 // Nothing is registered for resume.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    if (_sysRepairStatusText != null) { _sysRepairStatusText.Text = ex.Message; _sysRepairStatusText.Foreground = Problem_Theme_Colors(); }
+                    if (_sysRepairStatusText != null) { _sysRepairStatusText.Text = ex.Message; _sysRepairStatusText.Foreground = Theme.KineticCrimson; }
                     ShowToast("Repair Exception: " + ex.Message, 4.0);
                 }));
             }

@@ -42,7 +42,7 @@ namespace KineticApp
             if (_cleanBigBytes != null) _cleanBigBytes.Text = CleanerEngine.FormatBytes(selected);
             if (_cleanSubText != null) _cleanSubText.Text = string.Format("selected of {0} total across {1} locations", CleanerEngine.FormatBytes(_totalCleanBytes), _cleaner.Targets.Count);
             if (_cleanBar != null)
-                _cleanBar.SetFraction(_totalCleanBytes > 0 ? (double)selected / _totalCleanBytes : 0, animate: false);
+                _cleanBar.SetFraction(_totalCleanBytes > 0 ? (double)selected / _totalCleanBytes : 0);
 
             for (int i = 0; i < _cleaner.Targets.Count; i++)
             {
@@ -310,7 +310,7 @@ namespace KineticApp
                 // overlapping restore. If ApplyAllDefaults throws, the lines after the await never
                 // run and the button stays disabled.
                 int restoredCount = await Task.Run(() => BackupStore.Instance.ApplyAllDefaults());
-                NativeSystemDialog.ShowInformation("Restore Complete", $"Success! Reverted {restoredCount} backup entries back to stock Windows defaults safely.");
+                MessageBox.Show($"Success! Reverted {restoredCount} backup entries back to stock Windows defaults safely.", "Restore Complete", MessageBoxButton.OK, MessageBoxImage.Information);
                 restoreBtn.IsEnabled = true;
                 // Health is rescanned after the restore so the other pages reflect the reverted
                 // settings.
@@ -325,6 +325,18 @@ namespace KineticApp
             actionPanel.PanelContent = actionStack;
             sp.Children.Add(actionPanel);
             return sp;
+        }
+
+        /// <summary>
+        /// Re-reads the live optimisation audit and refreshes the audit, compatibility and backups
+        /// views after something changed the system's settings.
+        /// </summary>
+        private void ScanSystemHealth()
+        {
+            _optAudit = OptimisationLedger.Evaluate(null, true);
+            RefreshOptimisationAuditUi();
+            RefreshCompatibilityList();
+            RefreshBackups();
         }
 
         private void RefreshBackups()

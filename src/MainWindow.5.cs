@@ -76,35 +76,15 @@ namespace KineticApp
 
             var keyBox = new KineticInput("KIN-XXXX-XXXX-XXXX-XXXX") { Text = "" };
             var actBtn = new KineticActionBtn("Activate", ActionStyle.Primary, 12.5) { Margin = new Thickness(10, 0, 0, 0) };
-            // The subtitle is rebuilt from the typed key, not from the stored state. Substring(0,
-            // 12) needs at least 12 characters, so it relies on Activate returning true only for
-            // keys at least that long. The device counts here are fixed literals.
-            actBtn.Clicked += () => {
-                string key = keyBox.Text;
-                bool ok = LicenceManager.Activate(key);
-                if (ok) {
-                    licSubTxt.Text = $"{key.Substring(0, 12)}...  •  1 of 3 devices active";
-                    UpdateLicenceUI();
-                    ShowToast("Figma Demo: Activate button clicked. Licence simulated/validated.", 3.0);
-                } else {
-                    ShowToast("Figma Demo: Invalid key format. Use KIN-XXXX-XXXX-XXXX-XXXX to preview.", 3.0);
-                }
-            };
+            // Activate, Verify and Deactivate go to the licence server through LicenceManager; each
+            // handler writes the outcome to the subtitle and refreshes the licence UI.
+            actBtn.Clicked += () => LicSaveButton_Click(keyBox, licSubTxt);
 
             var verBtn = new KineticActionBtn("Verify", ActionStyle.Ghost, 12) { Margin = new Thickness(8, 0, 0, 0) };
-            verBtn.Clicked += () => {
-                ShowToast("Figma Demo: Licence verification simulated. Your licence is perfectly intact.", 2.5);
-            };
+            verBtn.Clicked += () => LicRefreshButton_Click(licSubTxt);
 
             var deactBtn = new KineticActionBtn("Deactivate PC", ActionStyle.Ghost, 12) { Margin = new Thickness(8, 0, 0, 0) };
-            // Resets the subtitle to the same prompt that is shown when no LicenceId is stored,
-            // keeping it consistent with a fresh page build.
-            deactBtn.Clicked += () => {
-                LicenceManager.Deactivate();
-                licSubTxt.Text = "Enter your KIN-XXXX-XXXX-XXXX-XXXX licence key (always-online ECDSA verified).";
-                UpdateLicenceUI();
-                ShowToast("Figma Demo: Your device has been deactivated.", 2.5);
-            };
+            deactBtn.Clicked += () => LicDeactivateButton_Click(licSubTxt);
 
             licInputGrid.Children.Add(keyBox);
             Grid.SetColumn(actBtn, 1);
@@ -160,7 +140,7 @@ namespace KineticApp
             var checkBtn = new KineticActionBtn("Check for Updates", ActionStyle.Ghost, 12) { MinHeight = 30, Margin = new Thickness(0, 0, 8, 0) };
             // The update check is async void and runs fire-and-forget. Its own try/catch handles
             // failures, and errors reach the UI only for user-initiated checks.
-            checkBtn.Clicked += () => { CheckForUpdatesAsync(true); };
+            checkBtn.Clicked += () => { RunUpdateCheckAsync(true); };
 
             // Starts collapsed. It becomes visible once a pending manifest is synced or a download
             // finishes.
@@ -208,12 +188,12 @@ namespace KineticApp
             // Any channel string other than "beta" (compared ignoring case), including null,
             // selects Stable.
             chBox.SelectedIndex = string.Equals(_updateState.Channel, "beta", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-            // Changing the channel persists it before re-checking, so CheckLatestManifestAsync
-            // reads the new channel from _updateState.
+            // Changing the channel persists it before re-checking, so the check reads the new
+            // channel from _updateState.
             chBox.SelectionChanged += (s, e) => {
                 _updateState.Channel = chBox.SelectedIndex == 1 ? "beta" : "stable";
                 _updateState.Save();
-                CheckForUpdatesAsync(true);
+                RunUpdateCheckAsync(true);
             };
             chHost.Children.Add(chBox);
             preferenceRow.Children.Add(chHost);
@@ -389,7 +369,7 @@ namespace KineticApp
                     double mb = manifest.package_size / 1048576.0;
                     string sizeStr = mb.ToString("0.00") + " MB";
 
-                    var sw = _pages.Children.OfType<ScrollViewer>().FirstOrDefault();
+                    var sw = _pageHost.Children.OfType<ScrollViewer>().FirstOrDefault();
                     // Pushes the first page ScrollViewer down 28 px so the top banner does not
                     // cover its content. Nothing here restores the margin when the banner is
                     // dismissed.
@@ -485,8 +465,10 @@ namespace KineticApp
                 if (_updInstallBtn != null) _updInstallBtn.IsEnabled = false;
                 if (_updBannerActionBtn != null) _updBannerActionBtn.IsEnabled = false;
 
-                string zipPath = await UpdateManager.DownloadPackageAsync(manifest, (downloaded, total) =>
+                string zipPath = await UpdateManager.DownloadPackageAsync(manifest, (downloaded, total) => Dispatcher.BeginInvoke(new Action(() =>
                 {
+                    // Progress may arrive on a worker thread, so the controls are written on the
+                    // dispatcher.
                     if (_updStatusTxt != null && total > 0)
                     {
                         double pct = (double)downloaded / total;
@@ -500,7 +482,7 @@ namespace KineticApp
                         _updStatusTxt.Text = string.Format("Status: Downloading v{0} — {1} ({2}%)", manifest.version, sizeStr, (pct * 100).ToString("0"));
                         if (_updBannerText != null) _updBannerText.Text = string.Format("Downloading v{0} — {1}% complete", manifest.version, (pct * 100).ToString("0"));
                     }
-                }, System.Threading.CancellationToken.None);
+                })), System.Threading.CancellationToken.None);
 
                 // An empty path is turned into an exception so that the catch block sets the retry
                 // state.
@@ -596,7 +578,15 @@ namespace KineticApp
         {
             // Needs both a manifest and a cached path. Otherwise it does nothing.
             if (_pendingUpdateManifest == null || string.IsNullOrEmpty(_verifiedUpdateZipPath)) return;
-            ShowToast("Preview Mode — Update v" + _pendingUpdateManifest.version + " verified, install handoff paused in preview.", 4.0);
+            if (SafePreviewMode)
+            {
+                ShowToast("Preview Mode — Update v" + _pendingUpdateManifest.version + " verified, install handoff paused in preview.", 4.0);
+                return;
+            }
+            // The updater waits for this process to exit, so the window closes once it started.
+            string error;
+            if (UpdateManager.LaunchUpdater(_verifiedUpdateZipPath, _pendingUpdateManifest, true, out error)) Close();
+            else ShowToast(error, 4.5);
         }
 
         private void ShowMandatoryUpdateModal(ReleaseManifest m)

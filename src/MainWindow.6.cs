@@ -103,9 +103,9 @@ namespace KineticApp
                 _isOptimising = false;
                 RefreshOptimisationAuditUi();
 
-                // "Done" is shown only when the fresh audit reports Complete; otherwise the button
+                // "Done" is shown only when the fresh audit reports UpToDate; otherwise the button
                 // keeps the "0%" and "Previewing" text set at the start.
-                if (_optAudit.State == OptimisationState.Complete)
+                if (_optAudit.State == OptimisationHealthState.UpToDate)
                 {
                     _optButtonMainText.Text = "Done";
                     _optButtonSubText.Text = "Run again";
@@ -151,12 +151,26 @@ namespace KineticApp
             }
         }
 
+        /// <summary>
+        /// Preview of the DISM → SFC repair: the engine's dry run, with its progress shown on the
+        /// repair row. Runs on a worker thread, so the controls are written on the dispatcher.
+        /// </summary>
+        private void RunSystemRepairSimulated()
+        {
+            _compat.RunSystemIntegrityRepair(true, _hw.IsAdmin, (frac, msg) => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (_sysRepairStatusText != null) _sysRepairStatusText.Text = msg;
+                if (_sysRepairPctText != null) _sysRepairPctText.Text = (int)Math.Round(frac * 100) + "%";
+                if (_sysRepairBarFill != null && _sysRepairBarTrack != null) _sysRepairBarFill.Width = Math.Max(4, _sysRepairBarTrack.ActualWidth * frac);
+            })));
+        }
+
         private async void RunCleanerScanAsync(bool silent)
         {
             if (!silent && _cleanBigBytes != null) _cleanBigBytes.Text = "Scanning...";
             // Scan runs on a worker thread; the returned byte total replaces the previous total
             // rather than adding to it.
-            long bytes = await Task.Run(() => _cleaner.Scan());
+            long bytes = await Task.Run(() => _cleaner.ScanAll());
             _totalCleanBytes = bytes;
             RebuildCleanerList();
             if (!silent) ShowToast("Scan complete — " + CleanerEngine.FormatBytes(bytes) + " found", 2.8);
@@ -211,18 +225,20 @@ namespace KineticApp
                 licSubTxt.Text = result.Message;
                 ShowToast(result.Message, 4.5);
             }
+            UpdateLicenceUI();
         }
 
         private async void LicRefreshButton_Click(TextBlock licSubTxt)
         {
             licSubTxt.Text = "Contacting KINETIC licence authority...";
-            var result = await LicenceManager.VerifyOnlineAsync(_session, _hw);
+            var result = await LicenceManager.VerifyOnlineAsync(_session, _hw, CancellationToken.None);
             // The detailed line is shown only when a state object comes back; otherwise the server
             // message is shown as is.
             licSubTxt.Text = result.Success && result.State != null
                 ? string.Format("Verified: {0} ({1} of {2} devices active)", result.State.LicenceType.ToUpperInvariant(), result.State.ActiveDevices, result.State.MaxDevices)
                 : result.Message;
             ShowToast(result.Message, 3.8);
+            UpdateLicenceUI();
         }
 
         private async void LicDeactivateButton_Click(TextBlock licSubTxt)
@@ -230,6 +246,7 @@ namespace KineticApp
             var result = await LicenceManager.DeactivateCurrentDeviceAsync(CancellationToken.None);
             licSubTxt.Text = result.Message;
             ShowToast(result.Message, 3.8);
+            UpdateLicenceUI();
         }
 
         private void UpdateChannel_Changed(object sender, SelectionChangedEventArgs e)
@@ -241,7 +258,7 @@ namespace KineticApp
             _updateState.Save();
             ShowToast("Update channel switched to " + (_updateState.Channel == "beta" ? "Beta" : "Stable"), 2.8);
             // The setting is saved before the check, so the update check reads the new channel.
-            CheckForUpdatesAsync(true);
+            RunUpdateCheckAsync(true);
         }
     }
 }

@@ -19,8 +19,8 @@ namespace KineticApp
     {
         private async void RunUpdateCheckAsync(bool userInitiated)
         {
-            // This guard is shared with DownloadAndPrepareUpdateAsync, so a check cannot start
-            // while a download is running, and the reverse. A second request while busy is
+            // This guard is shared with DownloadAndVerifyUpdateAsync, so a check cannot start
+            // while that download is running, and the reverse. A second request while busy is
             // dropped, not queued.
             if (_isUpdateBusy) return;
             _isUpdateBusy = true;
@@ -28,7 +28,7 @@ namespace KineticApp
             {
                 if (_updStatusTxt != null) _updStatusTxt.Text = "Status: Checking Cloudflare update API (" + _updateState.Channel + ")...";
 
-                var result = await UpdateManager.CheckForUpdateAsync(_updateState);
+                var result = await UpdateManager.CheckForUpdateAsync(_updateState, CancellationToken.None);
                 // The update state is saved after every check, including failed ones, before any
                 // result is handled.
                 _updateState.Save();
@@ -91,9 +91,8 @@ namespace KineticApp
                 {
                     // Mandatory: blocking modal + auto-download
                     ShowMandatoryUpdateModal(result.Manifest);
-                    // DownloadAndPrepareUpdateAsync returns at once while _isUpdateBusy is set, so
-                    // the flag is cleared first to let it run. The download sets the flag again
-                    // itself.
+                    // The flag is cleared first so a check can run again once this one has
+                    // handed over to the download.
                     _isUpdateBusy = false;
                     await DownloadAndPrepareUpdateAsync(result.Manifest, false);
                 }
@@ -110,8 +109,7 @@ namespace KineticApp
 
                     if (_updateState.AutoUpdateEnabled)
                     {
-                        // The flag is cleared for the same reason as the mandatory path. Without
-                        // this the auto-download would return immediately and do nothing.
+                        // The flag is cleared for the same reason as the mandatory path.
                         _isUpdateBusy = false;
                         await DownloadAndPrepareUpdateAsync(result.Manifest, false);
                     }
@@ -150,7 +148,7 @@ namespace KineticApp
                         if (_updProgFill != null && _updProgTrack != null)
                             _updProgFill.Width = Math.Max(4, (_updProgTrack.ActualWidth > 10 ? _updProgTrack.ActualWidth : 520) * (pct / 100.0));
                     }), new object[] { });
-                });
+                }, CancellationToken.None);
 
                 if (!verifyResult.Item1)
                 {

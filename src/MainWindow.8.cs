@@ -64,13 +64,7 @@ namespace KineticApp
                 // the initial-letter placeholder.
                 if (string.IsNullOrEmpty(session.AvatarUrl))
                 {
-                    Dispatcher.Invoke(() => AccountUiRefresh.ClearAvatarIndicators(
-                        AccountAvatarFill,
-                        AccountAvatarInitial,
-                        AccountAvatarImage,
-                        PageAccountAvatarFill,
-                        PageAccountAvatarInitial,
-                        PageAccountAvatarImage));
+                    Dispatcher.Invoke(() => ApplyAvatarBitmap(null));
                     return;
                 }
 
@@ -153,6 +147,9 @@ namespace KineticApp
                 // Closing the main window ends app.Run even if other windows are open.
                 app.ShutdownMode = ShutdownMode.OnMainWindowClose;
                 var win = new MainWindow();
+                // The RunOnce entry the system repair registers starts the program with this
+                // argument after a reboot.
+                win.ResumeSfcRepair = args != null && args.Contains("--resume-sfc-repair");
                 app.MainWindow = win;
                 win.Show();
                 app.Run();

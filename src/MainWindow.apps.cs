@@ -297,11 +297,12 @@ namespace KineticApp
             ShowModalLoader("Running auto-optimise passes…", "Scanning installed apps for verified driver settings");
             await Task.Delay(1000);
 
-            var allApps = KineticDownloads.GetAllApps();
+            _apps.RefreshStatus();
+            var allApps = _apps.Items;
             // These counts are taken only for the summary text; the optimise call itself does its
             // own scan.
-            var installed = allApps.Where(a => a.IsInstalled()).ToList();
-            var withSettings = allApps.Where(a => a.HasDriverSettings).ToList();
+            var installed = allApps.Where(a => a.IsInstalled).ToList();
+            var withSettings = allApps.Where(a => a.HasAutoOptimise).ToList();
 
             int appsOptimized = 0;
             int regKeysApplied = 0;
@@ -375,8 +376,8 @@ namespace KineticApp
                         // workspace can show it after refresh and after a restart.
                         _lastGpuDriverVersion = plan.RecommendedVersion ?? "";
                         HideModalLoader();
-                        AppSrv.Set("LastGpuDriverVendor", plan.Vendor ?? "");
-                        AppSrv.Set("LastGpuDriverVersion", _lastGpuDriverVersion);
+                        AppSettings.SetString("LastGpuDriverVendor", plan.Vendor ?? "");
+                        AppSettings.SetString("LastGpuDriverVersion", _lastGpuDriverVersion);
                         await Task.Delay(120);
                         RefreshHardwareAndDriversWorkspace();
                         // The display profile is applied after the workspace refresh and only on

@@ -199,7 +199,7 @@ namespace KineticApp
             // The quick or cached profile lets the engines and pages be built at once; the full
             // detection after Loaded replaces it.
             _hw      = HardwareDetector.LoadCachedOrQuick();
-            _backups = BackupStore.Load();
+            _backups = BackupStore.Instance;
             _apps    = new AppsAndDriversEngine(_hw);
             _autoOpt = new AutoOptimiseEngine();
             _compat  = new CompatibilityEngine();
@@ -262,9 +262,27 @@ namespace KineticApp
                 // after the Loaded handler returns and the first frame can render.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    CheckForUpdatesAsync(false);
+                    RunUpdateCheckAsync(false);
                 }));
+
+                // After a reboot that interrupted the system file repair, Program.Main passes
+                // --resume-sfc-repair; the repair runs again once and its flag is removed.
+                if (ResumeSfcRepair) ResumeSystemRepairAfterReboot();
             };
+        }
+
+        /// <summary>Set by Program.Main when the RunOnce entry started the program after a reboot.</summary>
+        internal bool ResumeSfcRepair;
+
+        private void ResumeSystemRepairAfterReboot()
+        {
+            string flag = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "KINETIC", "SfcRepairResume", "dism_ok.flag");
+            if (!File.Exists(flag)) return;
+            try { File.Delete(flag); } catch { return; }
+            // The repair row lives on the Tools page's Fix tab.
+            SwitchPage(ToolsPageIndex, true);
+            if (_selectToolsSubTab != null) _selectToolsSubTab(0);
+            RunSystemIntegrityRepairAsync();
         }
 
         private void ApplyDwmDark()
@@ -459,7 +477,7 @@ namespace KineticApp
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     // refresh avatar in background, don't block UI
-                    RefreshSessionAvatarAsync(string.IsNullOrEmpty(_session?.AvatarUrl));
+                    RefreshAvatar(string.IsNullOrEmpty(_session?.AvatarUrl));
                 }));
             }
             else

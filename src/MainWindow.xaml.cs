@@ -131,7 +131,7 @@ namespace KineticApp
             discordBtn.MouseLeftButtonDown += (s, e) =>
             {
                 e.Handled = true;
-                SignInWithProviderAsync("Discord");
+                LoginFlow_OnClickAsync("Discord");
             };
             body.Children.Add(discordBtn);
 
@@ -144,7 +144,7 @@ namespace KineticApp
             googleBtn.MouseLeftButtonDown += (s, e) =>
             {
                 e.Handled = true;
-                SignInWithProviderAsync("Google");
+                LoginFlow_OnClickAsync("Google");
             };
             body.Children.Add(googleBtn);
 
@@ -192,66 +192,8 @@ namespace KineticApp
             {
                 MinHeight = 36
             };
-            loginBtn.Clicked += async () =>
-            {
-                string key = keyInput.Value.Trim();
-                string acct = _loginEmailInput.Value.Trim();
-                _loginStatusText.Foreground = Theme.TextMuted;
-                _loginStatusText.Text = "Verifying licence...";
-                loginBtn.IsEnabled = false;
-                try
-                {
-                    AuthSession connected = await AuthManager.ConnectLicenseAsync(key, acct);
-                    if (connected != null)
-                    {
-                        if (connected.ValidationKind == "TestLicense")
-                        {
-                            _loginStatusText.Text = "Test license connected";
-                            _loginStatusText.Foreground = Theme.Tin;
-                        }
-                        else if (connected.ValidationNote == "OwnedKey" || connected.KeyScope == "kinetic-main")
-                        {
-                            _loginStatusText.Text = "KINETIC licence connected";
-                            _loginStatusText.Foreground = Theme.Tin;
-                        }
-                        else if (connected.ValidationKind == "PortalError" || connected.ValidationKind == "NetworkError")
-                        {
-                            _loginStatusText.Text = "Offline bootstrap — sign in online to activate on licence-portal.example";
-                            _loginStatusText.Foreground = Theme.Gold;
-                        }
-                        else if (connected.ValidationKind == "Keyless")
-                        {
-                            _loginStatusText.Text = "Signed in — licence auto-linked from licence-portal.example";
-                            _loginStatusText.Foreground = Theme.Tin;
-                        }
-                        else if ((connected.KeyScope ?? "") != "kinetic-main" && connected.ValidationNote != "OwnedKey")
-                        {
-                            _loginStatusText.Text = connected.Plan + " key — opening checkout";
-                            _loginStatusText.Foreground = Theme.Gold;
-                        }
-                        else
-                        {
-                            _loginStatusText.Text = "Licence verified on licence-portal.example — " + (connected.Plan ?? "KINETIC");
-                            _loginStatusText.Foreground = Theme.Tin;
-                        }
-                        CompleteSignIn(connected);
-                    }
-                    else
-                    {
-                        _loginStatusText.Foreground = Elements.Neon;
-                        _loginStatusText.Text = "Invalid licence key";
-                    }
-                }
-                catch (Exception ex)
-                {
-                    _loginStatusText.Foreground = Elements.Neon;
-                    _loginStatusText.Text = "Connect failed: " + ex.Message;
-                }
-                finally
-                {
-                    loginBtn.IsEnabled = true;
-                }
-            };
+            // The key is activated against the licence server with the account email above.
+            loginBtn.Clicked += () => KeyActivate_OnClickAsync(keyInput);
             Grid.SetColumn(loginBtn, 2);
             licenseRow.Children.Add(loginBtn);
             body.Children.Add(licenseRow);
@@ -394,27 +336,11 @@ namespace KineticApp
             return button;
         }
 
-        private async void SignInWithProviderAsync(string provider)
-        {
-            try
-            {
-                AuthSession session = await AuthManager.SignInAsync(provider);
-                CompleteSignIn(session);
-            }
-            catch (Exception ex)
-            {
-                AuthSession session = AuthManager.BuildProviderStubSession(provider);
-                CompleteSignIn(session);
-                // Surface the real OAuth failure to the user so they know WHY it did not complete
-                ShowToast(provider + " sign-in failed: " + ex.Message, 4.5);
-            }
-        }
-
         private void CompleteSignIn(AuthSession session)
         {
             _session = session;
             UpdateAccountPillVisual();
-            RefreshSessionAvatarAsync(string.IsNullOrEmpty(session.AvatarUrl));
+            RefreshAvatar(string.IsNullOrEmpty(session.AvatarUrl));
 
             QuinticEase easeOut = new QuinticEase { EasingMode = EasingMode.EaseOut };
 

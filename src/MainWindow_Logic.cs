@@ -131,7 +131,13 @@ namespace KineticApp
                     // Marked handled so the press is not also treated as a click on the
                     // surrounding card panel.
                     e.Handled = true;
-                    if (captured.Id == "updates")
+                    if (!SafePreviewMode)
+                    {
+                        int n = _compat.EnableAndFix(captured, _hw.IsAdmin);
+                        RefreshCompatibilityList();
+                        ShowToast(captured.Title + ": " + n + " service(s) restored" + (_hw.IsAdmin ? "" : " — run KINETIC as administrator to fix"), 4.5);
+                    }
+                    else if (captured.Id == "updates")
                         ShowToast("Preview Mode — Windows Updates (Manual) & MS Store toggled (restart required in live mode)", 4.5);
                     else
                         ShowToast("Preview Mode — " + captured.Title + " fix simulated (your PC was not modified)", 4.5);
@@ -205,7 +211,8 @@ namespace KineticApp
             var cleanBtn = new KineticActionBtn("Clean Selected", ActionStyle.Primary, 12.5);
             cleanBtn.Clicked += () =>
             {
-                ShowToast("Preview Mode — Cleanup simulated (no files deleted)", 2.8);
+                if (SafePreviewMode) ShowToast("Preview Mode — Cleanup simulated (no files deleted)", 2.8);
+                else CleanerCleanButton_Click(cleanBtn, null);
             };
 
             buttons.Children.Add(recyclebinBtn);
