@@ -324,21 +324,45 @@ namespace KineticApp
 
             var orbTab = new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
-            // The factories are called once each: every call rebinds the autopilot view's fields
-            // to the panel it returns.
-            EnsureAutopilotView();
-            _communityView = new CommunityProfilesView(_hw, SafePreviewMode, () => _session, ShowToast);
+            // The other tabs are filled when first shown, so their views get the fully detected
+            // profile rather than the quick one this page is built with. Each factory is called
+            // once: every call rebinds the autopilot view's fields to the panel it returns.
+            var autopilotHost = new Border();
+            var technicianHost = new Border();
+            var communityHost = new Border();
             var tabs = new UIElement[]
             {
                 orbTab,
-                new ScrollViewer { Content = _autopilotView.CreateAutopilotPanel(), VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
-                new ScrollViewer { Content = _autopilotView.CreateTechnicianPanel(), VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
-                _communityView
+                new ScrollViewer { Content = autopilotHost, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+                new ScrollViewer { Content = technicianHost, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+                communityHost
             };
             return BuildCleanSubHub(
                 new[] { "Optimise", "Game Autopilot", "AI Technician", "Community Profiles" },
                 tabs,
-                idx => { if (idx == 3) _communityView.OnActivated(); },
+                idx =>
+                {
+                    if (idx == 1 && autopilotHost.Child == null)
+                    {
+                        EnsureAutopilotView();
+                        autopilotHost.Child = _autopilotView.CreateAutopilotPanel();
+                    }
+                    else if (idx == 2 && technicianHost.Child == null)
+                    {
+                        EnsureAutopilotView();
+                        technicianHost.Child = _autopilotView.CreateTechnicianPanel();
+                    }
+                    else if (idx == 3)
+                    {
+                        if (_communityView == null)
+                        {
+                            _communityView = new CommunityProfilesView(_hw, SafePreviewMode, () => _session, ShowToast);
+                            communityHost.Child = _communityView;
+                        }
+                        // Reloads the list on every visit.
+                        _communityView.OnActivated();
+                    }
+                },
                 out _selectOptimiseSubTab);
         }
 
