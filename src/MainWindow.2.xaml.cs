@@ -238,8 +238,8 @@ namespace KineticApp
             try
             {
                 // The guide modal appears only when the installer reports that it started; on
-                // false the bar keeps the energy gradient.
-                bool started = await Task.Run(() => GpuDriverEngine.RunInstallScript(_gpuPlan) == 0);
+                // false the bar keeps the energy gradient. In preview no driver is installed.
+                bool started = SafePreviewMode || await Task.Run(() => GpuDriverEngine.RunInstallScript(_gpuPlan) == 0);
                 if (started)
                 {
                     _appsBarFill.Background = Theme.KineticMint;

@@ -60,9 +60,10 @@ namespace KineticApp
             string tagText = !string.IsNullOrEmpty(initState.LicenceType)
                 ? initState.LicenceType.ToUpperInvariant() + " • " + initState.Status.ToUpperInvariant()
                 : "Preview Mode";
-            // The tag takes its text once, at build time. UpdateLicenceUI is what has to refresh
-            // licence state after activation or deactivation.
+            // The tag takes its text at build time; UpdateLicenceUI rewrites it after activation,
+            // verification or deactivation.
             var statusTag = Theme.MakeTag(tagText, Theme.KineticMint, Theme.MintGlowFill, Theme.KineticMint);
+            _settingsLicenceTag = statusTag;
             Grid.SetColumn(statusTag, 1);
             lcHeaderGrid.Children.Add(statusTag);
 
