@@ -214,7 +214,7 @@ namespace KineticApp
             catch { }
         }
 
-        public static Task<UpdateCheckResult> CheckForUpdateAsync(UpdateState state, CancellationToken ct,
+        public static Task<UpdateCheckResult> CheckForUpdateAsync(UpdateState state, CancellationToken ct = default(CancellationToken),
             string apiBaseUrl = null, string currentVersionOverride = null, string publicKeyOverrideB64 = null,
             bool allowLoopbackHttpForTest = false, int timeoutMs = 8000)
         {
@@ -337,7 +337,7 @@ namespace KineticApp
         /// and hash verification pass.
         /// </summary>
         public static Task<Tuple<bool, string, string>> DownloadAndVerifyPackageAsync(
-            ReleaseManifest manifest, Action<DownloadProgressInfo> onProgress, CancellationToken ct,
+            ReleaseManifest manifest, Action<DownloadProgressInfo> onProgress, CancellationToken ct = default(CancellationToken),
             string stagingDirOverride = null, bool allowLoopbackHttpForTest = false)
         {
             return Task.Run(delegate
@@ -534,6 +534,66 @@ namespace KineticApp
                 LogSanitized("UPDATER_LAUNCH_FAILED: " + ex.Message);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The check MainWindow runs: the manifest of an available update (mandatory included), or
+        /// null when up to date. The state is saved after every check; an unreachable server or a
+        /// rejected manifest throws with the check's message.
+        /// </summary>
+        public static async Task<ReleaseManifest> CheckLatestManifestAsync(UpdateState state,
+            string apiBaseUrl = null, bool allowLoopbackHttpForTest = false, string statePathOverride = null)
+        {
+            UpdateCheckResult res = await CheckForUpdateAsync(state, CancellationToken.None, apiBaseUrl, null, null, allowLoopbackHttpForTest).ConfigureAwait(false);
+            if (state != null) state.Save(statePathOverride);
+            if (res.Status == UpdateCheckStatus.ApiUnavailable || res.Status == UpdateCheckStatus.VerificationFailed)
+                throw new InvalidOperationException(res.Message);
+            return res.Status == UpdateCheckStatus.UpdateAvailable || res.Status == UpdateCheckStatus.MandatoryUpdate ? res.Manifest : null;
+        }
+
+        /// <summary>
+        /// Downloads and verifies the package; returns the verified zip path or throws with the
+        /// error. Progress (bytes received, total) is posted to the caller's synchronization
+        /// context, because MainWindow writes controls from it.
+        /// </summary>
+        public static async Task<string> DownloadPackageAsync(ReleaseManifest manifest, Action<long, long> onProgress,
+            CancellationToken ct, string stagingDirOverride = null, bool allowLoopbackHttpForTest = false)
+        {
+            SynchronizationContext caller = SynchronizationContext.Current;
+            Action<DownloadProgressInfo> report = null;
+            if (onProgress != null)
+            {
+                report = p =>
+                {
+                    if (caller != null) caller.Post(_ => onProgress(p.BytesReceived, p.TotalBytes), null);
+                    else onProgress(p.BytesReceived, p.TotalBytes);
+                };
+            }
+            var res = await DownloadAndVerifyPackageAsync(manifest, report, ct, stagingDirOverride, allowLoopbackHttpForTest).ConfigureAwait(false);
+            if (!res.Item1) throw new InvalidOperationException(res.Item3);
+            return res.Item2;
+        }
+
+        /// <summary>
+        /// Readies the install of a downloaded package before LaunchUpdater: checks the zip against
+        /// the manifest again (a cached zip may have changed since its download), extracts the
+        /// updater and saves the pending version in the state. Returns the updater's path; throws
+        /// when any step fails.
+        /// </summary>
+        public static string PrepareUpdate(ReleaseManifest manifest, string zipPath, bool silent)
+        {
+            string err;
+            if (!UpdateCrypto.VerifyPackageFile(zipPath, manifest.package_size, manifest.sha256, out err))
+                throw new InvalidOperationException(err);
+            string updaterExe = EnsureStandaloneUpdaterExe();
+            if (string.IsNullOrEmpty(updaterExe)) throw new InvalidOperationException("KINETIC.Updater.exe is unavailable.");
+
+            var state = UpdateState.Load();
+            state.DownloadedVersion = manifest.version;
+            state.LastResultSummary = "v" + manifest.version + " verified, ready to install" + (silent ? " without asking (mandatory)." : ".");
+            state.Save();
+            LogSanitized("UPDATE_PREPARED: v" + manifest.version + (silent ? " (silent)" : ""));
+            return updaterExe;
         }
     }
 }

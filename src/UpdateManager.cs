@@ -117,6 +117,8 @@ namespace KineticApp
         public string LastInstalledVersion = "";
         public string LastError = "";
         public string LastResultSummary = "";
+        /// <summary>Version of a verified package waiting to be installed.</summary>
+        public string DownloadedVersion = "";
 
         /// <summary>Highest manifest sequence this install has verified
         /// (survives restart).</summary>
