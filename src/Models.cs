@@ -199,15 +199,69 @@ namespace KineticApp
         }
 
         /// <summary>
-        /// Writes every recorded original back (a __MISSING__ original deletes the value) and
-        /// returns how many it reverted. The originals stay recorded, so a later apply keeps them.
+        /// Writes every recorded original back (a __MISSING__ original deletes the value), runs the
+        /// command originals back (RecordCommandOriginal) and returns how many it reverted. The
+        /// originals stay recorded, so a later apply keeps them.
         /// </summary>
         public int ApplyAllDefaults()
         {
             int reverted = 0;
             foreach (var kv in new List<KeyValuePair<string, string>>(_entries))
-                if (RestoreRegistryValue(kv.Key, kv.Value)) reverted++;
+                if (RestoreRegistryValue(kv.Key, kv.Value) || RestoreCommandValue(kv.Key, kv.Value)) reverted++;
             return reverted;
+        }
+
+        /// <summary>
+        /// Deletes a registry value after recording its original once, in the same key format as
+        /// SetRegistryValue, so Restore Defaults writes it back.
+        /// </summary>
+        public bool DeleteRegistryValue(Microsoft.Win32.RegistryKey root, string subKey, string name)
+        {
+            try
+            {
+                using (var k = root.OpenSubKey(subKey, true))
+                {
+                    object old = k == null ? null : k.GetValue(name, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames);
+                    if (old == null) return true;
+                    string hive = root.Name.StartsWith("HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase) ? "HKLM" : "HKCU";
+                    RecordOnce(hive + "\\" + subKey + "|" + name, k.GetValueKind(name) + ":" + FormatRegistryValue(old));
+                    k.DeleteValue(name, false);
+                }
+                return true;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// Records the original of a setting changed by a command rather than the registry, under
+        /// "TOOL|name" = value (or __MISSING__): POWER|ActiveScheme = scheme GUID, BCD|element =
+        /// bcdedit value, MMAGENT|MemoryCompression = True/False, TASK|\path = Enabled/Disabled.
+        /// RestoreCommandValue reads the same format back.
+        /// </summary>
+        public void RecordCommandOriginal(string tool, string name, string original)
+        {
+            RecordOnce(tool + "|" + name, original);
+        }
+
+        private static bool RestoreCommandValue(string key, string original)
+        {
+            int bar = key.IndexOf('|');
+            if (bar <= 0) return false;
+            string name = key.Substring(bar + 1), output;
+            switch (key.Substring(0, bar))
+            {
+                case "POWER":
+                    return PerformanceEngine.RunTool("powercfg.exe", "/setactive " + original, 15000, out output) == 0;
+                case "BCD":
+                    return PerformanceEngine.RunTool("bcdedit.exe", original == "__MISSING__"
+                        ? "/deletevalue {current} " + name
+                        : "/set {current} " + name + " " + original, 15000, out output) == 0;
+                case "MMAGENT":
+                    return PerformanceEngine.ExecutePowerShellSilent((original == "True" ? "Enable" : "Disable") + "-MMAgent -MemoryCompression", TimeSpan.FromSeconds(30)) == 0;
+                case "TASK":
+                    return PerformanceEngine.RunTool("schtasks.exe", "/Change /TN \"" + name + "\" " + (original == "Disabled" ? "/Disable" : "/Enable"), 15000, out output) == 0;
+                default: return false;
+            }
         }
 
         private static string FormatRegistryValue(object v)
