@@ -152,7 +152,10 @@ namespace KineticApp.Tests
 
             Assert.False(result.Success);
             Assert.Equal(RepairStatus.Failed, result.RepairStatus);
-            Assert.False(string.IsNullOrWhiteSpace(result.ErrorMessage));
+            // Elevated, the run stops at the first DISM step that cannot start; otherwise it refuses.
+            bool admin = new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent())
+                .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+            Assert.Contains(admin ? "dism.exe could not be started" : "administrator", result.ErrorMessage);
         }
     }
 
