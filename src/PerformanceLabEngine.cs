@@ -31,69 +31,15 @@ namespace KineticApp
             var res = new ExtendedFrameLatencyMetrics();
             // A missing path, file or header returns a default object: FrameCount 0, no series,
             // and the "N/A" input label.
-            if (string.IsNullOrEmpty(csvPath) || !File.Exists(csvPath)) return res;
-
-            var frameTimes = new List<double>(4096);
-            var displayTimes = new List<double>(4096);
-            var cpuTimes = new List<double>(4096);
-            var gpuTimes = new List<double>(4096);
-            var presentTimes = new List<double>(4096);
-            var scanoutTimes = new List<double>(4096);
-            var clickToPhotonTimes = new List<double>(4096);
-
-            using (var sr = new StreamReader(csvPath, System.Text.Encoding.UTF8))
-            {
-                string header = sr.ReadLine();
-                if (string.IsNullOrEmpty(header)) return res;
-
-                var rawCols = header.Split(',');
-                // Header names are trimmed of spaces and quotes so that quoted headers still match
-                // in FindCol.
-                var cols = rawCols.Select(x => x.Trim().Trim('"')).ToArray();
-
-                // Each column accepts several header spellings. The first header column that
-                // matches any alias wins, not the first alias in the list.
-                int ftIdx = FindCol(cols, "FrameTime", "MsBetweenPresents", "msBetweenPresents");
-                int dtIdx = FindCol(cols, "MsBetweenDisplayChange", "msBetweenDisplayChange", "DisplayedTime");
-                int cpuIdx = FindCol(cols, "CPUBusy", "MsCPUBusy", "CPUFrameTime");
-                int gpuIdx = FindCol(cols, "GPUBusy", "MsUntilRenderComplete", "msUntilRenderComplete", "GPUTime");
-                int prIdx = FindCol(cols, "MsInPresentAPI", "msInPresentAPI", "PresentTime");
-                int scIdx = FindCol(cols, "MsUntilDisplayed", "msUntilDisplayed", "DisplayLatency");
-                int c2pIdx = FindCol(cols, "ClickToPhotonLatency", "MsClickToPhotonLatency", "AllInputToPhotonLatency");
-                // Without a frame-time column no row can pass, so the method returns the empty
-                // result early.
-                if (ftIdx < 0) return res;
-
-                string line;
-                while ((line = sr.ReadLine()) != null)
-                {
-                    if (string.IsNullOrWhiteSpace(line)) continue;
-                    // Plain comma split with no quote handling. A quoted field containing a comma
-                    // would shift every later index.
-                    var parts = line.Split(',');
-                    double v;
-                    // The frame time decides whether a row is used at all. Rows outside (0.1,
-                    // 2000) ms are dropped along with every other column. This is why the other
-                    // lists can hold fewer entries than frameTimes and are averaged on their own.
-                    if (TryCol(parts, ftIdx, out v) && v > 0.1 && v < 2000)
-                    {
-                        frameTimes.Add(v);
-                        if (TryCol(parts, dtIdx, out v) && v > 0.1 && v < 2000) displayTimes.Add(v);
-                        // CPU, GPU, present and scanout accept 0 but cap at 500 ms. The frame-time
-                        // and display-time columns require more than 0.1 ms.
-                        if (TryCol(parts, cpuIdx, out v) && v >= 0 && v < 500) cpuTimes.Add(v);
-                        if (TryCol(parts, gpuIdx, out v) && v >= 0 && v < 500) gpuTimes.Add(v);
-                        if (TryCol(parts, prIdx, out v) && v >= 0 && v < 500) presentTimes.Add(v);
-                        if (TryCol(parts, scIdx, out v) && v >= 0 && v < 500) scanoutTimes.Add(v);
-                        // Values at or below 0.5 ms are skipped, so rows where the column is
-                        // zero-filled do not pull the average down.
-                        if (TryCol(parts, c2pIdx, out v) && v > 0.5 && v < 500)
-                        {
-                            clickToPhotonTimes.Add(v); // CLICK-TO-PHOTON / ALLINPUTTOPHOTON in milliseconds
-                        }
-                    }
-                }
-            }
+            var columns = ReadPresentMonColumns(csvPath);
+            if (columns == null) return res;
+            var frameTimes = columns[0];
+            var displayTimes = columns[1];
+            var cpuTimes = columns[2];
+            var gpuTimes = columns[3];
+            var presentTimes = columns[4];
+            var scanoutTimes = columns[5];
+            var clickToPhotonTimes = columns[6];
 
             // Empty captures stop here, before arr[arr.Length - 1] could index an empty array.
             if (frameTimes.Count == 0) return res;
@@ -156,6 +102,80 @@ namespace KineticApp
             res.GpuRenderSeriesMs = Downsample(gpuTimes, 160);
             res.PresentSeriesMs = Downsample(presentTimes, 160);
             return res;
+        }
+
+        /// <summary>
+        /// Reads a PresentMon 1.x or 2.x CSV into the frame-time, displayed-time, CPU, GPU,
+        /// present, scanout and click-to-photon lists (in that order, capture order inside each).
+        /// Returns null when the file, header or frame-time column is missing. Compete's
+        /// ParsePresentMonCsv reads the same lists, so Lab and leaderboard see the same frames.
+        /// </summary>
+        internal static List<double>[] ReadPresentMonColumns(string csvPath)
+        {
+            if (string.IsNullOrEmpty(csvPath) || !File.Exists(csvPath)) return null;
+
+            var frameTimes = new List<double>(4096);
+            var displayTimes = new List<double>(4096);
+            var cpuTimes = new List<double>(4096);
+            var gpuTimes = new List<double>(4096);
+            var presentTimes = new List<double>(4096);
+            var scanoutTimes = new List<double>(4096);
+            var clickToPhotonTimes = new List<double>(4096);
+
+            using (var sr = new StreamReader(csvPath, System.Text.Encoding.UTF8))
+            {
+                string header = sr.ReadLine();
+                if (string.IsNullOrEmpty(header)) return null;
+
+                var rawCols = header.Split(',');
+                // Header names are trimmed of spaces and quotes so that quoted headers still match
+                // in FindCol.
+                var cols = rawCols.Select(x => x.Trim().Trim('"')).ToArray();
+
+                // Each column accepts several header spellings. The first header column that
+                // matches any alias wins, not the first alias in the list.
+                int ftIdx = FindCol(cols, "FrameTime", "MsBetweenPresents", "msBetweenPresents");
+                int dtIdx = FindCol(cols, "MsBetweenDisplayChange", "msBetweenDisplayChange", "DisplayedTime");
+                int cpuIdx = FindCol(cols, "CPUBusy", "MsCPUBusy", "CPUFrameTime");
+                int gpuIdx = FindCol(cols, "GPUBusy", "MsUntilRenderComplete", "msUntilRenderComplete", "GPUTime");
+                int prIdx = FindCol(cols, "MsInPresentAPI", "msInPresentAPI", "PresentTime");
+                int scIdx = FindCol(cols, "MsUntilDisplayed", "msUntilDisplayed", "DisplayLatency");
+                int c2pIdx = FindCol(cols, "ClickToPhotonLatency", "MsClickToPhotonLatency", "AllInputToPhotonLatency");
+                // Without a frame-time column no row can pass, so the caller gets the empty result.
+                if (ftIdx < 0) return null;
+
+                string line;
+                while ((line = sr.ReadLine()) != null)
+                {
+                    if (string.IsNullOrWhiteSpace(line)) continue;
+                    // Plain comma split with no quote handling. A quoted field containing a comma
+                    // would shift every later index.
+                    var parts = line.Split(',');
+                    double v;
+                    // The frame time decides whether a row is used at all. Rows outside (0.1,
+                    // 2000) ms are dropped along with every other column. This is why the other
+                    // lists can hold fewer entries than frameTimes and are averaged on their own.
+                    if (TryCol(parts, ftIdx, out v) && v > 0.1 && v < 2000)
+                    {
+                        frameTimes.Add(v);
+                        if (TryCol(parts, dtIdx, out v) && v > 0.1 && v < 2000) displayTimes.Add(v);
+                        // CPU, GPU, present and scanout accept 0 but cap at 500 ms. The frame-time
+                        // and display-time columns require more than 0.1 ms.
+                        if (TryCol(parts, cpuIdx, out v) && v >= 0 && v < 500) cpuTimes.Add(v);
+                        if (TryCol(parts, gpuIdx, out v) && v >= 0 && v < 500) gpuTimes.Add(v);
+                        if (TryCol(parts, prIdx, out v) && v >= 0 && v < 500) presentTimes.Add(v);
+                        if (TryCol(parts, scIdx, out v) && v >= 0 && v < 500) scanoutTimes.Add(v);
+                        // Values at or below 0.5 ms are skipped, so rows where the column is
+                        // zero-filled do not pull the average down.
+                        if (TryCol(parts, c2pIdx, out v) && v > 0.5 && v < 500)
+                        {
+                            clickToPhotonTimes.Add(v); // CLICK-TO-PHOTON / ALLINPUTTOPHOTON in milliseconds
+                        }
+                    }
+                }
+            }
+
+            return new[] { frameTimes, displayTimes, cpuTimes, gpuTimes, presentTimes, scanoutTimes, clickToPhotonTimes };
         }
 
         /// <summary>
