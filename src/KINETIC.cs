@@ -173,6 +173,21 @@ namespace KineticApp
         }
     }
 
+    public sealed class TechnicianFinding
+    {
+        /// <summary>
+        /// "Critical", "Warning" or "Info"; the view upper-cases it, so it is never null.
+        /// </summary>
+        public string Severity = "Info";
+        public string WhatDetected = "";
+        public string WhyItMatters = "";
+        public string SupportingEvidence = "";
+        public string RecommendedAction = "";
+        public string ExpectedBenefit = "";
+        public string PotentialRisks = "";
+        public string RollbackInstructions = "";
+    }
+
     public sealed class CrashEventRecord
     {
         public string Timestamp = "";
