@@ -1,11 +1,111 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
 namespace KineticApp.Tests
 {
+    public class GameAutopilotTests
+    {
+        private static bool WaitFor(Func<bool> condition, int timeoutMs)
+        {
+            var sw = Stopwatch.StartNew();
+            while (sw.ElapsedMilliseconds < timeoutMs)
+            {
+                if (condition()) return true;
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        private static string[] Log(GameAutopilotEngine engine)
+        {
+            lock (engine.AuditLog) return engine.AuditLog.ToArray();
+        }
+
+        [Fact]
+        public void PreviewAppliesOnGameLaunchRestoresOnExitAndStopsWhenDisabled()
+        {
+            // A copy of sleep named like the game's process stands in for the game.
+            var game = CompeteBenchmarkEngine.Games.First(g => !g.IsComingSoon);
+            string exe = Path.Combine(TestEnvironment.NewFolder("game"), Path.GetFileNameWithoutExtension(game.ProcessNames[0]));
+            File.Copy("/bin/sleep", exe);
+            var statuses = new List<string>();
+
+            // Preview, as MainWindow runs it: nothing on the system may change.
+            using (var engine = new GameAutopilotEngine(true, false))
+            {
+                engine.StatusChanged += s => { lock (statuses) statuses.Add(s); };
+                engine.SetEnabled(true);
+                Assert.True(engine.IsEnabled);
+                Assert.Equal("", engine.ActiveDetectedGame);
+
+                using (var proc = Process.Start(exe, "30"))
+                {
+                    Assert.True(WaitFor(() => engine.ActiveDetectedGame == game.Name, 6000), "game not detected");
+                    var log = Log(engine);
+                    Assert.Contains(log, l => l.Contains("[Preview] Detected " + game.Name));
+                    Assert.Contains(log, l => l.Contains("[Preview] Would set " + game.Name + " priority to High"));
+                    Assert.Contains(log, l => l.Contains("[Preview] Would switch power plan to High Performance"));
+                    Assert.Equal(ProcessPriorityClass.Normal, proc.PriorityClass);
+                    proc.Kill();
+                    proc.WaitForExit();
+                }
+
+                Assert.True(WaitFor(() => engine.ActiveDetectedGame == "", 6000), "game exit not noticed");
+                var after = Log(engine);
+                // Newest first: the restore comes before (above) the apply it undoes.
+                int restore = Array.FindIndex(after, l => l.Contains("[Preview] Would restore " + game.Name + " priority"));
+                int apply = Array.FindIndex(after, l => l.Contains("[Preview] Would set " + game.Name + " priority"));
+                Assert.InRange(restore, 0, apply - 1);
+                Assert.Contains(after, l => l.Contains("[Preview] Would restore power plan"));
+                lock (statuses) Assert.Equal(new[] { "Armed", "Active: " + game.Name, "Restored" }, statuses.ToArray());
+
+                engine.SetEnabled(false);
+                Assert.False(engine.IsEnabled);
+                int lines = Log(engine).Length;
+                using (var proc = Process.Start(exe, "30"))
+                {
+                    // Two poll intervals and more: a disabled autopilot no longer looks.
+                    Thread.Sleep(3500);
+                    Assert.Equal("", engine.ActiveDetectedGame);
+                    Assert.Equal(lines, Log(engine).Length);
+                    proc.Kill();
+                    proc.WaitForExit();
+                }
+            }
+        }
+
+        [Fact]
+        public void OnALaptopThePowerPlanStaysAndDisablingMidGameRestores()
+        {
+            var game = CompeteBenchmarkEngine.Games.First(g => !g.IsComingSoon);
+            string exe = Path.Combine(TestEnvironment.NewFolder("game"), Path.GetFileNameWithoutExtension(game.ProcessNames[0]));
+            File.Copy("/bin/sleep", exe);
+
+            using (var engine = new GameAutopilotEngine(true, true))
+            using (var proc = Process.Start(exe, "30"))
+            {
+                engine.SetEnabled(true);
+                Assert.True(WaitFor(() => engine.ActiveDetectedGame == game.Name, 6000), "game not detected");
+                Assert.Contains(Log(engine), l => l.Contains("[Preview] Laptop: power plan left unchanged"));
+                Assert.DoesNotContain(Log(engine), l => l.Contains("power plan to"));
+
+                // Turning the autopilot off while the game still runs undoes the profile at once.
+                engine.SetEnabled(false);
+                Assert.Equal("", engine.ActiveDetectedGame);
+                Assert.Contains(Log(engine), l => l.Contains("[Preview] Autopilot disabled: restoring previous settings."));
+                Assert.Contains(Log(engine), l => l.Contains("[Preview] Would restore " + game.Name + " priority"));
+                proc.Kill();
+                proc.WaitForExit();
+            }
+        }
+    }
+
     public class AiTechnicianTests
     {
         // A healthy machine: every rule sits on its passing side, so a test moves one input only.
