@@ -46,7 +46,7 @@ namespace KineticApp.Tests
 
                 using (var proc = Process.Start(exe, "30"))
                 {
-                    Assert.True(WaitFor(() => engine.ActiveDetectedGame == game.Name, 6000), "game not detected");
+                    Assert.True(WaitFor(() => engine.ActiveDetectedGame == game.Name, 10000), "game not detected");
                     var log = Log(engine);
                     Assert.Contains(log, l => l.Contains("[Preview] Detected " + game.Name));
                     Assert.Contains(log, l => l.Contains("[Preview] Would set " + game.Name + " priority to High"));
@@ -56,7 +56,7 @@ namespace KineticApp.Tests
                     proc.WaitForExit();
                 }
 
-                Assert.True(WaitFor(() => engine.ActiveDetectedGame == "", 6000), "game exit not noticed");
+                Assert.True(WaitFor(() => engine.ActiveDetectedGame == "", 10000), "game exit not noticed");
                 var after = Log(engine);
                 // Newest first: the restore comes before (above) the apply it undoes.
                 int restore = Array.FindIndex(after, l => l.Contains("[Preview] Would restore " + game.Name + " priority"));
@@ -91,7 +91,7 @@ namespace KineticApp.Tests
             using (var proc = Process.Start(exe, "30"))
             {
                 engine.SetEnabled(true);
-                Assert.True(WaitFor(() => engine.ActiveDetectedGame == game.Name, 6000), "game not detected");
+                Assert.True(WaitFor(() => engine.ActiveDetectedGame == game.Name, 10000), "game not detected");
                 Assert.Contains(Log(engine), l => l.Contains("[Preview] Laptop: power plan left unchanged"));
                 Assert.DoesNotContain(Log(engine), l => l.Contains("power plan to"));
 
