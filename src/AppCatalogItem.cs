@@ -12,6 +12,7 @@ namespace KineticApp
         public string     Name;
         public string     Category;
         public string     Description;
+        public string     WingetId;
         public string     ChocoPackage;
         public string     DirectUrl;
         public string     InstallerFileName;
