@@ -24,7 +24,6 @@ namespace KineticApp
             // The vendor's own GPU tool is the one recommended for this machine.
             foreach (var item in Items)
                 item.IsRecommendedForHardware = (item.Id == "nvidia" && vendor == "NVIDIA") || (item.Id == "amd" && vendor == "AMD");
-            RefreshStatus();
         }
 
         internal static List<AppCatalogItem> BuildCatalog()

@@ -188,6 +188,8 @@ namespace KineticApp
             foreach (var rel in target.Skip(1))
             {
                 string exe = Path.Combine(folder, rel);
+                // A folder taken from DisplayIcon is already the exe's own folder.
+                if (!File.Exists(exe)) exe = Path.Combine(folder, Path.GetFileName(rel));
                 if (File.Exists(exe) && BackupStore.Instance.SetRegistryValue(Registry.CurrentUser, GpuPreferenceKey, exe, "GpuPreference=2;", RegistryValueKind.String))
                     written++;
             }

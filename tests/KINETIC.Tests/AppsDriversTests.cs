@@ -168,17 +168,20 @@ namespace KineticApp.Tests
         [Fact]
         public void RealBatchInstallsThroughWingetThenOptimises()
         {
-            using (var winget = new WingetStandIn("Valve.Steam"))
-            using (var steam = new FakeInstalledApp("Steam", "steam.exe"))
+            using (var winget = new WingetStandIn("Blizzard.BattleNet"))
+            using (var app = new FakeInstalledApp("Battle.net", "Battle.net.exe"))
             {
+                // Both apps have only the winget source, so a failing run never downloads; the
+                // stand-in does not offer the EA app.
                 var engine = new AppsAndDriversEngine(new HardwareProfile());
-                string last = null;
-                engine.InstallAndOptimiseBatch(new List<AppCatalogItem> { Find(engine, "steam") }, false, false, (p, m) => last = m);
+                var messages = new List<string>();
+                engine.InstallAndOptimiseBatch(new List<AppCatalogItem> { Find(engine, "battlenet"), Find(engine, "ea") }, false, false, (p, m) => messages.Add(m));
 
-                Assert.Equal(new[] { "Valve.Steam" }, winget.Installed);
-                Assert.Contains("1 of 1", last);
+                Assert.Equal(new[] { "Blizzard.BattleNet" }, winget.Installed);
+                Assert.Contains(messages, m => m.StartsWith("EA app install failed") && m.Contains("No package found"));
+                Assert.Contains("1 of 2", messages.Last());
                 using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\DirectX\UserGpuPreferences"))
-                    Assert.Equal("GpuPreference=2;", k.GetValue(steam.Exe));
+                    Assert.Equal("GpuPreference=2;", k.GetValue(app.Exe));
                 BackupStore.Instance.ApplyAllDefaults();
             }
         }
@@ -258,19 +261,16 @@ namespace KineticApp.Tests
                 using (var k = Registry.LocalMachine.OpenSubKey(cls + @"\0001")) Assert.Null(k.GetValue("RMHdcpKeyglobZero"));
                 Assert.Equal(0, GpuDriverEngine.ApplyGpuDisplayPerformanceProfile("AMD"));
 
-                using (var obs = new FakeInstalledApp("OBS Studio", "obs64.exe"))
+                using (var steam = new FakeInstalledApp("Steam", "steam.exe"))
                 {
-                    // OBS keeps its exe in bin\64bit, so an entry without it changes nothing.
-                    Assert.Equal(0, GpuDriverEngine.ApplyOfficialAppDriverSettings("obs"));
-                    using (var steam = new FakeInstalledApp("Steam", "steam.exe"))
-                    {
-                        Assert.Equal(1, GpuDriverEngine.ApplyOfficialAppDriverSettings("Valve.Steam"));
-                        Assert.Equal((1, 1), GpuDriverEngine.ApplyAllInstalledAppsDriverSettings());
+                    // The page may pass the winget id; it resolves to the catalogue app.
+                    Assert.Equal(1, GpuDriverEngine.ApplyOfficialAppDriverSettings("Valve.Steam"));
+                    Assert.Equal(0, GpuDriverEngine.ApplyOfficialAppDriverSettings("discord"));
+                    Assert.Equal((1, 1), GpuDriverEngine.ApplyAllInstalledAppsDriverSettings());
 
-                        Assert.True(BackupStore.Instance.ApplyAllDefaults() >= 2);
-                        using (var k = Registry.LocalMachine.OpenSubKey(cls + @"\0000")) Assert.Null(k.GetValue("RMHdcpKeyglobZero"));
-                        using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\DirectX\UserGpuPreferences")) Assert.Null(k.GetValue(steam.Exe));
-                    }
+                    Assert.True(BackupStore.Instance.ApplyAllDefaults() >= 2);
+                    using (var k = Registry.LocalMachine.OpenSubKey(cls + @"\0000")) Assert.Null(k.GetValue("RMHdcpKeyglobZero"));
+                    using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\DirectX\UserGpuPreferences")) Assert.Null(k.GetValue(steam.Exe));
                 }
             }
             finally { Registry.LocalMachine.DeleteSubKeyTree(cls, false); }
