@@ -19,9 +19,8 @@ namespace KineticApp
             string output;
             int code = Run("install --id " + wingetId + " -e --silent --accept-package-agreements --accept-source-agreements", out output);
             if (IsSuccess(code)) return null;
-            return code == -1 && output.StartsWith("winget could not start")
-                ? output
-                : "winget exited with 0x" + code.ToString("X") + ": " + LastLine(output);
+            if (code == -1) return output;
+            return "winget exited with 0x" + code.ToString("X") + ": " + LastLine(output);
         }
 
         /// <summary>The catalogue app id a winget package id belongs to, or null.</summary>
