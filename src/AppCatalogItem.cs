@@ -6,7 +6,7 @@ namespace KineticApp
     /// Plain data holder with public fields and no logic; every field defaults to null or false
     /// until the caller fills it in.
     /// </summary>
-    public sealed partial class AppCatalogItem
+    public sealed class AppCatalogItem
     {
         public string     Id;
         public string     Name;

@@ -161,7 +161,7 @@ namespace KineticApp
         }
     }
 
-    public static partial class UpdateManager
+    public static class UpdateManager
     {
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         public const string DefaultApiBaseUrl = "https://updates.vendor.example";

@@ -108,7 +108,7 @@ namespace KineticApp
         public int sequence;
     }
 
-    public sealed partial class UpdateState
+    public sealed class UpdateState
     {
         public string Channel = "stable";
         public bool AutoUpdateEnabled = true;
