@@ -727,6 +727,8 @@ namespace KineticApp
                 _autopilotView.CreateCrashPanel(),// Crash Detective
                 BuildBackupsPage()         // Backups
             };
+            // The cleaner's size text reads "Scanning..." until this first silent scan fills it.
+            RunCleanerScanAsync(true);
             // The out parameter gives back a selector that other code can use to switch the tools
             // sub-tab.
             return BuildCleanSubHub(
