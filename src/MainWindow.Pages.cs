@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -507,7 +506,7 @@ namespace KineticApp
         /// </summary>
         private void RefreshHardwareAndDriversWorkspace()
         {
-            try { _gpuPlan = GpuDriverEngine.GetConfiguredPlan(); } catch { _gpuPlan = null; }
+            try { _gpuPlan = GpuDriverEngine.GetConfiguredPlan(_hw); } catch { _gpuPlan = null; }
             bool supported = _gpuPlan != null && _gpuPlan.IsSupported;
             if (_gpuDriverBtn != null)
                 _gpuDriverBtn.ButtonText = supported ? "Install " + _gpuPlan.Vendor + " Driver" : "GPU Driver";
@@ -535,32 +534,21 @@ namespace KineticApp
 
         /// <summary>
         /// Runs the plan's winget upgrade; a package winget reports as not installed is installed
-        /// instead, and "no newer version" counts as success. Returns winget's exit code.
+        /// instead. Returns 0 on success (including "already the newest"), else winget's code.
         /// </summary>
         private int UpgradeOrInstallPackage(string wingetId, string arguments, string vendor, string version)
         {
-            // winget's codes for "no installed package matches" and "no applicable upgrade".
+            // winget's code for "no installed package matches the id".
             const int NoInstalledPackage = unchecked((int)0x8A150014);
-            const int UpdateNotApplicable = unchecked((int)0x8A15002B);
-            UpdateModalLoader("Updating " + vendor + " driver…", "winget upgrade " + wingetId + " → " + version);
+            UpdateModalLoader("Updating " + vendor + " driver…", "winget " + wingetId + " → " + version);
 
             // The plan's arguments name the package; the id is added when they don't.
             string args = arguments.IndexOf(wingetId, StringComparison.OrdinalIgnoreCase) >= 0
                 ? arguments
                 : arguments + " --id " + wingetId + " -e";
-            int code;
-            try
-            {
-                var psi = new ProcessStartInfo("winget", args) { UseShellExecute = false, CreateNoWindow = true };
-                using (var p = Process.Start(psi))
-                {
-                    p.WaitForExit();
-                    code = p.ExitCode;
-                }
-            }
-            catch { return -1; }
-
-            if (code == UpdateNotApplicable) return 0;
+            string output;
+            int code = WingetInstaller.Run(args, out output);
+            if (WingetInstaller.IsSuccess(code)) return 0;
             if (code == NoInstalledPackage) return GpuDriverEngine.InstallViaWinget(wingetId);
             return code;
         }
