@@ -333,7 +333,8 @@ namespace KineticApp
                 {
                     if (pm == null) throw new InvalidOperationException("PresentMon could not be started.");
                     var sw = Stopwatch.StartNew();
-                    monitor.Sample();
+                    // The first sample opens the counters, which can take a moment on Windows.
+                    await Task.Run(() => monitor.Sample());
                     while (!pm.HasExited)
                     {
                         if (ct.IsCancellationRequested)

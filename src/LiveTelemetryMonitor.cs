@@ -87,7 +87,6 @@ namespace KineticApp
 
         private void Open()
         {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             _cpuTotal = Counter("Processor Information", "% Processor Time", "_Total");
             _cpuFreq = Counter("Processor Information", "Processor Frequency", "_Total");
             _cpuPerf = Counter("Processor Information", "% Processor Performance", "_Total");
@@ -132,7 +131,7 @@ namespace KineticApp
                 float limit = Read(_cpuLimit);
                 s.CpuThrottling = limit > 0 && limit < 90;
             }
-            if (_thermalZoneFailed || Environment.OSVersion.Platform != PlatformID.Win32NT) return;
+            if (_thermalZoneFailed) return;
             try
             {
                 // ACPI thermal zones report tenths of a kelvin; the hottest zone stands for the CPU.
@@ -199,7 +198,6 @@ namespace KineticApp
 
         private void ReadGpu(LiveHardwareSnapshot s)
         {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             // GPU engine instances come and go with processes, so the list is re-read every 10 s.
             if ((DateTime.UtcNow - _gpuInstancesReadUtc).TotalSeconds > 10)
             {
