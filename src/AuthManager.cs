@@ -13,11 +13,23 @@ namespace KineticApp
 {
     public static class AuthManager
     {
-        public const string WebsiteBaseUrl = "https://app-portal.example";
+        public static string WebsiteBaseUrl => ServicesUrl("https://app-portal.example");
 
         // Public Supabase REST access only. Do not put admin/service keys here.
-        public const string SupabaseUrl = "https://YOUR_PROJECT_ID.supabase.co";
+        public static string SupabaseUrl => ServicesUrl("https://YOUR_PROJECT_ID.supabase.co");
         public const string SupabasePublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
+
+        /// <summary>
+        /// The one place KINETIC_SERVICES_URL is read: when set (e.g. http://127.0.0.1:5080, the local
+        /// services stand-in) it replaces the scheme and host of the website, Supabase and Compete
+        /// REST URLs, keeping their paths; unset, the built-in URL stands.
+        /// </summary>
+        internal static string ServicesUrl(string builtIn)
+        {
+            string host = Environment.GetEnvironmentVariable("KINETIC_SERVICES_URL");
+            if (string.IsNullOrWhiteSpace(host)) return builtIn;
+            return host.Trim().TrimEnd('/') + new Uri(builtIn).AbsolutePath.TrimEnd('/');
+        }
 
         private static readonly string SessionPath = Path.Combine(BackupStore.DataDir, "session.dat");
         private static readonly string AvatarCachePath = Path.Combine(BackupStore.DataDir, "avatar_cache.img");

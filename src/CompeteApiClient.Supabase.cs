@@ -14,13 +14,13 @@ namespace KineticApp
         /// Raised to 8 MB from the serializer's default limit so large leaderboard and history
         /// responses deserialize.
         /// </summary>
-        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 8388608 };
+        internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 8388608 };
 
         private static string RestBase
         {
             get
             {
-                string b = "https://compete-backend.example";
+                string b = AuthManager.ServicesUrl("https://compete-backend.example");
                 return b.TrimEnd('/') + "/rest/v1/";
             }
         }
@@ -71,7 +71,7 @@ namespace KineticApp
         /// true only when a 2xx body was read. allowAnonymous lets public reads degrade to an
         /// anonymous request when the session cannot be refreshed.
         /// </summary>
-        private static CompeteApiResult<string> SendJson(
+        internal static CompeteApiResult<string> SendJson(
             string method,
             string relativeUrl,
             object body,
@@ -716,7 +716,7 @@ namespace KineticApp
         /// <summary>
         /// Missing keys and JSON nulls become an empty string, never null.
         /// </summary>
-        private static string GetStr(Dictionary<string, object> d, string k)
+        internal static string GetStr(Dictionary<string, object> d, string k)
         {
             if (!d.ContainsKey(k) || d[k] == null)
                 return "";
@@ -727,7 +727,7 @@ namespace KineticApp
         /// Values are parsed from their invariant text form; missing or non-integer values give 0,
         /// so 12.5 gives 0, not 12.
         /// </summary>
-        private static int GetInt(Dictionary<string, object> d, string k)
+        internal static int GetInt(Dictionary<string, object> d, string k)
         {
             int n = 0;
             if (d.ContainsKey(k) && d[k] != null)
@@ -735,7 +735,7 @@ namespace KineticApp
             return n;
         }
 
-        private static double GetDouble(Dictionary<string, object> d, string k)
+        internal static double GetDouble(Dictionary<string, object> d, string k)
         {
             double n = 0;
             if (d.ContainsKey(k) && d[k] != null)
@@ -750,7 +750,7 @@ namespace KineticApp
         /// <summary>
         /// The JSON booleans True and False parse; any other value or text yields def.
         /// </summary>
-        private static bool GetBool(Dictionary<string, object> d, string k, bool def)
+        internal static bool GetBool(Dictionary<string, object> d, string k, bool def)
         {
             if (!d.ContainsKey(k) || d[k] == null)
                 return def;
