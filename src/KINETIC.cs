@@ -390,4 +390,23 @@ namespace KineticApp
             return s.Length > len ? s.Substring(0, len) + "..." : s;
         }
     }
+public sealed class CommunityProfileDto
+    {
+        public string Id = "";
+        public string AuthorId = "";
+        public string AuthorName = "";
+        public string Title = "";
+        public string Description = "";
+        public string GameSlug = "general";
+        public string TargetCpu = "Any";
+        public string TargetGpu = "Any";
+        public int Version = 1;
+        public List<string> Operations = new List<string>();
+        public string Sha256Fingerprint = "";
+        public bool IsSafetyVerified = false;
+        public bool IsPerformanceTested = false;
+        public double AvgRating = 0;
+        public int RatingCount = 0;
+        public int DownloadCount = 0;
+    }
 }
