@@ -241,8 +241,6 @@ namespace KineticApp.Tests
         public void ReadsFortniteGameUserSettings()
         {
             var fortnite = CompeteBenchmarkEngine.Games.Single(g => g.Slug == "fortnite");
-            // Mono takes LocalApplicationData from XDG_DATA_HOME, else from the HOME it started with.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(TestEnvironment.Root, "local-share"));
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 @"FortniteGame\Saved\Config\WindowsClient\GameUserSettings.ini");
             Assert.StartsWith(TestEnvironment.Root, path);

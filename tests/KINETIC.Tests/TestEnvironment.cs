@@ -14,7 +14,7 @@ namespace System.Runtime.CompilerServices
 namespace KineticApp.Tests
 {
     /// <summary>
-    /// Points HOME, XDG_CONFIG_HOME and Mono's registry at a temporary folder before any test
+    /// Points HOME, the XDG folders and Mono's registry at a temporary folder before any test
     /// touches BackupStore, so no test reads or writes a real user folder.
     /// </summary>
     internal static class TestEnvironment
@@ -29,6 +29,7 @@ namespace KineticApp.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("HOME", Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
         }
 
