@@ -112,10 +112,12 @@ namespace KineticApp
             prefGrid.Children.Add(prefLabels);
 
             var startupSwitch = new KineticSwitch(_cfg.StartWithWindows);
-            // The new value is ignored. _cfg.StartWithWindows is not changed, so the switch only
-            // affects what is shown until the page is rebuilt.
+            // In preview the new value is ignored and _cfg.StartWithWindows is not changed, so the
+            // switch only affects what is shown until the page is rebuilt.
             startupSwitch.Toggled += (v) => {
-                ShowToast("Preview Mode — Startup not modified", 2.8);
+                if (SafePreviewMode) { ShowToast("Preview Mode — Startup not modified", 2.8); return; }
+                AppConfig.SetStartWithWindows(v);
+                _cfg.StartWithWindows = AppConfig.IsStartWithWindowsRegistered();
             };
             Grid.SetColumn(startupSwitch, 1);
             prefGrid.Children.Add(startupSwitch);
