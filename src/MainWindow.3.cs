@@ -226,8 +226,8 @@ namespace KineticApp
                     RefreshOptimisationAuditUi();
                     ShowToast("Done!", 4.0);
                     StartOptimiseOrbIdleSpin(false);
-                    // Rebuilds the page only if the user is still on it, so navigating elsewhere
-                    // is not interrupted.
+                    // Shows the page again, without animation, only if the user is still on it, so
+                    // navigating elsewhere is not interrupted.
                     if (_currentPage == OptimisePageIndex)
                         SwitchPage(OptimisePageIndex, false);
                 }));
