@@ -112,7 +112,8 @@ namespace KineticApp.Tests
             try
             {
                 var steps = new List<double>();
-                var before = Directory.GetFiles(Path.GetTempPath(), "kinetic_compete_*.csv").Length;
+                // Compared as sets: another run sharing the temp folder may add or remove its own.
+                var before = Directory.GetFiles(Path.GetTempPath(), "kinetic_compete_*.csv");
                 var payload = await CompeteBenchmarkEngine.RunPresentMonCaptureAsync(Cs2, "cs2.exe", "1440p", "Competitive", "DirectX 11", 3,
                     "sess-1", "nonce-1", new HardwareProfile(), new CompetePrivacySettings { ShowTemps = false },
                     (f, msg) => steps.Add(f), CancellationToken.None);
@@ -130,7 +131,7 @@ namespace KineticApp.Tests
                 Assert.NotNull(payload.Telemetry.CpuUtilPct);
                 Assert.Null(payload.Telemetry.CpuTempC);
                 Assert.Equal(1.0, steps.Last());
-                Assert.Equal(before, Directory.GetFiles(Path.GetTempPath(), "kinetic_compete_*.csv").Length);
+                Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "kinetic_compete_*.csv").Except(before));
 
                 var cts = new CancellationTokenSource(1500);
                 var sw = Stopwatch.StartNew();
