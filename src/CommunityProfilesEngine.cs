@@ -76,7 +76,7 @@ namespace KineticApp
 
         /// <summary>
         /// Reads published profiles, newest first. "all" (or empty) means every game; search text
-        /// matches the title, game and target CPU/GPU. Never throws, and Data is never null.
+        /// matches the title and target CPU/GPU. Never throws, and Data is never null.
         /// </summary>
         public static Task<CompeteApiResult<List<CommunityProfileDto>>> BrowseProfilesAsync(AuthSession session, string gameSlug, string search)
         {
@@ -103,7 +103,7 @@ namespace KineticApp
                             if (d == null)
                                 continue;
                             var p = ParseProfile(d);
-                            if (needle.Length == 0 || new[] { p.Title, p.GameSlug, p.TargetCpu, p.TargetGpu }
+                            if (needle.Length == 0 || new[] { p.Title, p.TargetCpu, p.TargetGpu }
                                     .Any(f => f.IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0))
                                 res.Data.Add(p);
                         }

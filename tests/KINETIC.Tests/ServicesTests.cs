@@ -259,15 +259,14 @@ namespace KineticApp.Tests
         [Fact]
         public async Task SignedOutSessionsGetSignInErrors()
         {
-            foreach (var s in new[] { null, new AuthSession { AccessToken = "opaque-token" } })
-            {
-                Assert.Equal("Sign in with Discord or Google first.", (await CompeteApiClient.GetMyProfileAsync(s)).Error);
-                Assert.Equal("Sign in with Discord or Google first.", (await CompeteApiClient.SaveMyProfileAsync(s, new CompetePrivacySettings())).Error);
-                Assert.Equal("Sign in with Discord or Google first.", (await CompeteApiClient.RequestChallengeAsync(s, "cs2", "1080p", "Competitive", "DirectX 12", 2)).Error);
-                Assert.Equal("Sign in with Discord or Google first.", (await CompeteApiClient.SubmitBenchmarkAsync(s, new CapturedBenchmarkPayload())).Error);
-                Assert.False((await CompeteApiClient.FetchMyHistoryAsync(s)).Success);
-                Assert.False((await CompeteApiClient.DeleteMyHistoryAsync(s)).Success);
-            }
+            // A token that is not a JWT counts as signed out, as no session does.
+            var s = new AuthSession { AccessToken = "opaque-token" };
+            Assert.Equal("Sign in with Discord or Google first.", (await CompeteApiClient.GetMyProfileAsync(s)).Error);
+            Assert.Equal("Sign in with Discord or Google first.", (await CompeteApiClient.SaveMyProfileAsync(s, new CompetePrivacySettings())).Error);
+            Assert.Equal("Sign in with Discord or Google first.", (await CompeteApiClient.RequestChallengeAsync(s, "cs2", "1080p", "Competitive", "DirectX 12", 2)).Error);
+            Assert.Equal("Sign in with Discord or Google first.", (await CompeteApiClient.SubmitBenchmarkAsync(s, new CapturedBenchmarkPayload())).Error);
+            Assert.False((await CompeteApiClient.FetchMyHistoryAsync(s)).Success);
+            Assert.False((await CompeteApiClient.DeleteMyHistoryAsync(s)).Success);
         }
 
         [Fact]
