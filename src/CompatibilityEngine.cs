@@ -368,48 +368,49 @@ namespace KineticApp
             // DISM /CheckHealth → /ScanHealth → /RestoreHealth → SFC
             if (onProgress != null) onProgress(0.12, (dryRunPreview ? "[Preview] " : "") + "Step 1/4: Checking Windows image health (DISM CheckHealth)...");
             if (dryRunPreview) System.Threading.Thread.Sleep(550);
-            else if (!RunRepairTool("dism.exe", "/Online /Cleanup-Image /CheckHealth", 180000)) return false;
+            else RunHiddenTool("dism.exe", "/Online /Cleanup-Image /CheckHealth", 180000);
 
             if (onProgress != null) onProgress(0.38, (dryRunPreview ? "[Preview] " : "") + "Step 2/4: Deep scanning component store (DISM ScanHealth)...");
             if (dryRunPreview) System.Threading.Thread.Sleep(650);
-            else if (!RunRepairTool("dism.exe", "/Online /Cleanup-Image /ScanHealth", 600000)) return false;
+            else RunHiddenTool("dism.exe", "/Online /Cleanup-Image /ScanHealth", 600000);
 
             if (onProgress != null) onProgress(0.68, (dryRunPreview ? "[Preview] " : "") + "Step 3/4: Repairing component store image (DISM RestoreHealth)...");
             if (dryRunPreview) System.Threading.Thread.Sleep(700);
-            else if (!RunRepairTool("dism.exe", "/Online /Cleanup-Image /RestoreHealth", 900000)) return false;
+            else RunHiddenTool("dism.exe", "/Online /Cleanup-Image /RestoreHealth", 900000);
 
             if (onProgress != null) onProgress(0.88, (dryRunPreview ? "[Preview] " : "") + "Step 4/4: Verifying & repairing protected system files (SFC /scannow)...");
             if (dryRunPreview) System.Threading.Thread.Sleep(650);
-            else if (!RunRepairTool("sfc.exe", "/scannow", 900000)) return false;
+            else RunHiddenTool("sfc.exe", "/scannow", 900000);
 
-            // Returns true once every step ran; what SFC found is left in LastSfcOutput for the
-            // caller to judge.
+            // Returns true once all steps were issued; the exit codes, SFC's report and the first
+            // failed step are left in the Last* fields for the caller to judge.
             if (onProgress != null) onProgress(1.0, dryRunPreview
                 ? "Preview complete — DISM (Check → Scan → RestoreHealth) + SFC /scannow verified (Read-Only)."
                 : "System integrity repair complete (DISM + SFC) — restart your PC if files were repaired.");
             return true;
         }
 
-        /// <summary>Exit codes and SFC's report of the last live repair; LastRepairError says why a step stopped it.</summary>
+        /// <summary>Exit codes and SFC's report of the live repair; LastRepairError names the first step that failed.</summary>
         public int LastDismExitCode, LastSfcExitCode;
         public string LastSfcOutput, LastRepairError;
 
         /// <summary>
-        /// Runs one repair tool hidden. A tool that cannot start, outruns its timeout (it keeps
-        /// running) or, for DISM, fails (anything but 0 or 3010, "restart required") stops the run.
+        /// Runs one repair tool hidden and records what it reported. A tool that cannot start,
+        /// outruns its timeout (it keeps running) or, for DISM, fails (anything but 0 or 3010,
+        /// "restart required") sets LastRepairError unless an earlier step did; the later steps
+        /// still run.
         /// </summary>
-        private bool RunRepairTool(string exe, string args, int timeoutMs)
+        private void RunHiddenTool(string exe, string args, int timeoutMs)
         {
             string output;
             int code = PerformanceEngine.RunTool(exe, args, timeoutMs, out output);
             bool isSfc = exe.StartsWith("sfc", StringComparison.OrdinalIgnoreCase);
             if (isSfc) { LastSfcExitCode = code; LastSfcOutput = output; }
             else LastDismExitCode = code;
+            if (LastRepairError != null) return;
             if (code == -1) LastRepairError = exe + " could not be started; it is part of Windows and needs administrator rights.";
             else if (code == -2) LastRepairError = exe + " " + args + " did not finish in time.";
             else if (!isSfc && code != 0 && code != 3010) LastRepairError = "DISM " + args.Substring(args.LastIndexOf('/')) + " failed with exit code " + code + ".";
-            else return true;
-            return false;
         }
 
         // --------- registry + service control helpers ---------

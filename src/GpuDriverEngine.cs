@@ -165,6 +165,10 @@ namespace KineticApp
                     {
                         if (HardwareDetector.GpuVendorOf(o["Name"] + " " + o["AdapterCompatibility"]) != vendor) continue;
                         string msiKey = @"SYSTEM\CurrentControlSet\Enum\" + o["PNPDeviceID"] + @"\Device Parameters\Interrupt Management\MessageSignaledInterruptProperties";
+                        // Only a driver that declares MSI support has this key; forcing MSI on
+                        // another can stop the GPU starting.
+                        using (var k = Registry.LocalMachine.OpenSubKey(msiKey))
+                            if (k == null) continue;
                         if (BackupStore.Instance.SetRegistryValue(Registry.LocalMachine, msiKey, "MSISupported", 1, RegistryValueKind.DWord)) written++;
                     }
             }

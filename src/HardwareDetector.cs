@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -35,7 +34,7 @@ namespace KineticApp
                     if (cached != null)
                     {
                         // Elevation belongs to this process, not to the run that wrote the cache.
-                        cached.IsAdmin = IsProcessAdmin();
+                        cached.IsAdmin = PerformanceEngine.IsAdmin();
                         return cached;
                     }
                 }
@@ -191,7 +190,8 @@ namespace KineticApp
             try
             {
                 // "Power Scheme GUID: 381b4222-...  (Balanced)"
-                string output = RunCapture("powercfg", "/getactivescheme");
+                string output;
+                PerformanceEngine.RunTool("powercfg.exe", "/getactivescheme", 10000, out output);
                 int open = output.LastIndexOf('('), close = output.LastIndexOf(')');
                 if (open >= 0 && close > open) hw.ActivePowerPlan = output.Substring(open + 1, close - open - 1).Trim();
             }
@@ -238,7 +238,7 @@ namespace KineticApp
         private static void FillQuick(HardwareProfile hw)
         {
             try { hw.LogicalProcessors = Environment.ProcessorCount; } catch { }
-            hw.IsAdmin = IsProcessAdmin();
+            hw.IsAdmin = PerformanceEngine.IsAdmin();
             try
             {
                 var os = Environment.OSVersion;
@@ -269,16 +269,6 @@ namespace KineticApp
             catch { }
         }
 
-        private static bool IsProcessAdmin()
-        {
-            try
-            {
-                return new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent())
-                    .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
-            }
-            catch { return false; }
-        }
-
         private static System.Collections.Generic.IEnumerable<ManagementBaseObject> Query(string wql)
         {
             using (var searcher = new ManagementObjectSearcher(wql))
@@ -296,16 +286,5 @@ namespace KineticApp
         }
 
         private static string Str(object o) { return o == null ? "" : Convert.ToString(o); }
-
-        private static string RunCapture(string file, string args)
-        {
-            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-            using (var p = Process.Start(psi))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit(10000);
-                return output;
-            }
-        }
     }
 }

@@ -32,7 +32,7 @@ namespace KineticApp
         /// SFC's own words decide Healthy, RebootRequired (repaired, then verified) or
         /// ResourceLocked; a tool that cannot run or fails ends with Success false and the reason.
         /// </summary>
-        public static Task<SystemRepairResult> RunSystemIntegrityRepairAsync(IProgress<SystemRepairResult> progress, bool dryRunPreview = false)
+        public static Task<SystemRepairResult> RunSystemIntegrityRepairAsync(IProgress<SystemRepairResult> progress)
         {
             return Task.Run(() =>
             {
@@ -43,7 +43,7 @@ namespace KineticApp
 
                 // A flag left by the last run means this is the retry after the reboot: the
                 // feature list the card disabled for the reboot can be used again.
-                if (!dryRunPreview && File.Exists(SfcResumeFlag))
+                if (File.Exists(SfcResumeFlag))
                 {
                     try { File.Delete(SfcResumeFlag); } catch { }
                     report(998, null);
@@ -51,16 +51,15 @@ namespace KineticApp
 
                 bool isAdmin = IsAdmin();
                 var engine = new CompatibilityEngine();
-                bool ran = engine.RunSystemIntegrityRepair(dryRunPreview, isAdmin, (frac, msg) => report((int)Math.Round(frac * 100), msg));
-                if (dryRunPreview) return new SystemRepairResult { Progress = 100, Success = ran, RepairStatus = RepairStatus.Healthy, StatusText = "Preview complete (Read-Only)." };
-                if (!ran)
+                bool ran = engine.RunSystemIntegrityRepair(false, isAdmin, (frac, msg) => report((int)Math.Round(frac * 100), msg));
+                if (!ran || engine.LastRepairError != null)
                 {
                     return new SystemRepairResult
                     {
                         Progress = 100,
                         Success = false,
                         RepairStatus = RepairStatus.Failed,
-                        ErrorMessage = engine.LastRepairError ?? (isAdmin ? "System repair failed." : "Run KINETIC as administrator to repair system files.")
+                        ErrorMessage = engine.LastRepairError ?? "Run KINETIC as administrator to repair system files."
                     };
                 }
 

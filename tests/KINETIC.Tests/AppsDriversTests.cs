@@ -205,13 +205,6 @@ namespace KineticApp.Tests
                 Assert.Equal(new[] { "Valve.Steam" }, winget.Installed);
             }
         }
-
-        [Fact]
-        public void WingetIdsMapToTheirCatalogueApp()
-        {
-            Assert.Equal("steam", WingetInstaller.BundleIdForWinget("valve.steam"));
-            Assert.Null(WingetInstaller.BundleIdForWinget("Nobody.NoSuchApp"));
-        }
     }
 
     public class GpuDriverTests

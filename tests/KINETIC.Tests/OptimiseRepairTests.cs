@@ -135,24 +135,13 @@ namespace KineticApp.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task PreviewRepairReportsProgressToHundredWithSuccess()
-        {
-            var progress = new Reports();
-            var result = await PerformanceEngine.RunSystemIntegrityRepairAsync(progress, true);
-
-            Assert.True(result.Success);
-            Assert.Equal(100, progress.Items.Last().Progress);
-            Assert.True(progress.Items.Select(r => r.Progress).SequenceEqual(progress.Items.Select(r => r.Progress).OrderBy(p => p)));
-        }
-
-        [Fact]
         public async System.Threading.Tasks.Task LiveRepairWithoutDismOrSfcFailsWithAReason()
         {
             var result = await PerformanceEngine.RunSystemIntegrityRepairAsync(new Reports());
 
             Assert.False(result.Success);
             Assert.Equal(RepairStatus.Failed, result.RepairStatus);
-            // Elevated, the run stops at the first DISM step that cannot start; otherwise it refuses.
+            // Elevated, the first DISM step that cannot start gives the reason; otherwise it refuses.
             bool admin = new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent())
                 .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
             Assert.Contains(admin ? "dism.exe could not be started" : "administrator", result.ErrorMessage);
