@@ -294,7 +294,7 @@ namespace KineticApp
         }
 
         public static Task<LicenceApiResult> VerifyOnlineAsync(
-            AuthSession session, HardwareProfile hw, CancellationToken ct = default(CancellationToken),
+            AuthSession session, HardwareProfile hw, CancellationToken ct,
             string apiBaseUrl = null, string deviceFingerprintOverride = null,
             string publicKeyOverrideB64 = null, bool allowLoopbackHttpForTest = false,
             string statePathOverride = null)

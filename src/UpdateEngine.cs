@@ -214,7 +214,7 @@ namespace KineticApp
             catch { }
         }
 
-        public static Task<UpdateCheckResult> CheckForUpdateAsync(UpdateState state, CancellationToken ct = default(CancellationToken),
+        public static Task<UpdateCheckResult> CheckForUpdateAsync(UpdateState state, CancellationToken ct,
             string apiBaseUrl = null, string currentVersionOverride = null, string publicKeyOverrideB64 = null,
             bool allowLoopbackHttpForTest = false, int timeoutMs = 8000)
         {
@@ -337,7 +337,7 @@ namespace KineticApp
         /// and hash verification pass.
         /// </summary>
         public static Task<Tuple<bool, string, string>> DownloadAndVerifyPackageAsync(
-            ReleaseManifest manifest, Action<DownloadProgressInfo> onProgress, CancellationToken ct = default(CancellationToken),
+            ReleaseManifest manifest, Action<DownloadProgressInfo> onProgress, CancellationToken ct,
             string stagingDirOverride = null, bool allowLoopbackHttpForTest = false)
         {
             return Task.Run(delegate
