@@ -251,6 +251,8 @@ namespace KineticApp
                             _pageHost.Children.Add(home);
                         }
                         RefreshOptimisationAuditUi();
+                        // The Apps page, if already open, still shows the quick profile's plan.
+                        RefreshHardwareAndDriversWorkspace();
                     }));
                 });
 
