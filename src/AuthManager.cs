@@ -21,8 +21,8 @@ namespace KineticApp
 
         /// <summary>
         /// The one place KINETIC_SERVICES_URL is read: when set (e.g. http://127.0.0.1:5080, the local
-        /// services stand-in) it replaces the scheme and host of the website, Supabase and Compete
-        /// REST URLs, keeping their paths; unset, the built-in URL stands.
+        /// services stand-in) it replaces the scheme and host of the website, Supabase, Compete REST,
+        /// licence and update URLs, keeping their paths; unset, the built-in URL stands.
         /// </summary>
         internal static string ServicesUrl(string builtIn)
         {
@@ -30,6 +30,12 @@ namespace KineticApp
             if (string.IsNullOrWhiteSpace(host)) return builtIn;
             return host.Trim().TrimEnd('/') + new Uri(builtIn).AbsolutePath.TrimEnd('/');
         }
+
+        /// <summary>
+        /// Whether KINETIC_SERVICES_URL is set: the licence and update clients then allow plain http
+        /// to this machine (their loopback rule), as the stand-in serves no HTTPS.
+        /// </summary>
+        internal static bool ServicesUrlSet => ServicesUrl("https://built-in.invalid") != "https://built-in.invalid";
 
         private static readonly string SessionPath = Path.Combine(BackupStore.DataDir, "session.dat");
         private static readonly string AvatarCachePath = Path.Combine(BackupStore.DataDir, "avatar_cache.img");

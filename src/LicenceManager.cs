@@ -429,12 +429,12 @@ namespace KineticApp
             string apiBaseUrl, bool allowLoopbackHttpForTest, CancellationToken ct)
         {
             string baseUrl = (string.IsNullOrWhiteSpace(apiBaseUrl)
-                ? DefaultApiBaseUrl : apiBaseUrl).TrimEnd('/');
+                ? AuthManager.ServicesUrl(DefaultApiBaseUrl) : apiBaseUrl).TrimEnd('/');
             Uri uri;
             if (!Uri.TryCreate(baseUrl + route, UriKind.Absolute, out uri))
                 return Tuple.Create(false, true, "INVALID_URL", "Invalid licence API URL.");
             bool https = uri.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase);
-            bool loopbackTest = allowLoopbackHttpForTest
+            bool loopbackTest = (allowLoopbackHttpForTest || AuthManager.ServicesUrlSet)
                 && uri.Scheme.Equals(Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase)
                 && (uri.Host == "127.0.0.1" || uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase));
             // An insecure URL is reported as not unavailable, so it is never mistaken for an

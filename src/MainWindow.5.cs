@@ -468,10 +468,8 @@ namespace KineticApp
                 if (_updInstallBtn != null) _updInstallBtn.IsEnabled = false;
                 if (_updBannerActionBtn != null) _updBannerActionBtn.IsEnabled = false;
 
-                string zipPath = await UpdateManager.DownloadPackageAsync(manifest, (downloaded, total) => Dispatcher.BeginInvoke(new Action(() =>
+                string zipPath = await UpdateManager.DownloadPackageAsync(manifest, (downloaded, total) =>
                 {
-                    // Progress may arrive on a worker thread, so the controls are written on the
-                    // dispatcher.
                     if (_updStatusTxt != null && total > 0)
                     {
                         double pct = (double)downloaded / total;
@@ -485,7 +483,7 @@ namespace KineticApp
                         _updStatusTxt.Text = string.Format("Status: Downloading v{0} — {1} ({2}%)", manifest.version, sizeStr, (pct * 100).ToString("0"));
                         if (_updBannerText != null) _updBannerText.Text = string.Format("Downloading v{0} — {1}% complete", manifest.version, (pct * 100).ToString("0"));
                     }
-                })), System.Threading.CancellationToken.None);
+                }, System.Threading.CancellationToken.None);
 
                 // An empty path is turned into an exception so that the catch block sets the retry
                 // state.

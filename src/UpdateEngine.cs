@@ -115,7 +115,7 @@ namespace KineticApp
             if (!Uri.TryCreate(m.download_url, UriKind.Absolute, out dlUri)) { error = "Invalid download URL."; return false; }
 
             bool isHttps = dlUri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase);
-            bool isLoopbackTestHttp = allowLoopbackHttpForTest && dlUri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase)
+            bool isLoopbackTestHttp = (allowLoopbackHttpForTest || AuthManager.ServicesUrlSet) && dlUri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase)
                 && (dlUri.Host == "127.0.0.1" || dlUri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase));
             if (!isHttps && !isLoopbackTestHttp) { error = "Insecure non-HTTPS download URL rejected."; return false; }
 
@@ -223,7 +223,7 @@ namespace KineticApp
                 string cur = string.IsNullOrWhiteSpace(currentVersionOverride) ? GetCurrentVersion() : currentVersionOverride;
                 UpdateCheckResult res = new UpdateCheckResult { CurrentVersion = cur };
 
-                string baseUrl = (string.IsNullOrWhiteSpace(apiBaseUrl) ? DefaultApiBaseUrl : apiBaseUrl).TrimEnd('/');
+                string baseUrl = (string.IsNullOrWhiteSpace(apiBaseUrl) ? AuthManager.ServicesUrl(DefaultApiBaseUrl) : apiBaseUrl).TrimEnd('/');
                 // Any channel other than beta, including a null state, is treated as stable.
                 string channel = state != null && string.Equals(state.Channel, "beta", StringComparison.OrdinalIgnoreCase) ? "beta" : "stable";
                 string url = baseUrl + "/v1/manifest?channel=" + Uri.EscapeDataString(channel) + "&current=" + Uri.EscapeDataString(cur);
@@ -237,7 +237,7 @@ namespace KineticApp
                 }
 
                 bool isHttps = manifestUri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase);
-                bool isHttpLoopback = allowLoopbackHttpForTest && manifestUri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) &&
+                bool isHttpLoopback = (allowLoopbackHttpForTest || AuthManager.ServicesUrlSet) && manifestUri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) &&
                                       (manifestUri.Host == "127.0.0.1" || manifestUri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase));
 
                 if (!isHttps && !isHttpLoopback)
@@ -349,7 +349,7 @@ namespace KineticApp
                     return Tuple.Create(false, "", "Invalid download URL.");
 
                 bool isHttps = dlUri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase);
-                bool isHttpLoopback = allowLoopbackHttpForTest && dlUri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) &&
+                bool isHttpLoopback = (allowLoopbackHttpForTest || AuthManager.ServicesUrlSet) && dlUri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) &&
                                       (dlUri.Host == "127.0.0.1" || dlUri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase));
                 
                 if (!isHttps && !isHttpLoopback) return Tuple.Create(false, "", "Non-HTTPS download rejected.");
@@ -541,11 +541,10 @@ namespace KineticApp
         /// null when up to date. The state is saved after every check; an unreachable server or a
         /// rejected manifest throws with the check's message.
         /// </summary>
-        public static async Task<ReleaseManifest> CheckLatestManifestAsync(UpdateState state,
-            string apiBaseUrl = null, bool allowLoopbackHttpForTest = false, string statePathOverride = null)
+        public static async Task<ReleaseManifest> CheckLatestManifestAsync(UpdateState state)
         {
-            UpdateCheckResult res = await CheckForUpdateAsync(state, CancellationToken.None, apiBaseUrl, null, null, allowLoopbackHttpForTest).ConfigureAwait(false);
-            if (state != null) state.Save(statePathOverride);
+            UpdateCheckResult res = await CheckForUpdateAsync(state, CancellationToken.None).ConfigureAwait(false);
+            if (state != null) state.Save();
             if (res.Status == UpdateCheckStatus.ApiUnavailable || res.Status == UpdateCheckStatus.VerificationFailed)
                 throw new InvalidOperationException(res.Message);
             return res.Status == UpdateCheckStatus.UpdateAvailable || res.Status == UpdateCheckStatus.MandatoryUpdate ? res.Manifest : null;
@@ -557,7 +556,7 @@ namespace KineticApp
         /// context, because MainWindow writes controls from it.
         /// </summary>
         public static async Task<string> DownloadPackageAsync(ReleaseManifest manifest, Action<long, long> onProgress,
-            CancellationToken ct, string stagingDirOverride = null, bool allowLoopbackHttpForTest = false)
+            CancellationToken ct)
         {
             SynchronizationContext caller = SynchronizationContext.Current;
             Action<DownloadProgressInfo> report = null;
@@ -569,7 +568,7 @@ namespace KineticApp
                     else onProgress(p.BytesReceived, p.TotalBytes);
                 };
             }
-            var res = await DownloadAndVerifyPackageAsync(manifest, report, ct, stagingDirOverride, allowLoopbackHttpForTest).ConfigureAwait(false);
+            var res = await DownloadAndVerifyPackageAsync(manifest, report, ct).ConfigureAwait(false);
             if (!res.Item1) throw new InvalidOperationException(res.Item3);
             return res.Item2;
         }

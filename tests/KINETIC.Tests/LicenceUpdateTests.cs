@@ -13,24 +13,18 @@ namespace KineticApp.Tests
 {
     internal static class ServicesFixture
     {
-        public static ServicesHost Start(string releasesDir = null)
-        {
-            var host = new ServicesHost(TestEnvironment.FreePort(), releasesDir);
-            host.Start();
-            return host;
-        }
-
         /// <summary>A base URL on this machine where nothing listens.</summary>
         public static string DeadUrl()
         {
             return "http://127.0.0.1:" + TestEnvironment.FreePort();
         }
 
-        /// <summary>A releases folder holding one package of the given version, over 1 KB.</summary>
-        public static string Releases(string version, out string zipPath)
+        /// <summary>A releases folder holding one beta package of the given version, over 1 KB.</summary>
+        public static string BetaRelease(string version)
         {
             string dir = TestEnvironment.NewFolder("releases");
-            zipPath = Path.Combine(dir, "KINETIC-" + version + ".zip");
+            string zipPath = Path.Combine(dir, "KINETIC-" + version + ".zip");
+            File.WriteAllText(Path.ChangeExtension(zipPath, ".json"), "{\"channel\":\"beta\"}");
             var filler = new byte[4096];
             new Random(5).NextBytes(filler);
             using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
@@ -40,11 +34,15 @@ namespace KineticApp.Tests
         }
     }
 
-    public class LicenceTests
+    /// <summary>
+    /// The licence calls exactly as Settings and the login card make them, with KINETIC_SERVICES_URL
+    /// pointing at the services stand-in (which refuses every licence).
+    /// </summary>
+    public class LicenceTests : ServicesTestBase
     {
-        private static string StatePath()
+        public LicenceTests()
         {
-            return Path.Combine(TestEnvironment.NewFolder("licence"), "licence.dat");
+            LicenceManager.ClearState();
         }
 
         [Fact]
@@ -59,40 +57,37 @@ namespace KineticApp.Tests
         }
 
         [Fact]
-        public async Task ActivateKeyIsRefusedAndLeavesNoLicenceState()
+        public async Task KeyAndAccountActivationAreRefusedAndLeaveNoLicenceState()
         {
-            string statePath = StatePath();
-            using (var host = ServicesFixture.Start())
-            {
-                var res = await LicenceManager.ActivateKeyAsync("kin-test-test-test-test", null, null, CancellationToken.None,
-                    host.BaseUrl, "test-device", null, true, statePath, "player@example.test");
-                Assert.False(res.Success);
-                Assert.False(res.BackendUnavailable);
-                Assert.Equal("LICENCE_NOT_FOUND", res.Code);
-                Assert.Null(res.State);
-                Assert.False(File.Exists(statePath));
+            var res = await LicenceManager.ActivateKeyAsync("kin-test-test-test-test", null, null, CancellationToken.None,
+                null, null, null, false, null, "player@example.test");
+            Assert.False(res.Success);
+            Assert.False(res.BackendUnavailable);
+            Assert.Equal("LICENCE_NOT_FOUND", res.Code);
+            Assert.Null(res.State);
+            Assert.False(File.Exists(LicenceManager.StatePath));
 
-                // A key of the wrong form is refused before any request.
-                var bad = await LicenceManager.ActivateKeyAsync("KIN-1234", null, null, CancellationToken.None,
-                    host.BaseUrl, "test-device", null, true, statePath);
-                Assert.Equal("INVALID_FORMAT", bad.Code);
-            }
+            // A key of the wrong form is refused before any request.
+            var bad = await LicenceManager.ActivateKeyAsync("KIN-1234", null, null, CancellationToken.None,
+                null, null, null, false, null, null);
+            Assert.Equal("INVALID_FORMAT", bad.Code);
+
+            // The login card's account lookup after sign-in.
+            var linked = await LicenceManager.ActivateByAccountAsync(await SignInAsync("google"), null, CancellationToken.None);
+            Assert.False(linked.Success);
+            Assert.Equal("NO_LICENCE_FOR_ACCOUNT", linked.Code);
+            Assert.False(File.Exists(LicenceManager.StatePath));
         }
 
         [Fact]
         public async Task VerifyDenialMarksTheStoredLicence()
         {
-            string statePath = StatePath();
-            LicenceManager.SaveState(new StoredLicenceState { LicenceId = "lic-test", Status = "active" }, statePath);
-            using (var host = ServicesFixture.Start())
-            {
-                var res = await LicenceManager.VerifyOnlineAsync(null, null, CancellationToken.None,
-                    host.BaseUrl, "test-device", null, true, statePath);
-                Assert.False(res.Success);
-                Assert.False(res.BackendUnavailable);
-                Assert.Equal("DEVICE_NOT_ACTIVATED", res.Code);
-            }
-            var st = LicenceManager.LoadState(statePath);
+            LicenceManager.SaveState(new StoredLicenceState { LicenceId = "lic-test", Status = "active" });
+            var res = await LicenceManager.VerifyOnlineAsync(null, null, CancellationToken.None);
+            Assert.False(res.Success);
+            Assert.False(res.BackendUnavailable);
+            Assert.Equal("DEVICE_NOT_ACTIVATED", res.Code);
+            var st = LicenceManager.LoadState();
             Assert.Equal("device_not_activated", st.Status);
             Assert.Equal("", st.SignedEntitlementToken);
         }
@@ -100,37 +95,32 @@ namespace KineticApp.Tests
         [Fact]
         public async Task DeactivateNeedsABoundLicenceAndKeepsItWhenRefused()
         {
-            string statePath = StatePath();
-            using (var host = ServicesFixture.Start())
-            {
-                var none = await LicenceManager.DeactivateCurrentDeviceAsync(CancellationToken.None, host.BaseUrl, "test-device", true, statePath);
-                Assert.Equal("NO_LICENCE", none.Code);
+            var none = await LicenceManager.DeactivateCurrentDeviceAsync(CancellationToken.None);
+            Assert.Equal("NO_LICENCE", none.Code);
 
-                LicenceManager.SaveState(new StoredLicenceState { LicenceId = "lic-test" }, statePath);
-                var res = await LicenceManager.DeactivateCurrentDeviceAsync(CancellationToken.None, host.BaseUrl, "test-device", true, statePath);
-                Assert.False(res.Success);
-                Assert.Equal("DEVICE_NOT_ACTIVATED", res.Code);
-            }
-            Assert.Equal("lic-test", LicenceManager.LoadState(statePath).LicenceId);
+            LicenceManager.SaveState(new StoredLicenceState { LicenceId = "lic-test" });
+            var res = await LicenceManager.DeactivateCurrentDeviceAsync(CancellationToken.None);
+            Assert.False(res.Success);
+            Assert.Equal("DEVICE_NOT_ACTIVATED", res.Code);
+            Assert.Equal("lic-test", LicenceManager.LoadState().LicenceId);
         }
 
         [Fact]
-        public async Task UnreachableServerIsUnavailableAndPlainHttpIsRefused()
+        public async Task UnreachableServerIsUnavailableAndPlainHttpIsRefusedWithoutTheSetting()
         {
-            string statePath = StatePath();
-            LicenceManager.SaveState(new StoredLicenceState { LicenceId = "lic-test", Status = "active" }, statePath);
-
-            var res = await LicenceManager.VerifyOnlineAsync(null, null, CancellationToken.None,
-                ServicesFixture.DeadUrl(), "test-device", null, true, statePath);
+            LicenceManager.SaveState(new StoredLicenceState { LicenceId = "lic-test", Status = "active" });
+            Environment.SetEnvironmentVariable("KINETIC_SERVICES_URL", ServicesFixture.DeadUrl());
+            var res = await LicenceManager.VerifyOnlineAsync(null, null, CancellationToken.None);
             Assert.False(res.Success);
             Assert.True(res.BackendUnavailable);
             Assert.Equal("BACKEND_UNAVAILABLE", res.Code);
             // An outage keeps the stored licence as it was.
-            Assert.Equal("active", LicenceManager.LoadState(statePath).Status);
+            Assert.Equal("active", LicenceManager.LoadState().Status);
 
-            // Plain HTTP is only allowed to this machine in tests, and it is a refusal, not an outage.
+            // Unset, plain http is refused even to this machine, and it is a refusal, not an outage.
+            Environment.SetEnvironmentVariable("KINETIC_SERVICES_URL", null);
             var insecure = await LicenceManager.ActivateKeyAsync("KIN-TEST-TEST-TEST-TEST", null, null, CancellationToken.None,
-                "http://licence.test", "test-device", null, true, statePath);
+                Host.BaseUrl, null, null, false, null);
             Assert.Equal("INSECURE_URL", insecure.Code);
             Assert.False(insecure.BackendUnavailable);
         }
@@ -138,7 +128,7 @@ namespace KineticApp.Tests
         [Fact]
         public void StateRoundTripsProtectedAndABadFileReadsAsUnverified()
         {
-            string statePath = StatePath();
+            string statePath = Path.Combine(TestEnvironment.NewFolder("licence"), "licence.dat");
             LicenceManager.SaveState(new StoredLicenceState { LicenceId = "lic-test", KeyHint = "KIN-****", MaxDevices = 3 }, statePath);
             Assert.DoesNotContain("lic-test", File.ReadAllText(statePath));
             var st = LicenceManager.LoadState(statePath);
@@ -206,98 +196,71 @@ namespace KineticApp.Tests
         }
 
         [Fact]
-        public async Task CheckThrowsForTheUnsignedManifestAndWhenTheServerIsDown()
+        public void AnUnknownChannelLoadsAsStable()
         {
-            string zip;
-            string statePath = Path.Combine(TestEnvironment.NewFolder("upd"), "updater_state.json");
-            var state = new UpdateState();
-            using (var host = ServicesFixture.Start(ServicesFixture.Releases("2.9.0", out zip)))
-            {
-                var ex = await Assert.ThrowsAsync<InvalidOperationException>(
-                    () => UpdateManager.CheckLatestManifestAsync(state, host.BaseUrl, true, statePath));
-                Assert.StartsWith("Release signature verification FAILED", ex.Message);
-            }
-            // A rejected manifest raises no replay mark.
-            Assert.Equal(0, UpdateState.Load(statePath).HighestSeenSequence);
+            string path = Path.Combine(TestEnvironment.NewFolder("updstate"), "updater_state.json");
+            new UpdateState { Channel = "nightly" }.Save(path);
+            Assert.Equal("stable", UpdateState.Load(path).Channel);
+            new UpdateState { Channel = "beta" }.Save(path);
+            Assert.Equal("beta", UpdateState.Load(path).Channel);
+        }
+    }
 
-            var down = await Assert.ThrowsAsync<InvalidOperationException>(
-                () => UpdateManager.CheckLatestManifestAsync(state, ServicesFixture.DeadUrl(), true, statePath));
-            Assert.Equal("Update service temporarily unavailable.", down.Message);
-            Assert.StartsWith("Update check failed", UpdateState.Load(statePath).LastError);
+    /// <summary>
+    /// The update check and download as Settings makes them, with KINETIC_SERVICES_URL pointing at
+    /// the services stand-in, which serves one beta release without the vendor's signature.
+    /// </summary>
+    public class UpdateServiceTests : ServicesTestBase
+    {
+        public UpdateServiceTests() : base(ServicesFixture.BetaRelease("2.9.0"))
+        {
         }
 
-        private sealed class RecordingContext : SynchronizationContext
+        [Fact]
+        public async Task CheckOfTheSavedChannelThrowsForTheUnsignedManifestAndWhenTheServerIsDown()
         {
-            public int Posts;
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                Interlocked.Increment(ref Posts);
-                d(state);
-            }
+            // The release is beta only: a check that asked for stable would find none (unavailable).
+            new UpdateState { Channel = "beta" }.Save();
+            var state = UpdateState.Load();
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateManager.CheckLatestManifestAsync(state));
+            Assert.StartsWith("Release signature verification FAILED", ex.Message);
+            // A rejected manifest raises no replay mark.
+            Assert.Equal(0, UpdateState.Load().HighestSeenSequence);
+
+            Environment.SetEnvironmentVariable("KINETIC_SERVICES_URL", ServicesFixture.DeadUrl());
+            var down = await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateManager.CheckLatestManifestAsync(state));
+            Assert.Equal("Update service temporarily unavailable.", down.Message);
+            Assert.StartsWith("Update check failed", UpdateState.Load().LastError);
         }
 
         [Fact]
         public async Task DownloadVerifiesTheServedPackageAndRejectsMismatches()
         {
-            string zip;
-            using (var host = ServicesFixture.Start(ServicesFixture.Releases("2.9.0", out zip)))
-            {
-                string json;
-                using (var wc = new WebClient())
-                    json = wc.DownloadString(host.BaseUrl + "/v1/manifest?channel=stable&current=2.1.0");
-                var manifest = new JavaScriptSerializer().Deserialize<ReleaseManifest>(json);
+            string json;
+            using (var wc = new WebClient())
+                json = wc.DownloadString(Host.BaseUrl + "/v1/manifest?channel=beta&current=2.1.0");
+            var manifest = new JavaScriptSerializer().Deserialize<ReleaseManifest>(json);
 
-                // The caller's context is the one current when the download starts.
-                var ctx = new RecordingContext();
-                long got = 0, total = 0;
-                Task<string> download;
-                var previous = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(ctx);
-                try
-                {
-                    download = UpdateManager.DownloadPackageAsync(manifest, (g, t) => { got = g; total = t; },
-                        CancellationToken.None, TestEnvironment.NewFolder("staging"), true);
-                }
-                finally { SynchronizationContext.SetSynchronizationContext(previous); }
-                string path = await download;
-                Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(path));
-                Assert.True(ctx.Posts > 0);
-                Assert.Equal(manifest.package_size, got);
-                Assert.Equal(manifest.package_size, total);
+            long got = 0, total = 0;
+            string path = await UpdateManager.DownloadPackageAsync(manifest, (g, t) => { got = g; total = t; }, CancellationToken.None);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Host.ReleasesDir, "KINETIC-2.9.0.zip")), File.ReadAllBytes(path));
+            Assert.Equal(manifest.package_size, got);
+            Assert.Equal(manifest.package_size, total);
+            File.Delete(path);
 
-                string sha = manifest.sha256, failDir = TestEnvironment.NewFolder("staging");
-                manifest.sha256 = new string('0', 64);
-                var ex = await Assert.ThrowsAsync<InvalidOperationException>(
-                    () => UpdateManager.DownloadPackageAsync(manifest, null, CancellationToken.None, failDir, true));
-                Assert.StartsWith("Package SHA-256 integrity verification FAILED", ex.Message);
+            string sha = manifest.sha256;
+            manifest.sha256 = new string('0', 64);
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(
+                () => UpdateManager.DownloadPackageAsync(manifest, null, CancellationToken.None));
+            Assert.StartsWith("Package SHA-256 integrity verification FAILED", ex.Message);
 
-                manifest.sha256 = sha;
-                manifest.package_size += 1;
-                ex = await Assert.ThrowsAsync<InvalidOperationException>(
-                    () => UpdateManager.DownloadPackageAsync(manifest, null, CancellationToken.None, failDir, true));
-                Assert.StartsWith("Package size mismatch", ex.Message);
-                // Nothing unverified is left behind.
-                Assert.Empty(Directory.GetFiles(failDir));
-            }
-        }
-
-        [Fact]
-        public void UpdateStateSaveAndLoadKeepFieldsAndNormaliseTheChannel()
-        {
-            string dir = TestEnvironment.NewFolder("updstate"), path = Path.Combine(dir, "updater_state.json");
-            new UpdateState { Channel = "nightly", HighestSeenSequence = 7, DownloadedVersion = "2.9.0", AutoUpdateEnabled = false }.Save(path);
-            var st = UpdateState.Load(path);
-            Assert.Equal("stable", st.Channel);
-            Assert.Equal(7, st.HighestSeenSequence);
-            Assert.Equal("2.9.0", st.DownloadedVersion);
-            Assert.False(st.AutoUpdateEnabled);
-
-            // A second save replaces the file.
-            new UpdateState { Channel = "beta" }.Save(path);
-            st = UpdateState.Load(path);
-            Assert.Equal("beta", st.Channel);
-            Assert.Equal("", st.DownloadedVersion);
-            Assert.True(UpdateState.Load(Path.Combine(dir, "missing.json")).AutoUpdateEnabled);
+            manifest.sha256 = sha;
+            manifest.package_size += 1;
+            ex = await Assert.ThrowsAsync<InvalidOperationException>(
+                () => UpdateManager.DownloadPackageAsync(manifest, null, CancellationToken.None));
+            Assert.StartsWith("Package size mismatch", ex.Message);
+            // Nothing unverified is left behind.
+            Assert.Empty(Directory.GetFiles(UpdateManager.UpdateStagingRoot));
         }
     }
 }

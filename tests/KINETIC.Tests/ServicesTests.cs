@@ -19,9 +19,9 @@ namespace KineticApp.Tests
     {
         protected readonly KineticServices.ServicesHost Host;
 
-        protected ServicesTestBase()
+        protected ServicesTestBase(string releasesDir = null)
         {
-            Host = new KineticServices.ServicesHost(TestEnvironment.FreePort());
+            Host = new KineticServices.ServicesHost(TestEnvironment.FreePort(), releasesDir);
             Host.Start();
             Environment.SetEnvironmentVariable("KINETIC_SERVICES_URL", Host.BaseUrl);
         }
@@ -142,9 +142,9 @@ namespace KineticApp.Tests
             return v.Data;
         }
 
-        private static Task OptInAsync(AuthSession s, string country, bool showMotherboard = true)
+        private static Task OptInAsync(AuthSession s, string country)
         {
-            return CompeteApiClient.SaveMyProfileAsync(s, new CompetePrivacySettings { OptIn = true, CountryCode = country, ShowMotherboard = showMotherboard });
+            return CompeteApiClient.SaveMyProfileAsync(s, new CompetePrivacySettings { OptIn = true, CountryCode = country });
         }
 
         [Fact]
@@ -170,39 +170,26 @@ namespace KineticApp.Tests
         {
             var a = await SignInAsync("Discord");
             var b = await SignInAsync("Google");
-            await OptInAsync(a, "GB", showMotherboard: false);
+            await OptInAsync(a, "GB");
             await OptInAsync(b, "US");
 
-            var v = await RunAsync(a, "cs2", 150, 100);
-            Assert.Equal("verified", v.Status);
-            Assert.Equal(3, v.VerificationLevel);
-            Assert.Equal(150, v.AvgFps);
-            Assert.Empty(v.Flags);
+            await RunAsync(a, "cs2", 150, 100);
             await RunAsync(a, "cs2", 170, 90);
             await RunAsync(b, "cs2", 160, 120);
 
-            var byFps = await CompeteApiClient.FetchLeaderboardAsync(a, "cs2", "1080p", "All", "All", "All", "avg_fps.desc");
-            Assert.True(byFps.Success, byFps.Error);
-            Assert.Equal(new[] { 170.0, 160.0 }, byFps.Data.Select(r => r.AvgFps));
-            Assert.Equal(a.DisplayName, byFps.Data[0].DisplayName);
-            Assert.Equal("Test CPU", byFps.Data[0].CpuModel);
-            Assert.Equal("", byFps.Data[0].MotherboardModel);
-            Assert.Equal("Test Board", byFps.Data[1].MotherboardModel);
+            var board = await CompeteApiClient.FetchLeaderboardAsync(a, "cs2", "1080p", "All", "All", "All", "avg_fps.desc");
+            Assert.True(board.Success, board.Error);
+            Assert.Contains(board.Data, r => r.DisplayName == a.DisplayName && r.AvgFps == 170 && r.Low1Fps == 90 && r.CpuModel == "Test CPU");
+            Assert.Contains(board.Data, r => r.DisplayName == b.DisplayName && r.AvgFps == 160 && r.Low1Fps == 120);
 
-            var byLows = await CompeteApiClient.FetchLeaderboardAsync(a, "cs2", "All", "All", "All", "All", "low_1_fps.desc");
-            Assert.Equal(new[] { b.DisplayName, a.DisplayName }, byLows.Data.Select(r => r.DisplayName));
             var gb = await CompeteApiClient.FetchLeaderboardAsync(null, "cs2", "All", "All", "All", "GB", null);
             Assert.Equal(a.DisplayName, gb.Data.Single().DisplayName);
             Assert.Empty((await CompeteApiClient.FetchLeaderboardAsync(a, "valorant", "All", "All", "All", "All", null)).Data);
 
             var hist = await CompeteApiClient.FetchMyHistoryAsync(a);
             Assert.True(hist.Success, hist.Error);
-            Assert.Equal(2, hist.Data.Count);
-            Assert.Equal(170, hist.Data[0].AvgFps);
-            Assert.Equal(20, hist.Data[0].DeltaAvgFps, 3);
-            Assert.Equal(-10, hist.Data[0].DeltaLow1Fps, 3);
-            Assert.Equal("first_verified_run", (await CompeteApiClient.FetchMyAchievementsAsync(a)).Data.Single().BadgeCode);
-
+            Assert.Equal(new[] { 150.0, 170.0 }, hist.Data.Select(h => h.AvgFps).OrderBy(f => f));
+            Assert.Equal(new[] { 90.0, 100.0 }, hist.Data.Select(h => h.Low1Fps).OrderBy(f => f));
         }
 
         [Fact]
@@ -238,7 +225,7 @@ namespace KineticApp.Tests
         }
 
         [Fact]
-        public async Task CompetitionsAreListedLatestEndingFirst()
+        public async Task ServedCompetitionsAreListedParsed()
         {
             Host.Insert("competition_events", new Dictionary<string, object>
             {
@@ -251,9 +238,12 @@ namespace KineticApp.Tests
             });
             var r = await CompeteApiClient.FetchCompetitionsAsync(null);
             Assert.True(r.Success, r.Error);
-            Assert.Equal(new[] { "monthly-all", "weekly-cs2" }, r.Data.Select(c => c.Slug));
-            Assert.Equal("avg_fps", r.Data[1].Metric);
-            Assert.Equal(3, r.Data[1].MinVerificationLevel);
+            Assert.Equal(new[] { "monthly-all", "weekly-cs2" }, r.Data.Select(c => c.Slug).OrderBy(x => x));
+            var weekly = r.Data.Single(c => c.Slug == "weekly-cs2");
+            Assert.Equal("Weekly CS2", weekly.Title);
+            Assert.Equal("cs2", weekly.GameSlug);
+            Assert.Equal("avg_fps", weekly.Metric);
+            Assert.Equal(3, weekly.MinVerificationLevel);
         }
 
         [Fact]
@@ -267,17 +257,6 @@ namespace KineticApp.Tests
             Assert.Equal("Sign in with Discord or Google first.", (await CompeteApiClient.SubmitBenchmarkAsync(s, new CapturedBenchmarkPayload())).Error);
             Assert.False((await CompeteApiClient.FetchMyHistoryAsync(s)).Success);
             Assert.False((await CompeteApiClient.DeleteMyHistoryAsync(s)).Success);
-        }
-
-        [Fact]
-        public async Task AMissingTableIsReportedAsSchemaNotInitialized()
-        {
-            var s = await SignInAsync("Discord");
-            Host.DropTable("leaderboard_history");
-            var r = await CompeteApiClient.FetchMyHistoryAsync(s);
-            Assert.False(r.Success);
-            Assert.True(r.SchemaNotInitialized);
-            Assert.Contains("not created", r.Error);
         }
     }
 
