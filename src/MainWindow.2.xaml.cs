@@ -125,7 +125,7 @@ namespace KineticApp
 
             try
             {
-                await Task.Run(() => _apps.InstallAndOptimiseBatch(batch, true, _hw.IsAdmin, (pct, msg) =>
+                await Task.Run(() => _apps.InstallAndOptimiseBatch(batch, SafePreviewMode, _hw.IsAdmin, (pct, msg) =>
                 {
                     // Progress arrives on the worker thread, so each report is marshalled to the
                     // UI thread. pct is taken as a 0..1 fraction, so 0.5 shows as "50%".

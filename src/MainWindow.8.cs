@@ -156,4 +156,9 @@ namespace KineticApp
             }
         }
     }
+
+    // ─── Data model ───────────────────────────────────────────────────────────
+    public enum TweakCategory { Windows, PowerCpu, GpuDisplay, Network, InputAudio }
+
+    public enum ActionStyle { Primary, Ghost, Danger }
 }

@@ -442,8 +442,7 @@ namespace KineticApp
             {
                 var batch = _apps.Items.Where(i => i.IsSelected).ToList();
                 if (batch.Count == 0) { ShowToast("Select one or more apps first", 2.8); return; }
-                if (SafePreviewMode) RunAppsInstallBatch(batch);
-                else InstallAppsBatchAsync(batch);
+                RunAppsInstallBatch(batch);
             };
             var optimiseBtn = new KineticActionBtn("Optimise Installed", ActionStyle.Ghost, 12.5) { Margin = new Thickness(0, 0, 8, 0) };
             optimiseBtn.Clicked += () =>

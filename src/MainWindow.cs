@@ -278,9 +278,8 @@ namespace KineticApp
 
         private void ResumeSystemRepairAfterReboot()
         {
-            string flag = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "KINETIC", "SfcRepairResume", "dism_ok.flag");
             // The repair's own run removes the flag and re-enables the feature list (signal 998).
-            if (!File.Exists(flag)) return;
+            if (!File.Exists(PerformanceEngine.SfcResumeFlag)) return;
             // The repair row lives on the Tools page's Fix tab.
             SwitchPage(ToolsPageIndex, true);
             if (_selectToolsSubTab != null) _selectToolsSubTab(0);

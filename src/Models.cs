@@ -19,11 +19,6 @@ namespace KineticApp
         }
     }
 
-    // ─── Data model ───────────────────────────────────────────────────────────
-    public enum TweakCategory { Windows, PowerCpu, GpuDisplay, Network, InputAudio }
-
-    public enum ActionStyle { Primary, Ghost, Danger }
-
     public sealed class HardwareProfile
     {
         public string CpuName = "Detecting CPU...";

@@ -24,7 +24,7 @@ namespace KineticApp
     public static class PerformanceEngine
     {
         // Written by the RebootRequired/ResourceLocked paths of the repair card before a reboot.
-        private static readonly string SfcResumeFlag = Path.Combine(
+        internal static readonly string SfcResumeFlag = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "KINETIC", "SfcRepairResume", "dism_ok.flag");
 
         /// <summary>

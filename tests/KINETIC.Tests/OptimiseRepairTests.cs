@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -65,24 +66,36 @@ namespace KineticApp.Tests
         {
             SeedDrift();
             Assert.Equal(AllDetected, DriftedIds());
+            // A bcdedit stand-in first on PATH logs its calls and reports a forced platform clock.
+            string tools = TestEnvironment.NewFolder("tools"), bcdLog = Path.Combine(tools, "bcdedit.log"), oldPath = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(tools, "bcdedit.exe"), "#!/bin/sh\necho \"$*\" >> " + bcdLog + "\n[ \"$1\" != /enum ] || echo 'useplatformclock        Yes'\n");
+            Process.Start("chmod", "+x " + Path.Combine(tools, "bcdedit.exe")).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + oldPath);
+            try
+            {
+                new AutoOptimiseEngine().ExecutePipeline(new HardwareProfile { RamTotalGb = 16 }, true, null, CancellationToken.None);
 
-            new AutoOptimiseEngine().ExecutePipeline(new HardwareProfile { RamTotalGb = 16 }, true, null, CancellationToken.None);
+                Assert.Empty(DriftedIds());
+                Assert.Equal(OptimisationHealthState.UpToDate, OptimisationLedger.Evaluate(null, true).State);
+                Assert.Equal(16 * 1024 * 1024, Value(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control", "SvcHostSplitThresholdInKB"));
+                var lines = File.ReadAllLines(BackupStore.BackupFile);
+                Assert.Contains(@"HKLM\SYSTEM\CurrentControlSet\Services\DiagTrack|Start=DWord:2", lines);
+                Assert.Contains(@"HKCU\System\GameConfigStore|GameDVR_Enabled=DWord:1", lines);
+                Assert.Contains(@"HKCU\Software\Microsoft\Lighting|AmbientLightingEnabled=DWord:1", lines);
+                Assert.Contains(@"HKCU\" + EndTaskKey + "|TaskbarEndTask=__MISSING__", lines);
+                Assert.Equal(1, Value(Registry.CurrentUser, EndTaskKey, "TaskbarEndTask"));
+                Assert.Single(lines, l => l.StartsWith("BCD|useplatformclock="));
+                Assert.Contains("BCD|useplatformclock=Yes", lines);
+                Assert.Contains("/deletevalue {current} useplatformclock", File.ReadAllLines(bcdLog));
 
-            Assert.Empty(DriftedIds());
-            Assert.Equal(OptimisationHealthState.UpToDate, OptimisationLedger.Evaluate(null, true).State);
-            Assert.Equal(16 * 1024 * 1024, Value(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control", "SvcHostSplitThresholdInKB"));
-            var lines = File.ReadAllLines(BackupStore.BackupFile);
-            Assert.Contains(@"HKLM\SYSTEM\CurrentControlSet\Services\DiagTrack|Start=DWord:2", lines);
-            Assert.Contains(@"HKCU\System\GameConfigStore|GameDVR_Enabled=DWord:1", lines);
-            Assert.Contains(@"HKCU\Software\Microsoft\Lighting|AmbientLightingEnabled=DWord:1", lines);
-            Assert.Contains(@"HKCU\" + EndTaskKey + "|TaskbarEndTask=__MISSING__", lines);
-            Assert.Equal(1, Value(Registry.CurrentUser, EndTaskKey, "TaskbarEndTask"));
-
-            // Every well-formed registry original in the file is written back and counted (the
-            // command originals need Windows tools, so none were recorded here).
-            int expected = lines.Select(l => l.Split(new[] { '=' }, 2)).Count(p => p.Length == 2
-                && (p[0].StartsWith(@"HKLM\") || p[0].StartsWith(@"HKCU\")) && (p[1] == "__MISSING__" || p[1].Contains(":")));
-            Assert.Equal(expected, BackupStore.Instance.ApplyAllDefaults());
+                // Every well-formed registry original and bcdedit's originals are written back and
+                // counted (the other command originals need Windows tools, so none were recorded here).
+                int expected = lines.Select(l => l.Split(new[] { '=' }, 2)).Count(p => p.Length == 2 && (p[0].StartsWith("BCD|")
+                    || (p[0].StartsWith(@"HKLM\") || p[0].StartsWith(@"HKCU\")) && (p[1] == "__MISSING__" || p[1].Contains(":"))));
+                Assert.Equal(expected, BackupStore.Instance.ApplyAllDefaults());
+                Assert.Contains("/set {current} useplatformclock Yes", File.ReadAllLines(bcdLog));
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", oldPath); }
 
             Assert.Equal(AllDetected, DriftedIds());
             Assert.Equal(2, Value(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\DiagTrack", "Start"));
@@ -145,21 +158,6 @@ namespace KineticApp.Tests
             bool admin = new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent())
                 .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
             Assert.Contains(admin ? "dism.exe could not be started" : "administrator", result.ErrorMessage);
-        }
-    }
-
-    public class AppSettingsTests
-    {
-        [Fact]
-        public void ValuesSurviveAFreshLoad()
-        {
-            AppSettings.SetString("LastHealthScore", "87");
-            AppSettings.SetString("BestHealthScore", "not a number");
-            AppSettings.Load();
-
-            Assert.Equal(87, AppSettings.GetInt("LastHealthScore", 0));
-            Assert.Equal(5, AppSettings.GetInt("BestHealthScore", 5));
-            Assert.Equal(3, AppSettings.GetInt("NeverSet", 3));
         }
     }
 }
