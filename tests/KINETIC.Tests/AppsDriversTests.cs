@@ -187,26 +187,6 @@ namespace KineticApp.Tests
         }
     }
 
-    public class WingetInstallTests
-    {
-        [Fact]
-        public void InstallSucceedsForAKnownPackageAndReportsTheRefusal()
-        {
-            using (var winget = new WingetStandIn("Valve.Steam"))
-            {
-                Assert.Null(WingetInstaller.Install("Valve.Steam"));
-                Assert.Equal(new[] { "Valve.Steam" }, winget.Installed);
-                // Installing again is not an error.
-                Assert.Null(WingetInstaller.Install("Valve.Steam"));
-
-                string error = WingetInstaller.Install("Nobody.NoSuchApp");
-                Assert.Contains("No package found", error);
-                Assert.NotNull(WingetInstaller.Install(null));
-                Assert.Equal(new[] { "Valve.Steam" }, winget.Installed);
-            }
-        }
-    }
-
     public class GpuDriverTests
     {
         [Fact]

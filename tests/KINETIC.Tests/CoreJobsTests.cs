@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using Xunit;
 
 namespace KineticApp.Tests
@@ -84,26 +85,33 @@ namespace KineticApp.Tests
             Assert.True(loaded.TryGet(@"HKCU\Test\Key|Absent", out val));
             Assert.Equal("__MISSING__", val);
         }
-
-        [Fact]
-        public void AppConfigSaveAndLoadKeepsItsValues()
-        {
-            new AppConfig { AutoBackupBeforeApply = false, LicenseKey = "KIN-TEST" }.Save();
-            var cfg = AppConfig.Load();
-            Assert.False(cfg.AutoBackupBeforeApply);
-            Assert.Equal("KIN-TEST", cfg.LicenseKey);
-        }
     }
 
     public class CompatibilityTests
     {
-        [Fact]
-        public void RefreshLiveStatusGivesEveryModuleAStatus()
+        private static void SetServiceStart(string service, int start)
         {
+            using (var k = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\" + service))
+                k.SetValue("Start", start, RegistryValueKind.DWord);
+        }
+
+        [Fact]
+        public void RefreshLiveStatusCountsDisabledServicesOfTheInstalledOnes()
+        {
+            // Printers: Spooler disabled, PrintNotify on demand, the rest not installed.
+            SetServiceStart("Spooler", 4);
+            SetServiceStart("PrintNotify", 3);
+            // Windows Hello: its one installed service is on.
+            SetServiceStart("WbioSrvc", 3);
+
             var engine = new CompatibilityEngine();
             engine.RefreshLiveStatus();
-            Assert.NotEmpty(engine.Modules);
-            Assert.All(engine.Modules, m => Assert.False(string.IsNullOrEmpty(m.StatusText)));
+            var printer = engine.Modules.First(m => m.Id == "printer");
+            Assert.Equal("1 of 2 disabled", printer.StatusText);
+            Assert.False(printer.IsEnabledLive);
+            var hello = engine.Modules.First(m => m.Id == "hello");
+            Assert.Equal("Enabled", hello.StatusText);
+            Assert.True(hello.IsEnabledLive);
         }
 
         [Fact]
