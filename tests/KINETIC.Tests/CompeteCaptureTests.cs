@@ -114,10 +114,10 @@ namespace KineticApp.Tests
                     (f, msg) => steps.Add(f), CancellationToken.None);
 
                 var fs = payload.FrameStats;
-                // The figures are computed from the captured frames: FPS = 1000 / mean frame time.
+                // The figures are computed from the captured frames: FPS = 1000 / mean frame time (both stored rounded).
                 Assert.True(fs.FrameCount > 1);
                 Assert.InRange(fs.DurationSec, 2.0, 3.1);
-                Assert.Equal(1000.0 / fs.AvgFrameTimeMs, fs.AvgFps, 1);
+                Assert.Equal(1000.0 / fs.AvgFrameTimeMs, fs.AvgFps, 0.05);
                 Assert.InRange(fs.AvgFps * fs.DurationSec, fs.FrameCount - 1, fs.FrameCount + 1);
                 Assert.Equal(64, fs.FrameTimeDigestSha256.Length);
                 Assert.Equal("sess-1", payload.SessionId);
