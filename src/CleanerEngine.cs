@@ -196,12 +196,15 @@ namespace KineticApp
                 {
                     try
                     {
-                        // Freed bytes come from the last scan, not a fresh query, so a bin changed
-                        // since ScanAll is misreported; the HRESULT is not checked.
-                        long binBytes = target.BytesFound;
-                        SHEmptyRecycleBin(IntPtr.Zero, null, EmptyBinSilent);
-                        freed += binBytes;
-                        deletedFiles += Math.Max(0, target.FilesFound);
+                        // Freed bytes come from a fresh query, and count only when emptying
+                        // succeeds (S_OK).
+                        var info = new SHQUERYRBINFO { cbSize = (uint)Marshal.SizeOf(typeof(SHQUERYRBINFO)) };
+                        bool measured = SHQueryRecycleBin(null, ref info) == 0;
+                        if (SHEmptyRecycleBin(IntPtr.Zero, null, EmptyBinSilent) == 0 && measured)
+                        {
+                            freed += info.i64Size;
+                            deletedFiles += (int)Math.Min(int.MaxValue, info.i64NumItems);
+                        }
                     }
                     catch { }
                     continue;

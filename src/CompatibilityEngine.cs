@@ -209,13 +209,13 @@ namespace KineticApp
                 Services = new[] { "WSearch" },
                 ExtraFix = IsAdmin =>
                 {
-                    // Per-user taskbar search box mode; needs no elevation.
+                    // Per-user taskbar search box mode (2 = the full search box); needs no elevation.
                     try
                     {
                         using (RegistryKey cu = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
                             @"Software\Microsoft\Windows\CurrentVersion\Search"))
                         {
-                            if (cu != null) cu.SetValue("SearchboxTaskbarMode", 1, RegistryValueKind.DWord);
+                            if (cu != null) cu.SetValue("SearchboxTaskbarMode", 2, RegistryValueKind.DWord);
                         }
                     }
                     catch { }
@@ -318,10 +318,11 @@ namespace KineticApp
                     // Services absent from this machine (no key or no Start value) are skipped and
                     // not counted in the return value.
                     if (ReadServiceStart(svc) < 0) continue;
-                    // A few core networking/audio/spooler services ship as auto-start;
-                    // restore that, all others go to demand-start.
+                    // The core networking/audio/spooler, file sharing and search services ship as
+                    // auto-start; restore that, all others go to demand-start.
                     bool autoStart = svc == "WlanSvc" || svc == "Audiosrv" || svc == "AudioEndpointBuilder"
-                        || svc == "Spooler" || svc == "Dhcp" || svc == "Dnscache";
+                        || svc == "Spooler" || svc == "Dhcp" || svc == "Dnscache"
+                        || svc == "LanmanServer" || svc == "LanmanWorkstation" || svc == "WSearch";
                     // sc.exe requires the space after "start="; the service name is quoted so
                     // names with spaces stay one argument.
                     RunSc("config \"" + svc + "\" start= " + (autoStart ? "auto" : "demand"));

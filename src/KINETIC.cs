@@ -27,6 +27,7 @@ namespace KineticApp
                     using (var searcher = new ManagementObjectSearcher("SELECT Name, ConfigManagerErrorCode, PNPDeviceID FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0"))
                     {
                         var problemDevices = new List<string>();
+                        int problemCount = 0;
                         foreach (ManagementObject obj in searcher.Get())
                         {
                             // ConfigManagerErrorCode may come back null; it is read as 0, which
@@ -36,11 +37,11 @@ namespace KineticApp
                             // still enumerated but never reported.
                             if (code != 22) // 22 = disabled (not an error)
                             {
-                                problemDevices.Add(Convert.ToString(obj["Name"] ?? "Device") + " (Code " + code + ")");
-                                // The cap is counted after the code-22 filter, so up to five real
-                                // problem devices are listed no matter how many disabled ones come
-                                // first.
-                                if (problemDevices.Count >= 5) break;
+                                // Every real problem device is counted; the cap, counted after the
+                                // code-22 filter, lists only the first five.
+                                problemCount++;
+                                if (problemDevices.Count < 5)
+                                    problemDevices.Add(Convert.ToString(obj["Name"] ?? "Device") + " (Code " + code + ")");
                             }
                         }
                         if (problemDevices.Count > 0)
@@ -48,7 +49,7 @@ namespace KineticApp
                             findings.Add(new TechnicianFinding
                             {
                                 Severity = "Warning",
-                                WhatDetected = problemDevices.Count + " device(s) reporting Windows Device Manager errors",
+                                WhatDetected = problemCount + " device(s) reporting Windows Device Manager errors",
                                 WhyItMatters = "Faulty or missing drivers cause DPC latency spikes, USB dropouts, or broken system features.",
                                 SupportingEvidence = string.Join("; ", problemDevices),
                                 RecommendedAction = "Open Quick -> Device Manager and update/reinstall the official vendor driver for each listed device.",

@@ -65,7 +65,12 @@ namespace KineticApp {
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
+                    // A process that exited on its own is released before it is replaced.
+                    if (_proc != null) _proc.Dispose();
                     _proc = Process.Start(psi);
+                    // Warnings on the error stream are drained, so a full pipe never blocks
+                    // PresentMon's output.
+                    _proc.BeginErrorReadLine();
                     _readerThread = new Thread(ReadLoop) {
                         IsBackground = true,
                         Name = "KineticHudFps"

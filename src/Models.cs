@@ -111,6 +111,11 @@ namespace KineticApp
 
         private readonly Dictionary<string, string> _entries =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Set when the file exists but could not be read, so Save reads it again before writing
+        /// rather than overwrite the originals it holds.
+        /// </summary>
+        private bool _unread;
 
         public int Count { get { return _entries.Count; } }
 
@@ -147,7 +152,7 @@ namespace KineticApp
                     if (!store._entries.ContainsKey(key)) store._entries[key] = val;
                 }
             }
-            catch { }
+            catch { store._unread = true; }
             return store;
         }
 
@@ -306,6 +311,15 @@ namespace KineticApp
         {
             try
             {
+                if (_unread)
+                {
+                    // The file's originals were captured first, so they win; while it still can't
+                    // be read nothing is written.
+                    var onDisk = Load();
+                    if (onDisk._unread) return;
+                    foreach (var kv in onDisk._entries) _entries[kv.Key] = kv.Value;
+                    _unread = false;
+                }
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(BackupFile));
                 var sb = new System.Text.StringBuilder();
                 foreach (var kv in _entries) sb.AppendLine(kv.Key + "=" + kv.Value);

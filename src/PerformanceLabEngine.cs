@@ -546,9 +546,9 @@ namespace KineticApp
             try
             {
                 Directory.CreateDirectory(LabDataDir);
-                // Newest first, and only the 100 most recent runs are kept. A failed read loads as
-                // an empty list, so the next save overwrites the file with just the new run.
-                var runs = LoadBenchmarks();
+                // Newest first, and only the 100 most recent runs are kept. A file that can't be
+                // read fails the save, so it is never overwritten with just the new run.
+                var runs = ReadListForSave<LocalBenchmarkRun>(BenchmarksFile);
                 runs.Insert(0, run);
                 if (runs.Count > 100) runs = runs.Take(100).ToList();
                 File.WriteAllText(BenchmarksFile, Json.Serialize(runs), System.Text.Encoding.UTF8);
@@ -572,13 +572,26 @@ namespace KineticApp
             try
             {
                 Directory.CreateDirectory(LabDataDir);
-                var hist = LoadNetworkHistory();
+                var hist = ReadListForSave<NetworkBenchmarkRecord>(NetworkHistoryFile);
                 hist.Insert(0, rec);
                 // Same scheme as the benchmarks, keeping the 50 newest records.
                 if (hist.Count > 50) hist = hist.Take(50).ToList();
                 File.WriteAllText(NetworkHistoryFile, Json.Serialize(hist), System.Text.Encoding.UTF8);
             }
             catch { }
+        }
+
+        /// <summary>
+        /// The stored list a save adds to. Unlike the Load methods, a file that exists but can't be
+        /// read throws, so the caller's save fails and the file keeps its records; a corrupt one
+        /// still starts a new list.
+        /// </summary>
+        private static List<T> ReadListForSave<T>(string path)
+        {
+            if (!File.Exists(path)) return new List<T>();
+            string txt = File.ReadAllText(path, System.Text.Encoding.UTF8);
+            try { return Json.Deserialize<List<T>>(txt) ?? new List<T>(); }
+            catch { return new List<T>(); }
         }
 
         // ─── CSV & PDF REPORT EXPORT ──────────────────────────────────

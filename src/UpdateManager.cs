@@ -124,6 +124,12 @@ namespace KineticApp
         /// (survives restart).</summary>
         public int HighestSeenSequence;
 
+        /// <summary>
+        /// Set when the file exists but could not be read (locked), so Save leaves the stored
+        /// sequence and settings as they are instead of writing these defaults over them.
+        /// </summary>
+        private bool _unread;
+
         public static string StatePath
         {
             get { return Path.Combine(BackupStore.DataDir, "updater_state.json"); }
@@ -147,6 +153,7 @@ namespace KineticApp
                     }
                 }
             }
+            catch (IOException) { return new UpdateState { _unread = true }; }
             catch { }
             // A missing, unreadable or null file yields defaults: stable channel with auto-update
             // on.
@@ -156,6 +163,7 @@ namespace KineticApp
         public void Save(string overridePath = null)
         {
             string path = overridePath ?? StatePath;
+            if (_unread) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));

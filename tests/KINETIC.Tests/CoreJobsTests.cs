@@ -84,6 +84,17 @@ namespace KineticApp.Tests
             Assert.Equal("1", val);
             Assert.True(loaded.TryGet(@"HKCU\Test\Key|Absent", out val));
             Assert.Equal("__MISSING__", val);
+
+            // A store loaded while the file couldn't be read keeps the file's originals when it
+            // next records one.
+            File.AppendAllText(BackupStore.BackupFile, "TEST|unread=kept\n");
+            BackupStore unread;
+            using (TestEnvironment.HoldUnreadable(BackupStore.BackupFile)) unread = BackupStore.Load();
+            unread.RecordOnce("TEST|after", "x");
+            var lines = File.ReadAllLines(BackupStore.BackupFile);
+            Assert.Contains("TEST|unread=kept", lines);
+            Assert.Contains("TEST|after=x", lines);
+            Assert.Contains(@"HKCU\Test\Key|Value=1", lines);
         }
     }
 
@@ -112,6 +123,26 @@ namespace KineticApp.Tests
             var hello = engine.Modules.First(m => m.Id == "hello");
             Assert.Equal("Enabled", hello.StatusText);
             Assert.True(hello.IsEnabledLive);
+        }
+
+        [Fact]
+        public void FixRestoresEachInstalledServicesDefaultStartAndStartsIt()
+        {
+            // LAN sharing: file server, workstation and discovery host installed and disabled.
+            SetServiceStart("LanmanServer", 4);
+            SetServiceStart("LanmanWorkstation", 4);
+            SetServiceStart("fdPHost", 4);
+            using (var sc = new ToolOnPath("sc.exe"))
+            {
+                var engine = new CompatibilityEngine();
+                Assert.Equal(3, engine.EnableAndFix(engine.Modules.First(m => m.Id == "lanshare"), true));
+                var calls = File.ReadAllLines(sc.Log);
+                Assert.Contains("config LanmanServer start= auto", calls);
+                Assert.Contains("config LanmanWorkstation start= auto", calls);
+                Assert.Contains("config fdPHost start= demand", calls);
+                Assert.Contains("start LanmanServer", calls);
+                Assert.DoesNotContain(calls, c => c.Contains("upnphost"));
+            }
         }
 
         [Fact]

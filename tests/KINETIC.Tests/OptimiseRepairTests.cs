@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -67,12 +66,9 @@ namespace KineticApp.Tests
             SeedDrift();
             Assert.Equal(AllDetected, DriftedIds());
             // A bcdedit stand-in first on PATH logs its calls and reports a forced platform clock.
-            string tools = TestEnvironment.NewFolder("tools"), bcdLog = Path.Combine(tools, "bcdedit.log"), oldPath = Environment.GetEnvironmentVariable("PATH");
-            File.WriteAllText(Path.Combine(tools, "bcdedit.exe"), "#!/bin/sh\necho \"$*\" >> " + bcdLog + "\n[ \"$1\" != /enum ] || echo 'useplatformclock        Yes'\n");
-            Process.Start("chmod", "+x " + Path.Combine(tools, "bcdedit.exe")).WaitForExit();
-            Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + oldPath);
-            try
+            using (var bcdedit = new ToolOnPath("bcdedit.exe", "[ \"$1\" != /enum ] || echo 'useplatformclock        Yes'\n"))
             {
+                string bcdLog = bcdedit.Log;
                 new AutoOptimiseEngine().ExecutePipeline(new HardwareProfile { RamTotalGb = 16 }, true, null, CancellationToken.None);
 
                 Assert.Empty(DriftedIds());
@@ -95,7 +91,6 @@ namespace KineticApp.Tests
                 Assert.Equal(expected, BackupStore.Instance.ApplyAllDefaults());
                 Assert.Contains("/set {current} useplatformclock Yes", File.ReadAllLines(bcdLog));
             }
-            finally { Environment.SetEnvironmentVariable("PATH", oldPath); }
 
             Assert.Equal(AllDetected, DriftedIds());
             Assert.Equal(2, Value(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\DiagTrack", "Start"));

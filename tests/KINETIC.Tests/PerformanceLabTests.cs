@@ -202,6 +202,13 @@ namespace KineticApp.Tests
             Assert.Equal("run101", runs[0].Tag);
             Assert.Equal(161, runs[0].Metrics.AvgAppFps);
             Assert.Equal("run2", runs[99].Tag);
+
+            // A save while the file can't be read fails rather than overwrite the stored runs.
+            using (TestEnvironment.HoldUnreadable(PerformanceLabEngine.BenchmarksFile))
+                PerformanceLabEngine.SaveBenchmark(Run("while locked", 60, null));
+            runs = PerformanceLabEngine.LoadBenchmarks();
+            Assert.Equal(100, runs.Count);
+            Assert.Equal("run101", runs[0].Tag);
         }
 
         [Fact]
@@ -231,6 +238,11 @@ namespace KineticApp.Tests
             Assert.Null(rec.DownloadMbps);
             Assert.StartsWith("Stable endpoint connectivity", rec.Assessment);
             Assert.Contains(status, s => s.Contains("127.0.0.1"));
+            Assert.Equal(rec.Id, PerformanceLabEngine.LoadNetworkHistory()[0].Id);
+
+            // A history that can't be read when the next test ends is kept, not overwritten.
+            using (TestEnvironment.HoldUnreadable(PerformanceLabEngine.NetworkHistoryFile))
+                await PerformanceLabEngine.RunNetworkTestAsync("127.0.0.1", "Loopback", 3, false, s => { });
             Assert.Equal(rec.Id, PerformanceLabEngine.LoadNetworkHistory()[0].Id);
         }
     }

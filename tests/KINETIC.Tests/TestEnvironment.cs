@@ -50,5 +50,35 @@ namespace KineticApp.Tests
             Directory.CreateDirectory(dir);
             return dir;
         }
+
+        /// <summary>
+        /// Holds a file open so that it can be written but not read, as when another program has it
+        /// open for a moment.
+        /// </summary>
+        public static IDisposable HoldUnreadable(string path)
+        {
+            return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Write);
+        }
+    }
+
+    /// <summary>
+    /// A shell script first on PATH standing in for a Windows tool: it appends each call's
+    /// arguments to Log, then runs <c>answer</c>. Dispose puts PATH back.
+    /// </summary>
+    internal sealed class ToolOnPath : IDisposable
+    {
+        private readonly string _oldPath = Environment.GetEnvironmentVariable("PATH");
+        public readonly string Log;
+
+        public ToolOnPath(string exe, string answer = "")
+        {
+            string dir = TestEnvironment.NewFolder("tools"), script = Path.Combine(dir, exe);
+            Log = Path.Combine(dir, exe + ".log");
+            File.WriteAllText(script, "#!/bin/sh\necho \"$*\" >> " + Log + "\n" + answer);
+            System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + _oldPath);
+        }
+
+        public void Dispose() { Environment.SetEnvironmentVariable("PATH", _oldPath); }
     }
 }
