@@ -99,9 +99,19 @@ namespace KineticApp
         }
 
         // --- Public factories for embedding single panels elsewhere ---
-        public UIElement CreateAutopilotPanel()     => BuildAutopilotSub();
-        public UIElement CreateTechnicianPanel()    => BuildTechnicianSub();
-        public UIElement CreateCrashPanel()         => BuildCrashSub();
+        // They hand out the hub's own pages rather than build copies, because a copy would take
+        // over the shared control fields and the hub's pages would stop getting status, log and
+        // scan results.
+        public UIElement CreateAutopilotPanel()     => TakePage(0);
+        public UIElement CreateTechnicianPanel()    => TakePage(1);
+        public UIElement CreateCrashPanel()         => TakePage(2);
+
+        /// <summary>A page shown elsewhere must first leave the hub's host, since an element has one parent.</summary>
+        private UIElement TakePage(int idx)
+        {
+            _host.Children.Remove(_pages[idx]);
+            return _pages[idx];
+        }
 
         private Border MakeTab(int idx, string text)
         {

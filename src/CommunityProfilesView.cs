@@ -23,6 +23,8 @@ namespace KineticApp
         private KineticInput _pubTitle;
         private KineticInput _pubDesc;
         private readonly Dictionary<string, CheckBox> _opChecks = new Dictionary<string, CheckBox>();
+        /// <summary>Numbers each browse; only the newest one's response repaints the list.</summary>
+        private int _browseSeq;
 
         public CommunityProfilesView(HardwareProfile hw, bool safePreviewMode, Func<AuthSession> getSession, Action<string, double> toast)
         {
@@ -118,17 +120,19 @@ namespace KineticApp
 
         /// <summary>
         /// Async void so it can be fired from button clicks and activation without awaiting;
-        /// overlapping calls are not serialized, so a slower earlier request can clear and repaint
-        /// the list after a newer one.
+        /// overlapping calls are not serialized, but a slower earlier request that finishes after a
+        /// newer one is dropped.
         /// </summary>
         private async void RefreshBrowseAsync()
         {
+            int seq = ++_browseSeq;
             _listHost.Children.Clear();
             _listHost.Children.Add(new TextBlock { Text = "Loading community profiles from Supabase...", FontSize = 12, Foreground = Theme.TextMuted });
 
             // SelectedItem is never null here because the constructor sets SelectedIndex to 0 and
             // only string items are added; the filter sent is the raw slug, including "all".
             var result = await CommunityProfilesEngine.BrowseProfilesAsync(_getSession(), _gameBox.SelectedItem.ToString(), _searchBox.Text);
+            if (seq != _browseSeq) return;
             // Cleared again after the await to drop the loading placeholder before results or an
             // error are shown.
             _listHost.Children.Clear();

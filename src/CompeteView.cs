@@ -60,6 +60,11 @@ namespace KineticApp
         /// map one-to-one onto this list.
         /// </summary>
         private List<LeaderboardRow> _lastRows = new();
+        /// <summary>
+        /// Numbers each refresh of a list; a response that is not the newest is dropped, so an
+        /// older request finishing last cannot repaint or append to the list.
+        /// </summary>
+        private int _lbRefreshSeq, _histRefreshSeq, _compRefreshSeq;
 
         // Benchmark UI refs
         private ComboBox _bmGameBox = null!;
@@ -439,7 +444,9 @@ namespace KineticApp
                 _lbListHost.Children.Add(new TextBlock { Text = "Loading live verified standings from Supabase...", FontSize = 12.5, Foreground = Theme.TextMuted, Margin = new Thickness(18, 22, 18, 18) });
 
                 // Requests at most 50 rows. "All" is passed for the argument after the preset.
+                int seq = ++_lbRefreshSeq;
                 CompeteApiResult<List<LeaderboardRow>> r = await CompeteApiClient.FetchLeaderboardAsync(_getSession(), game.Slug, res, mode, preset, "All", sortCol, 50);
+                if (seq != _lbRefreshSeq) return;
                 // UI updates after the await go through the dispatcher.
                 Dispatcher.Invoke(new Action(() =>
                 {
@@ -466,6 +473,8 @@ namespace KineticApp
                     // A null payload becomes an empty list, so the empty-state branch handles it
                     // and _lastRows stays non-null.
                     _lastRows = r.Data ?? new List<LeaderboardRow>();
+                    // The compare selectors list _lastRows by index, so they follow every change.
+                    PopulateCompareSelectors();
 
                     if (_lastRows.Count == 0)
                     {
@@ -809,8 +818,10 @@ HARDWARE PROFILE ({row.HardwareTier})
             if (_histHost == null || _achHost == null) return;
             _histHost.Children.Clear(); _achHost.Children.Clear();
             AuthSession sess = _getSession();
+            int seq = ++_histRefreshSeq;
 
             var h = await CompeteApiClient.FetchMyHistoryAsync(sess);
+            if (seq != _histRefreshSeq) return;
             // On failure Data is not read, because the || short-circuits before Data!.Count.
             if (!h.Success || h.Data!.Count == 0)
                 _histHost.Children.Add(new TextBlock { Text = h.SchemaNotInitialized ? "Run 001_kinetic_compete.sql in Supabase first." : "No personal benchmark runs recorded yet.", FontSize = 12, Foreground = Theme.TextMuted });
@@ -824,6 +835,7 @@ HARDWARE PROFILE ({row.HardwareTier})
                 }
 
             var a = await CompeteApiClient.FetchMyAchievementsAsync(sess);
+            if (seq != _histRefreshSeq) return;
             if (!a.Success || a.Data!.Count == 0)
                 _achHost.Children.Add(new TextBlock { Text = "Complete verified benchmarks to unlock badges (KINETIC Verified, Frame-Pacing Master, Latency Tuner).", FontSize = 12, Foreground = Theme.TextMuted, TextWrapping = TextWrapping.Wrap });
             else
@@ -853,7 +865,9 @@ HARDWARE PROFILE ({row.HardwareTier})
         {
             if (_compEventsHost == null) return;
             _compEventsHost.Children.Clear();
+            int seq = ++_compRefreshSeq;
             var r = await CompeteApiClient.FetchCompetitionsAsync(_getSession());
+            if (seq != _compRefreshSeq) return;
             // Data is read only when the request succeeded.
             if (!r.Success || r.Data!.Count == 0)
             {

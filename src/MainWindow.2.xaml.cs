@@ -66,8 +66,9 @@ namespace KineticApp
                         _homePingBadgeBorder.Background = Theme.RedGlowFill;
                         _homePingDetailText.Text = "Live Ping: unreachable";
                         _homePingDetailText.Foreground = Theme.TextMuted;
-                        // This sets Width directly. An earlier width animation still holds the
-                        // property, so the bar can keep showing the last animated width.
+                        // An earlier width animation still holds the property, so it is released
+                        // before Width is set.
+                        _homePingBarFill.BeginAnimation(WidthProperty, null);
                         _homePingBarFill.Width = 0;
                     }
                     else
@@ -346,15 +347,25 @@ namespace KineticApp
                 }));
             };
 
-            // No try/finally wraps this. If the pipeline throws or is cancelled, _isOptimising
-            // stays set and the overlay is never hidden.
-            await System.Threading.Tasks.Task.Run(() =>
+            // A pipeline that throws or is cancelled ends the run here: the flag is cleared and
+            // the overlay hidden.
+            try
             {
-                if (deltaOnly)
-                    _autoOpt.ExecuteDeltaPipeline(_hw, pendingList, execute: true, progressCb: cb, ct: _optCts.Token);
-                else
-                    _autoOpt.ExecutePipeline(_hw, execute: true, progressCb: cb, ct: _optCts.Token);
-            });
+                await System.Threading.Tasks.Task.Run(() =>
+                {
+                    if (deltaOnly)
+                        _autoOpt.ExecuteDeltaPipeline(_hw, pendingList, execute: true, progressCb: cb, ct: _optCts.Token);
+                    else
+                        _autoOpt.ExecutePipeline(_hw, execute: true, progressCb: cb, ct: _optCts.Token);
+                });
+            }
+            catch (Exception ex)
+            {
+                _isOptimising = false;
+                HideFullScreenOptimiseOverlay();
+                if (!(ex is OperationCanceledException)) ShowToast("Something went wrong: " + ex.Message, 5.0);
+                return;
+            }
 
             // Tuning Complete Celebration Animation
             await System.Threading.Tasks.Task.Delay(80);

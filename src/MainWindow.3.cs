@@ -214,7 +214,9 @@ namespace KineticApp
 
                 // Done: the pipeline recorded the completion; the audit is read again.
                 _optAudit = OptimisationLedger.Evaluate(null, true);
-                Dispatcher.BeginInvoke(new Action(() =>
+                // Invoke, not BeginInvoke: it runs now, on this UI thread, before finally clears
+                // the flag.
+                Dispatcher.Invoke(new Action(() =>
                 {
                     if (_optButtonMainText != null) _optButtonMainText.Text = "Done";
                     if (_optButtonSubText != null) { _optButtonSubText.Text = "100%"; _optButtonSubText.Foreground = Theme.KineticMint; }
@@ -444,8 +446,8 @@ namespace KineticApp
                 Dispatcher.BeginInvoke(new Action(delegate {
                     if (res.Progress >= 0)
                     {
-                        // 999 jumps the bar from 55 to 100 and leaves the status text for the
-                        // verification phase.
+                        // 999 jumps the bar from 55% to the full track and leaves the status text
+                        // for the verification phase.
                         if (res.Progress == 999) // Signal: Verification scan running
                         {
                             if (_sysRepairStatusText != null) 
@@ -457,7 +459,7 @@ namespace KineticApp
                             }
                             if (_sysRepairBarFill != null)
                             {
-                                var anim = new System.Windows.Media.Animation.DoubleAnimation(55, 100, TimeSpan.FromMilliseconds(800));
+                                var anim = new System.Windows.Media.Animation.DoubleAnimation(_sysRepairBarTrack.ActualWidth * 0.55, _sysRepairBarTrack.ActualWidth, TimeSpan.FromMilliseconds(800));
                                 _sysRepairBarFill.BeginAnimation(Border.WidthProperty, anim);
                             }
                             return;
@@ -472,16 +474,15 @@ namespace KineticApp
                             return;
                         }
 
-                        // Ordinary progress is clamped to 0–100 and used directly as the fill
-                        // width in device units, so a full bar is 100 units wide whatever the
-                        // track width.
+                        // Ordinary progress is clamped to 0–100 and taken as that share of the
+                        // track's width.
                         double p = Math.Max(0, Math.Min(100, res.Progress));
                         if (_sysRepairPctText != null) _sysRepairPctText.Text = ((int)p) + "%";
                         if (_sysRepairBarFill != null)
                         {
                             // Animates from the current width, so successive reports grow the bar
                             // smoothly instead of restarting from zero.
-                            var anim = new System.Windows.Media.Animation.DoubleAnimation(_sysRepairBarFill.Width, p, TimeSpan.FromMilliseconds(400));
+                            var anim = new System.Windows.Media.Animation.DoubleAnimation(_sysRepairBarFill.Width, _sysRepairBarTrack.ActualWidth * p / 100, TimeSpan.FromMilliseconds(400));
                             _sysRepairBarFill.BeginAnimation(Border.WidthProperty, anim);
                         }
                     }
@@ -530,7 +531,7 @@ namespace KineticApp
                         }
                         if (_sysRepairBarFill != null)
                         {
-                            var anim = new System.Windows.Media.Animation.DoubleAnimation(100, TimeSpan.FromMilliseconds(600));
+                            var anim = new System.Windows.Media.Animation.DoubleAnimation(_sysRepairBarTrack.ActualWidth, TimeSpan.FromMilliseconds(600));
                             _sysRepairBarFill.BeginAnimation(Border.WidthProperty, anim);
                             _sysRepairBarFill.Background = new LinearGradientBrush(Theme.KineticMint.Color, Theme.KineticCyan.Color, 0);
                         }
@@ -581,7 +582,7 @@ namespace KineticApp
                                 }
                                 if (_sysRepairBarFill != null)
                                 {
-                                    var anim = new System.Windows.Media.Animation.DoubleAnimation(100, TimeSpan.FromMilliseconds(800));
+                                    var anim = new System.Windows.Media.Animation.DoubleAnimation(_sysRepairBarTrack.ActualWidth, TimeSpan.FromMilliseconds(800));
                                     _sysRepairBarFill.BeginAnimation(Border.WidthProperty, anim);
                                     _sysRepairBarFill.Background = new LinearGradientBrush(Theme.KineticMint.Color, Theme.KineticCyan.Color, 0);
                                 }
@@ -645,7 +646,7 @@ namespace KineticApp
                                 }
                                 if (_sysRepairBarFill != null)
                                 {
-                                    var anim = new System.Windows.Media.Animation.DoubleAnimation(100, TimeSpan.FromMilliseconds(500));
+                                    var anim = new System.Windows.Media.Animation.DoubleAnimation(_sysRepairBarTrack.ActualWidth, TimeSpan.FromMilliseconds(500));
                                     _sysRepairBarFill.BeginAnimation(Border.WidthProperty, anim);
                                     _sysRepairBarFill.Background = new LinearGradientBrush(Theme.KineticAmber.Color, Color.FromRgb(244, 63, 94), 0);
                                 }

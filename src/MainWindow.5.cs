@@ -447,12 +447,16 @@ namespace KineticApp
         /// <summary>
         /// Downloads the package, records it as verified, prepares the helper and optionally
         /// installs. Both buttons are disabled during the download and re-enabled on success or
-        /// failure, so a second click cannot start a parallel download.
+        /// failure, and a call made while a download runs (the mandatory modal's button, another
+        /// check) returns at once, so no parallel download starts.
         /// </summary>
         private async System.Threading.Tasks.Task DownloadAndPrepareUpdateAsync(ReleaseManifest manifest, bool autoInstallWhenVerified)
         {
+            if (_isUpdateDownloading) return;
+            _isUpdateDownloading = true;
             try
             {
+                if (_updProgTrack != null) _updProgTrack.Visibility = Visibility.Visible;
                 if (_updProgFill != null)
                 {
                     // ActualWidth is 0 before layout, or when the track is collapsed, which it
@@ -479,7 +483,7 @@ namespace KineticApp
                         // For example, 5 MB of 20 MB on a 400 px track gives 100 px.
                         if (_updProgFill != null) _updProgFill.Width = Math.Max(12, totalW * pct);
 
-                        string sizeStr = string.Format("{0} / {1} MB", (downloaded / 1048576.0).ToString("0.1"), (total / 1048576.0).ToString("0.1"));
+                        string sizeStr = string.Format("{0} / {1} MB", (downloaded / 1048576.0).ToString("0.0"), (total / 1048576.0).ToString("0.0"));
                         _updStatusTxt.Text = string.Format("Status: Downloading v{0} — {1} ({2}%)", manifest.version, sizeStr, (pct * 100).ToString("0"));
                         if (_updBannerText != null) _updBannerText.Text = string.Format("Downloading v{0} — {1}% complete", manifest.version, (pct * 100).ToString("0"));
                     }
@@ -548,6 +552,10 @@ namespace KineticApp
                     _updBannerActionBtn.IsEnabled = true;
                 }
                 ShowToast("Download failed: " + ex.Message);
+            }
+            finally
+            {
+                _isUpdateDownloading = false;
             }
         }
 

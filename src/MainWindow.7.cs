@@ -115,7 +115,11 @@ namespace KineticApp
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                if (_updStatusTxt != null) _updStatusTxt.Text = "Status: Update check failed — " + ex.Message;
+                if (userInitiated) ShowToast("Update check failed: " + ex.Message, 3.5);
+            }
             finally
             {
                 _isUpdateBusy = false;

@@ -237,6 +237,7 @@ namespace KineticApp
                     // showing the success step.
                     if (!string.IsNullOrWhiteSpace(error))
                     {
+                        ShowToast($"{item.Name} was not installed: {error}", 3.2);
                         await Task.Delay(300);
                         // The loader is hidden between items only when more items remain; the
                         // finally block hides it in every case.
@@ -263,9 +264,9 @@ namespace KineticApp
                 }
             }
 
-            // Status is re-read once the whole batch is done; the card grid itself is not rebuilt
-            // here.
-            _apps.RefreshStatus();
+            // Status is re-read and the card grid rebuilt once the whole batch is done, so
+            // installed apps no longer show Available.
+            RefreshAppsList();
             UpdateInstallSelectedButtonLabel();
         }
 
@@ -282,7 +283,7 @@ namespace KineticApp
                     applied = GpuDriverEngine.ApplyOfficialAppDriverSettings(item.WingetId);
                 else applied = GpuDriverEngine.ApplyOfficialAppDriverSettings(item.Id);
             }
-            catch { }
+            catch (Exception ex) { ShowToast($"{item.Name} optimisation failed: {ex.Message}", 3.2); }
 
             HideModalLoader();
             await Task.Delay(200);
@@ -310,7 +311,7 @@ namespace KineticApp
             {
                 (appsOptimized, regKeysApplied) = GpuDriverEngine.ApplyAllInstalledAppsDriverSettings();
             }
-            catch { }
+            catch (Exception ex) { ShowToast("Optimising installed apps failed: " + ex.Message, 3.2); }
 
             HideModalLoader();
             await Task.Delay(200);

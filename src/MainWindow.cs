@@ -80,6 +80,8 @@ namespace KineticApp
         private ReleaseManifest  _pendingUpdateManifest;
         private string           _verifiedUpdateZipPath = "";
         private bool             _isUpdateBusy;
+        // Set while DownloadAndPrepareUpdateAsync downloads, so no second download starts.
+        private bool             _isUpdateDownloading;
         private Border           _updBanner;
         private TextBlock        _updBannerText;
         private KineticActionBtn _updBannerActionBtn;

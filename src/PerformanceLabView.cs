@@ -844,6 +844,9 @@ namespace KineticApp
             {
                 // STOP RECORDING & AUTOMATICALLY SAVE TO COMPARE HISTORY
                 _isLiveRecording = false;
+                // Record stays disabled until this run is saved, so a new start during the
+                // PresentMon shutdown wait cannot clear or replace what is being saved.
+                _liveRecBtn.IsEnabled = false;
                 _liveRecBtn.ButtonText = "● Record";
                 _liveRecStatus.Foreground = Theme.TextSilver;
                 _liveRecStatus.Text = "Saving recorded session...";
@@ -953,6 +956,7 @@ namespace KineticApp
                 // Polling stops only if neither the visible Lab nor the HUD still needs it.
                 if (!_isActive && _hudWindow == null) _pollTimer.Stop();
                 if (_hudWindow != null) UpdateHudOverlayUi(_lastSnap);
+                _liveRecBtn.IsEnabled = true;
             }
         }
 

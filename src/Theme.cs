@@ -179,7 +179,7 @@ namespace KineticApp
         /// only once the brushes exist; the extraction itself touches BackupStore.DataDir during
         /// type initialisation.
         /// </summary>
-        public static readonly FontFamily DisplayFont = LoadCustomFont("Inter", "Segoe UI");
+        public static readonly FontFamily DisplayFont = LoadCustomFont("Space Grotesk", "Segoe UI");
         public static readonly FontFamily BodyFont = LoadCustomFont("Inter", "Segoe UI");
         public static readonly FontFamily MonoFont = LoadCustomFont("JetBrains Mono", "Consolas");
 
