@@ -43,7 +43,7 @@ namespace KineticApp
         /// raised while the pages are being built therefore trigger no network call.
         /// </summary>
         private bool _isInitialized = false;
-        private CancellationTokenSource? _capCts;
+        private CancellationTokenSource _capCts;
 
         // Leaderboard UI refs
         private ComboBox _lbGameBox = null!;
@@ -356,7 +356,7 @@ namespace KineticApp
         /// </summary>
         private void SyncRenderModesForSelectedGame(ComboBox gameCb, ComboBox modeCb, ComboBox presetCb, bool triggerRefresh)
         {
-            CompeteGameDef? game = GetSelectedGame(gameCb);
+            CompeteGameDef game = GetSelectedGame(gameCb);
             if (game == null) return;
             modeCb.Items.Clear();
             foreach (string m in game.RenderModes) modeCb.Items.Add(m);
