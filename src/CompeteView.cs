@@ -820,13 +820,13 @@ HARDWARE PROFILE ({row.HardwareTier})
             AuthSession sess = _getSession();
             int seq = ++_histRefreshSeq;
 
-            var h = await CompeteApiClient.FetchMyHistoryAsync(sess);
+            var history = await CompeteApiClient.FetchMyHistoryAsync(sess);
             if (seq != _histRefreshSeq) return;
             // On failure Data is not read, because the || short-circuits before Data!.Count.
-            if (!h.Success || h.Data!.Count == 0)
-                _histHost.Children.Add(new TextBlock { Text = h.SchemaNotInitialized ? "Run 001_kinetic_compete.sql in Supabase first." : "No personal benchmark runs recorded yet.", FontSize = 12, Foreground = Theme.TextMuted });
+            if (!history.Success || history.Data!.Count == 0)
+                _histHost.Children.Add(new TextBlock { Text = history.SchemaNotInitialized ? "Run 001_kinetic_compete.sql in Supabase first." : "No personal benchmark runs recorded yet.", FontSize = 12, Foreground = Theme.TextMuted });
             else
-                foreach (var row in h.Data)
+                foreach (var row in history.Data)
                 {
                     // A zero delta adds nothing. A positive delta gets a "+" sign and the
                     // highlight color, e.g. "(+12.5 FPS)".
@@ -834,12 +834,12 @@ HARDWARE PROFILE ({row.HardwareTier})
                     _histHost.Children.Add(new Border { BorderBrush = Theme.RowDivider, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(4, 8, 4, 8), Child = new TextBlock { Text = $"{row.GameSlug.ToUpperInvariant()} ({row.Resolution} {row.RenderingMode})  •  {row.AvgFps:0.0} FPS | 1% Low {row.Low1Fps:0.0} | {row.ConsistencyScore:0.0}%{deltaStr}", FontFamily = Theme.MonoFont, FontSize = 11.5, Foreground = row.DeltaAvgFps > 0 ? Theme.KineticMint : Theme.TextSilver } });
                 }
 
-            var a = await CompeteApiClient.FetchMyAchievementsAsync(sess);
+            var achievements = await CompeteApiClient.FetchMyAchievementsAsync(sess);
             if (seq != _histRefreshSeq) return;
-            if (!a.Success || a.Data!.Count == 0)
+            if (!achievements.Success || achievements.Data!.Count == 0)
                 _achHost.Children.Add(new TextBlock { Text = "Complete verified benchmarks to unlock badges (KINETIC Verified, Frame-Pacing Master, Latency Tuner).", FontSize = 12, Foreground = Theme.TextMuted, TextWrapping = TextWrapping.Wrap });
             else
-                foreach (var badge in a.Data)
+                foreach (var badge in achievements.Data)
                 {
                     StackPanel bs = new StackPanel();
                     bs.Children.Add(new TextBlock { Text = badge.BadgeTitle, FontSize = 13, FontWeight = FontWeights.Bold, Foreground = Theme.KineticCyan });
