@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics; // Added for ProcessStartInfo and Process
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -252,7 +252,7 @@ namespace KineticApp
                 BuildLiveMonitorSub(),
                 BuildFpsBenchmarkSub(),
                 BuildBeforeAfterSub(),
-                _competeView ?? (UIElement)new Grid(),
+                _competeView ?? new Grid(),
                 BuildLatencyLabSub(),
                 BuildNetworkLabSub()
             };
