@@ -19,7 +19,7 @@ namespace KineticApp
     {
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(
-            IntPtr hwnd, int attr, ref int val, int sz);
+            IntPtr hwnd, int attribute, ref int value, int size);
 
         private const bool SafePreviewMode = true;
 
@@ -295,12 +295,12 @@ namespace KineticApp
             try
             {
                 var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-                int sysbd = 1;   // DWMWA_USE_IMMERSIVE_DARK_MODE = on
-                DwmSetWindowAttribute(handle, 20, ref sysbd, 4);
-                int useImmersive = 2; // DWMWA_WINDOW_CORNER_PREFERENCE = ROUND
-                DwmSetWindowAttribute(handle, 33, ref useImmersive, 4);
-                int borderBlack = 0x002E2E26; // BGR: dark border band
-                DwmSetWindowAttribute(handle, 34, ref borderBlack, 4);
+                int darkMode = 1;   // DWMWA_USE_IMMERSIVE_DARK_MODE = on
+                DwmSetWindowAttribute(handle, 20, ref darkMode, 4);
+                int cornerPreference = 2; // DWMWA_WINDOW_CORNER_PREFERENCE = ROUND
+                DwmSetWindowAttribute(handle, 33, ref cornerPreference, 4);
+                int borderColor = 0x002E2E26; // BGR: dark border band
+                DwmSetWindowAttribute(handle, 34, ref borderColor, 4);
             }
             catch
             {
@@ -331,10 +331,10 @@ namespace KineticApp
             // ----- App icon -----
             try
             {
-                var icoBmp2 = LoadAppIcon("kinetic_logo");
-                if (icoBmp2 != null)
+                var logoIcon = LoadAppIcon("kinetic_logo");
+                if (logoIcon != null)
                 {
-                    Icon = icoBmp2;
+                    Icon = logoIcon;
                 }
                 else
                 {
