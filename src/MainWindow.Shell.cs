@@ -166,8 +166,8 @@ namespace KineticApp
             };
             btn.MouseEnter += (s, e) =>
             {
-                btn.Background = isClose ? (Brush)Theme.KineticCrimson : Theme.PanelHover;
-                icon.Fill = isClose ? Brushes.White : (Brush)Theme.TextPure;
+                btn.Background = isClose ? Theme.KineticCrimson : Theme.PanelHover;
+                icon.Fill = isClose ? Brushes.White : Theme.TextPure;
             };
             btn.MouseLeave += (s, e) =>
             {
