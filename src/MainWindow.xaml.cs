@@ -44,11 +44,11 @@ namespace KineticApp
                 Margin = new Thickness(0, 0, 12, 0)
             };
             chrome.Children.Add(CreateChromeBtn(
-                "M 4,11.5 H 20 V 13 H 4 Z",
+                Theme.IconMin,
                 10, false,
                 () => WindowState = WindowState.Minimized));
             chrome.Children.Add(CreateChromeBtn(
-                "M 18.3,5.71 L 12,12 L 18.3,18.29 L 16.88,19.71 L 10.59,13.41 L 4.3,19.71 L 2.88,18.29 L 9.17,12 L 2.88,5.71 L 4.3,4.29 L 10.59,10.59 L 16.88,4.29 Z",
+                Theme.IconClose,
                 10, true,
                 () => Close()));
             dragBar.Children.Add(chrome);
@@ -381,7 +381,7 @@ namespace KineticApp
                 _accountPill.Visibility = Visibility.Collapsed;
             }
             ApplyAvatarBitmap(null);
-            if (_currentPage == 6)
+            if (_currentPage == ProfilePageIndex)
             {
                 SwitchPage(0, false);
             }
