@@ -496,8 +496,8 @@ namespace KineticApp
         private void UpdateInstallSelectedButtonLabel()
         {
             if (_appsInstallSelBtn == null) return;
-            int n = _apps.Items.Count(i => i.IsSelected);
-            _appsInstallSelBtn.ButtonText = n > 0 ? "Install Selected (" + n + ")" : "Install Selected";
+            int selectedCount = _apps.Items.Count(i => i.IsSelected);
+            _appsInstallSelBtn.ButtonText = selectedCount > 0 ? "Install Selected (" + selectedCount + ")" : "Install Selected";
         }
 
         /// <summary>

@@ -133,9 +133,9 @@ namespace KineticApp
                     e.Handled = true;
                     if (!SafePreviewMode)
                     {
-                        int n = _compat.EnableAndFix(captured, _hw.IsAdmin);
+                        int restored = _compat.EnableAndFix(captured, _hw.IsAdmin);
                         RefreshCompatibilityList();
-                        ShowToast(captured.Title + ": " + n + " service(s) restored" + (_hw.IsAdmin ? "" : " — run KINETIC as administrator to fix"), 4.5);
+                        ShowToast(captured.Title + ": " + restored + " service(s) restored" + (_hw.IsAdmin ? "" : " — run KINETIC as administrator to fix"), 4.5);
                     }
                     else if (captured.Id == "updates")
                         ShowToast("Preview Mode — Windows Updates (Manual) & MS Store toggled (restart required in live mode)", 4.5);
@@ -179,12 +179,12 @@ namespace KineticApp
             ribbonGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var left = new StackPanel();
-            var bigFlex = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom };
+            var sizeRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom };
             _cleanBigBytes = new TextBlock { Text = "Scanning...", FontFamily = Theme.DisplayFont, FontSize = 28, FontWeight = FontWeights.Bold, Foreground = Theme.TextPure };
             _cleanSubText = new TextBlock { Text = "Reclaimable temporary files and caches", FontSize = 13, Foreground = Theme.TextSilver, Margin = new Thickness(14, 0, 0, 5) };
-            bigFlex.Children.Add(_cleanBigBytes);
-            bigFlex.Children.Add(_cleanSubText);
-            left.Children.Add(bigFlex);
+            sizeRow.Children.Add(_cleanBigBytes);
+            sizeRow.Children.Add(_cleanSubText);
+            left.Children.Add(sizeRow);
 
             _cleanBar = new PowerCellBar(18, 7) { MaxWidth = 440, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
             left.Children.Add(_cleanBar);
@@ -251,8 +251,8 @@ namespace KineticApp
             Grid.SetColumn(typeLbl, 1); headerGrid.Children.Add(typeLbl);
             var sizeLbl = new TextBlock { Text = "SIZE", FontSize = 11, FontWeight = FontWeights.Bold, Foreground = Theme.TextMuted, HorizontalAlignment = HorizontalAlignment.Right };
             Grid.SetColumn(sizeLbl, 2); headerGrid.Children.Add(sizeLbl);
-            var actionLbl = new TextBlock { Text = "INCLUDE", FontSize = 11, FontWeight = FontWeights.Bold, Foreground = Theme.TextMuted, HorizontalAlignment = HorizontalAlignment.Right };
-            Grid.SetColumn(actionLbl, 3); headerGrid.Children.Add(actionLbl);
+            var includeLbl = new TextBlock { Text = "INCLUDE", FontSize = 11, FontWeight = FontWeights.Bold, Foreground = Theme.TextMuted, HorizontalAlignment = HorizontalAlignment.Right };
+            Grid.SetColumn(includeLbl, 3); headerGrid.Children.Add(includeLbl);
             headerRow.Child = headerGrid;
             listGrid.Children.Add(headerRow);
 
