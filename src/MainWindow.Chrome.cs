@@ -37,7 +37,7 @@ namespace KineticApp
             // The size is set from the primary screen and the window is also maximised, so it
             // covers that screen even before maximising takes effect. AllowsTransparency is false,
             // so the overlay fades against this opaque background, never against the desktop.
-            Window w=new Window{WindowStyle=WindowStyle.None,ResizeMode=ResizeMode.NoResize,ShowInTaskbar=false,Topmost=true,AllowsTransparency=false,Background=new SolidColorBrush(Color.FromRgb(5,4,11)),Left=0,Top=0,Width=SystemParameters.PrimaryScreenWidth,Height=SystemParameters.PrimaryScreenHeight,WindowState=WindowState.Maximized};
+            Window window=new Window{WindowStyle=WindowStyle.None,ResizeMode=ResizeMode.NoResize,ShowInTaskbar=false,Topmost=true,AllowsTransparency=false,Background=new SolidColorBrush(Color.FromRgb(5,4,11)),Left=0,Top=0,Width=SystemParameters.PrimaryScreenWidth,Height=SystemParameters.PrimaryScreenHeight,WindowState=WindowState.Maximized};
 
             Grid overlay=new Grid{Background=new SolidColorBrush(Color.FromRgb(5,4,11)),Opacity=0,ClipToBounds=true};
             // The overlay and scale are kept in fields so the show and hide animations can reach
@@ -48,39 +48,39 @@ namespace KineticApp
             Canvas orbs=new Canvas{IsHitTestVisible=false,ClipToBounds=true};
             // The drift area is never smaller than 1280×720, so the orbs still travel across a
             // reasonable area on small screens.
-            double aw=Math.Max(1280,SystemParameters.PrimaryScreenWidth),ah=Math.Max(720,SystemParameters.PrimaryScreenHeight);
-            AddDriftingAuroraOrb(orbs,920,Color.FromArgb(145,168,85,247),-180,-140,aw*.35,ah*.25,9.5);
-            AddDriftingAuroraOrb(orbs,840,Color.FromArgb(120,232,121,249),aw*.55,ah*.3,aw*.25,-80,11.5);
-            AddDriftingAuroraOrb(orbs,780,Color.FromArgb(100,56,189,248),aw*.15,ah*.45,aw*.6,ah*.15,13);
+            double areaWidth=Math.Max(1280,SystemParameters.PrimaryScreenWidth),areaHeight=Math.Max(720,SystemParameters.PrimaryScreenHeight);
+            AddDriftingAuroraOrb(orbs,920,Color.FromArgb(145,168,85,247),-180,-140,areaWidth*.35,areaHeight*.25,9.5);
+            AddDriftingAuroraOrb(orbs,840,Color.FromArgb(120,232,121,249),areaWidth*.55,areaHeight*.3,areaWidth*.25,-80,11.5);
+            AddDriftingAuroraOrb(orbs,780,Color.FromArgb(100,56,189,248),areaWidth*.15,areaHeight*.45,areaWidth*.6,areaHeight*.15,13);
             AddAmbientLightMotes(orbs);
             overlay.Children.Add(orbs);
 
-            Grid v=new Grid{Margin=new Thickness(60,50,60,56)};
-            v.RowDefinitions.Add(new RowDefinition{Height=new GridLength(1,GridUnitType.Star)});
-            v.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
+            Grid layout=new Grid{Margin=new Thickness(60,50,60,56)};
+            layout.RowDefinitions.Add(new RowDefinition{Height=new GridLength(1,GridUnitType.Star)});
+            layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
 
             Grid ringWrap=new Grid{Width=400,Height=400,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center};
 
             // The aura and ring elements are drawn in the order they are added, back to front. The
             // progress arc and core circle go last so they sit on top.
             _optFsAura=new Ellipse{Width=380,Height=380,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,IsHitTestVisible=false};
-            RadialGradientBrush au=new RadialGradientBrush();au.GradientStops.Add(new GradientStop(Color.FromArgb(155,232,121,249),0));au.GradientStops.Add(new GradientStop(Color.FromArgb(100,139,92,246),.45));au.GradientStops.Add(new GradientStop(Color.FromArgb(0,5,4,11),1));_optFsAura.Fill=au;
+            RadialGradientBrush auraBrush=new RadialGradientBrush();auraBrush.GradientStops.Add(new GradientStop(Color.FromArgb(155,232,121,249),0));auraBrush.GradientStops.Add(new GradientStop(Color.FromArgb(100,139,92,246),.45));auraBrush.GradientStops.Add(new GradientStop(Color.FromArgb(0,5,4,11),1));_optFsAura.Fill=auraBrush;
             _optFsAura.BeginAnimation(OpacityProperty,new DoubleAnimation(.55,1,TimeSpan.FromSeconds(1.6)){AutoReverse=true,RepeatBehavior=RepeatBehavior.Forever,EasingFunction=new SineEase{EasingMode=EasingMode.EaseInOut}});
             ringWrap.Children.Add(_optFsAura);
 
             _optFsWaves=new Ellipse[3];_optFsWaveScales=new ScaleTransform[3];
-            Color[] wc=new[]{Color.FromRgb(232,121,249),Color.FromRgb(168,85,247),Color.FromRgb(56,189,248)};
+            Color[] waveColors=new[]{Color.FromRgb(232,121,249),Color.FromRgb(168,85,247),Color.FromRgb(56,189,248)};
             for(int i=0;i<3;i++)
             {
                 _optFsWaveScales[i]=new ScaleTransform(1,1);
                 // The stroke gets thinner for each ring: 2.2, 1.95 and 1.7.
-                _optFsWaves[i]=new Ellipse{Width=216,Height=216,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,RenderTransformOrigin=new Point(.5,.5),RenderTransform=_optFsWaveScales[i],Stroke=new SolidColorBrush(wc[i]),StrokeThickness=2.2-i*.25,Opacity=0,IsHitTestVisible=false};
+                _optFsWaves[i]=new Ellipse{Width=216,Height=216,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,RenderTransformOrigin=new Point(.5,.5),RenderTransform=_optFsWaveScales[i],Stroke=new SolidColorBrush(waveColors[i]),StrokeThickness=2.2-i*.25,Opacity=0,IsHitTestVisible=false};
                 ringWrap.Children.Add(_optFsWaves[i]);
             }
 
-            LinearGradientBrush rb=new LinearGradientBrush{StartPoint=new Point(0,0),EndPoint=new Point(1,1)};rb.GradientStops.Add(new GradientStop(Color.FromRgb(168,85,247),0));rb.GradientStops.Add(new GradientStop(Color.FromRgb(232,121,249),.5));rb.GradientStops.Add(new GradientStop(Color.FromRgb(56,189,248),1));
+            LinearGradientBrush ringBrush=new LinearGradientBrush{StartPoint=new Point(0,0),EndPoint=new Point(1,1)};ringBrush.GradientStops.Add(new GradientStop(Color.FromRgb(168,85,247),0));ringBrush.GradientStops.Add(new GradientStop(Color.FromRgb(232,121,249),.5));ringBrush.GradientStops.Add(new GradientStop(Color.FromRgb(56,189,248),1));
             _optFsRot1=new RotateTransform(0);
-            ringWrap.Children.Add(new Path{Width=400,Height=400,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,RenderTransformOrigin=new Point(.5,.5),RenderTransform=_optFsRot1,Stroke=rb,StrokeThickness=2.8,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,Opacity=.94,Data=BuildArcGeometry(200,200,176,0,88,120,205,245,330),IsHitTestVisible=false});
+            ringWrap.Children.Add(new Path{Width=400,Height=400,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,RenderTransformOrigin=new Point(.5,.5),RenderTransform=_optFsRot1,Stroke=ringBrush,StrokeThickness=2.8,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,Opacity=.94,Data=BuildArcGeometry(200,200,176,0,88,120,205,245,330),IsHitTestVisible=false});
 
             _optFsRot2=new RotateTransform(0);
             ringWrap.Children.Add(new Path{Width=400,Height=400,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,RenderTransformOrigin=new Point(.5,.5),RenderTransform=_optFsRot2,Stroke=new LinearGradientBrush(Color.FromRgb(232,121,249),Color.FromRgb(99,102,241),135),StrokeThickness=2.2,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,Opacity=.8,Data=BuildArcGeometry(200,200,156,25,130,205,310),IsHitTestVisible=false});
@@ -90,7 +90,7 @@ namespace KineticApp
             ringWrap.Children.Add(new Ellipse{Width=240,Height=240,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,Stroke=new SolidColorBrush(Color.FromArgb(95,168,85,247)),StrokeThickness=7,IsHitTestVisible=false});
             // No geometry yet. UpdateFsProgressArc fills it in with radius 120 to sit on the
             // 240-wide track ellipse.
-            _optFsProgressArc=new Path{Width=400,Height=400,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,Stroke=rb,StrokeThickness=7,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,IsHitTestVisible=false};
+            _optFsProgressArc=new Path{Width=400,Height=400,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,Stroke=ringBrush,StrokeThickness=7,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,IsHitTestVisible=false};
             ringWrap.Children.Add(_optFsProgressArc);
 
             _optFsCoreCircle=new Border{Width=212,Height=212,CornerRadius=new CornerRadius(106),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,Background=new RadialGradientBrush(Color.FromRgb(34,18,56),Color.FromRgb(10,8,19)),BorderBrush=new SolidColorBrush(Color.FromRgb(192,132,252)),BorderThickness=new Thickness(1.8)};
@@ -99,18 +99,18 @@ namespace KineticApp
             _optFsSubLabel=new TextBlock{Text="OPTIMISING",FontFamily=Theme.MonoFont,FontSize=11.5,FontWeight=FontWeights.Bold,Foreground=new SolidColorBrush(Color.FromRgb(232,121,249)),HorizontalAlignment=HorizontalAlignment.Center,Margin=new Thickness(0,4,0,0)};
             txtPanel.Children.Add(_optFsPctHero);txtPanel.Children.Add(_optFsSubLabel);_optFsCoreCircle.Child=txtPanel;
             ringWrap.Children.Add(_optFsCoreCircle);
-            Grid.SetRow(ringWrap,0);v.Children.Add(ringWrap);
+            Grid.SetRow(ringWrap,0);layout.Children.Add(ringWrap);
 
-            StackPanel txt=new StackPanel{Width=640,HorizontalAlignment=HorizontalAlignment.Center};
+            StackPanel statusPanel=new StackPanel{Width=640,HorizontalAlignment=HorizontalAlignment.Center};
             _optFsStatusText=new TextBlock{Text="Creating safety snapshot & scanning system...",FontFamily=Theme.BodyFont,FontSize=15,FontWeight=FontWeights.Medium,Foreground=Theme.TextPure,HorizontalAlignment=HorizontalAlignment.Center,TextAlignment=TextAlignment.Center,Margin=new Thickness(0,0,0,14)};
-            txt.Children.Add(_optFsStatusText);
+            statusPanel.Children.Add(_optFsStatusText);
             // ClipToBounds keeps the fill's corners inside the track.
             _optFsBarTrack=new Border{Height=6,CornerRadius=new CornerRadius(3),Background=new SolidColorBrush(Color.FromArgb(140,22,16,36)),BorderBrush=new SolidColorBrush(Color.FromArgb(90,168,85,247)),BorderThickness=new Thickness(1),ClipToBounds=true};
             // The width starts at 0 and is left-aligned, so the bar grows by width from the left
             // edge.
-            _optFsBarFill=new Border{Height=6,Width=0,CornerRadius=new CornerRadius(3),HorizontalAlignment=HorizontalAlignment.Left,Background=rb};
-            _optFsBarTrack.Child=_optFsBarFill;txt.Children.Add(_optFsBarTrack);Grid.SetRow(txt,1);v.Children.Add(txt);
-            overlay.Children.Add(v);w.Content=overlay;return w;
+            _optFsBarFill=new Border{Height=6,Width=0,CornerRadius=new CornerRadius(3),HorizontalAlignment=HorizontalAlignment.Left,Background=ringBrush};
+            _optFsBarTrack.Child=_optFsBarFill;statusPanel.Children.Add(_optFsBarTrack);Grid.SetRow(statusPanel,1);layout.Children.Add(statusPanel);
+            overlay.Children.Add(layout);window.Content=overlay;return window;
         }
 
         private void ShowFullScreenOptimiseOverlay()
@@ -132,12 +132,12 @@ namespace KineticApp
             _optFsTopTimer.Tick+=(s,e)=>KeepFullScreenOptimiseOnTop();
             _optFsTopTimer.Start();
 
-            QuinticEase t=new QuinticEase{EasingMode=EasingMode.EaseOut};
-            DoubleAnimation ia=new DoubleAnimation(0,1,TimeSpan.FromMilliseconds(320)){EasingFunction=t};
-            DoubleAnimation sx=new DoubleAnimation(.95,1,TimeSpan.FromMilliseconds(360)){EasingFunction=t};
-            DoubleAnimation sy=new DoubleAnimation(.95,1,TimeSpan.FromMilliseconds(360)){EasingFunction=t};
-            Timeline.SetDesiredFrameRate(ia,120);Timeline.SetDesiredFrameRate(sx,120);Timeline.SetDesiredFrameRate(sy,120);
-            _optFsOverlay.BeginAnimation(OpacityProperty,ia);
+            QuinticEase easeOut=new QuinticEase{EasingMode=EasingMode.EaseOut};
+            DoubleAnimation fadeIn=new DoubleAnimation(0,1,TimeSpan.FromMilliseconds(320)){EasingFunction=easeOut};
+            DoubleAnimation sx=new DoubleAnimation(.95,1,TimeSpan.FromMilliseconds(360)){EasingFunction=easeOut};
+            DoubleAnimation sy=new DoubleAnimation(.95,1,TimeSpan.FromMilliseconds(360)){EasingFunction=easeOut};
+            Timeline.SetDesiredFrameRate(fadeIn,120);Timeline.SetDesiredFrameRate(sx,120);Timeline.SetDesiredFrameRate(sy,120);
+            _optFsOverlay.BeginAnimation(OpacityProperty,fadeIn);
             _optFsScale.BeginAnimation(ScaleTransform.ScaleXProperty,sx);
             _optFsScale.BeginAnimation(ScaleTransform.ScaleYProperty,sy);
 
@@ -189,10 +189,10 @@ namespace KineticApp
             var win=_optFsWindow;
             if(win==null)return;
             _optFsWindow=null;
-            QuinticEase t=new QuinticEase{EasingMode=EasingMode.EaseOut};
+            QuinticEase easeOut=new QuinticEase{EasingMode=EasingMode.EaseOut};
             // The fade starts from the current opacity, so hiding in the middle of the fade-in
             // doesn't jump to full opacity.
-            DoubleAnimation anim=new DoubleAnimation(_optFsOverlay.Opacity,0,TimeSpan.FromMilliseconds(360)){EasingFunction=t};
+            DoubleAnimation anim=new DoubleAnimation(_optFsOverlay.Opacity,0,TimeSpan.FromMilliseconds(360)){EasingFunction=easeOut};
             Timeline.SetDesiredFrameRate(anim,120);
             // The window is closed only after the fade finishes. Focus then goes back to the main
             // window.
