@@ -22,28 +22,28 @@ namespace KineticApp
 
             for (int i = 0; i < _navItems.Count; i++)
             {
-                bool a = i == idx;
-                _navLabels[i].Foreground = a ? Theme.TextPure : Theme.TextMuted;
-                _navLabels[i].FontWeight = a ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Medium;
-                Theme.SetStrokeIconBrush(_navIcons[i], a ? Theme.VibBright : Theme.TextMuted);
-                _navLasers[i].Background = a ? (System.Windows.Media.Brush)Theme.VibGlowFill : System.Windows.Media.Brushes.Transparent;
-                _navLasers[i].BorderBrush = a ? (System.Windows.Media.Brush)Theme.VibViolet : System.Windows.Media.Brushes.Transparent;
+                bool active = i == idx;
+                _navLabels[i].Foreground = active ? Theme.TextPure : Theme.TextMuted;
+                _navLabels[i].FontWeight = active ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Medium;
+                Theme.SetStrokeIconBrush(_navIcons[i], active ? Theme.VibBright : Theme.TextMuted);
+                _navLasers[i].Background = active ? Theme.VibGlowFill : System.Windows.Media.Brushes.Transparent;
+                _navLasers[i].BorderBrush = active ? Theme.VibViolet : System.Windows.Media.Brushes.Transparent;
             }
 
             if (_accountPill != null)
             {
                 // Index 6 is the account page, which has no menu entry and is marked by the pill
                 // instead.
-                bool acct = idx == 6;
-                _accountPill.Background = acct ? (System.Windows.Media.Brush)Theme.VibGlowFill : Theme.PanelDark;
-                _accountPill.BorderBrush = acct ? (System.Windows.Media.Brush)Theme.VibViolet : Theme.BorderDim;
+                bool acct = idx == ProfilePageIndex;
+                _accountPill.Background = acct ? Theme.VibGlowFill : Theme.PanelDark;
+                _accountPill.BorderBrush = acct ? Theme.VibViolet : Theme.BorderDim;
                 if (_accountPillText != null)
                     _accountPillText.Foreground = acct ? Theme.TextPure : Theme.TextSilver;
             }
 
             System.Windows.UIElement next = EnsurePageBuilt(idx);
             if (_perfLabView != null)
-                _perfLabView.SetActive(idx == 3);
+                _perfLabView.SetActive(idx == LabPageIndex);
 
             // prev is only kept when it will be animated out; with animate false or the same index
             // it is null and the instant path is taken.
