@@ -36,11 +36,11 @@ namespace KineticApp
                     {
                         try
                         {
-                            using (var p = new Ping())
+                            using (var ping = new Ping())
                             {
-                                var r = p.Send(target, 1200);
-                                if (r != null && r.Status == IPStatus.Success)
-                                    return r.RoundtripTime;
+                                var reply = ping.Send(target, 1200);
+                                if (reply != null && reply.Status == IPStatus.Success)
+                                    return reply.RoundtripTime;
                             }
                         }
                         catch { }
@@ -150,11 +150,11 @@ namespace KineticApp
                 _appsBarFill.Background = Theme.KineticMint;
 
                 // Deselect the processed items in the UI
-                foreach (var i in batch)
+                foreach (var item in batch)
                 {
                     // The selection flag is cleared before RefreshAppsList so the rebuilt list
                     // shows the items unselected.
-                    i.IsSelected = false;
+                    item.IsSelected = false;
                 }
                 
                 RefreshAppsList();
