@@ -24,12 +24,12 @@ namespace KineticApp
             // The first call builds the audit; every later call reuses the cached value, which
             // StartAutoOptimiseAsync replaces after a run.
             if (_optAudit == null) _optAudit = OptimisationLedger.Evaluate(null, true);
-            var a = _optAudit;
+            var audit = _optAudit;
 
             // Home delta banner
             if (_homeOptDeltaBanner != null)
             {
-                if (a.State == OptimisationHealthState.NewTweaksAvailable)
+                if (audit.State == OptimisationHealthState.NewTweaksAvailable)
                 {
                     _homeOptDeltaBanner.Visibility = Visibility.Visible;
                     _homeOptDeltaBanner.BorderBrush = Theme.KineticCyan;
@@ -42,7 +42,7 @@ namespace KineticApp
                     _homeOptDeltaBtn.ButtonText = "Apply Updates";
                     if (_homeHeroOptBtn != null) _homeHeroOptBtn.ButtonText = "Update Optimisations";
                 }
-                else if (a.State == OptimisationHealthState.WindowsDriftDetected)
+                else if (audit.State == OptimisationHealthState.WindowsDriftDetected)
                 {
                     _homeOptDeltaBanner.Visibility = Visibility.Visible;
                     _homeOptDeltaBanner.BorderBrush = Theme.KineticAmber;
@@ -59,7 +59,7 @@ namespace KineticApp
                     // changes the hero button to the "done" label.
                     _homeOptDeltaBanner.Visibility = Visibility.Collapsed;
                     if (_homeHeroOptBtn != null)
-                        _homeHeroOptBtn.ButtonText = a.State == OptimisationHealthState.UpToDate ? "Optimised ✓" : "Optimise PC";
+                        _homeHeroOptBtn.ButtonText = audit.State == OptimisationHealthState.UpToDate ? "Optimised ✓" : "Optimise PC";
                 }
             }
 
@@ -68,7 +68,7 @@ namespace KineticApp
             {
                 // This block is skipped while a run is in progress, because the progress callback
                 // writes to these same text fields and would be overwritten.
-                if (a.State == OptimisationHealthState.NewTweaksAvailable)
+                if (audit.State == OptimisationHealthState.NewTweaksAvailable)
                 {
                     _optDeltaCard.Visibility = Visibility.Visible;
                     _optDeltaCard.BorderBrush = Theme.KineticCyan;
@@ -82,7 +82,7 @@ namespace KineticApp
                     if (_optButtonSubText != null) { _optButtonSubText.Text = "New improvements ready"; _optButtonSubText.Foreground = Theme.KineticCyan; }
                     if (_optStatusText != null) _optStatusText.Text = "Your PC is already optimised — click to apply the latest improvements.";
                 }
-                else if (a.State == OptimisationHealthState.WindowsDriftDetected)
+                else if (audit.State == OptimisationHealthState.WindowsDriftDetected)
                 {
                     _optDeltaCard.Visibility = Visibility.Visible;
                     _optDeltaCard.BorderBrush = Theme.KineticAmber;
@@ -95,7 +95,7 @@ namespace KineticApp
                     if (_optButtonMainText != null) _optButtonMainText.Text = "Restore";
                     if (_optButtonSubText != null) { _optButtonSubText.Text = "Refresh profile"; _optButtonSubText.Foreground = Theme.KineticAmber; }
                 }
-                else if (a.State == OptimisationHealthState.UpToDate)
+                else if (audit.State == OptimisationHealthState.UpToDate)
                 {
                     _optDeltaCard.Visibility = Visibility.Visible;
                     _optDeltaCard.BorderBrush = Theme.KineticMint;
@@ -103,7 +103,7 @@ namespace KineticApp
                     _optDeltaTitle.Text = "System Fully Optimised  •  Up to Date";
                     // If LastOptimisedUtc is missing or unparsable, a generic phrase is shown
                     // instead of a date.
-                    string lastStr = DateTime.TryParse(a.LastOptimisedUtc, out var dt) ? dt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : "Previously applied";
+                    string lastStr = DateTime.TryParse(audit.LastOptimisedUtc, out var dt) ? dt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : "Previously applied";
                     _optDeltaListText.Text = "Last optimised: " + lastStr + "  •  You'll be notified automatically whenever new KINETIC improvements arrive.";
                     _optApplyNewBtn.Visibility = Visibility.Collapsed;
                     _optFullRerunBtn.Visibility = Visibility.Visible;
@@ -300,11 +300,11 @@ namespace KineticApp
         {
             // Uses the same convention as the progress arc: 0° is at the top and arcs run
             // clockwise.
-            double s = (degStart - 90) * Math.PI / 180.0;
-            double e = (degEnd - 90) * Math.PI / 180.0;
-            var fig = new PathFigure { StartPoint = new Point(cx + r * Math.Cos(s), cy + r * Math.Sin(s)) };
+            double startRad = (degStart - 90) * Math.PI / 180.0;
+            double endRad = (degEnd - 90) * Math.PI / 180.0;
+            var fig = new PathFigure { StartPoint = new Point(cx + r * Math.Cos(startRad), cy + r * Math.Sin(startRad)) };
             fig.Segments.Add(new ArcSegment(
-                new Point(cx + r * Math.Cos(e), cy + r * Math.Sin(e)),
+                new Point(cx + r * Math.Cos(endRad), cy + r * Math.Sin(endRad)),
                 new Size(r, r), 0, (degEnd - degStart) > 180, SweepDirection.Clockwise, true));
             g.Figures.Add(fig);
         }
@@ -342,9 +342,9 @@ namespace KineticApp
                 var apply = _compat.Modules.Where(m => !m.IsEnabledLive).ToList();
                 if (apply.Count == 0) { ShowToast("All 12 Windows features are already active", 2.8); return; }
                 if (SafePreviewMode) { ShowToast("Preview Mode — simulated fixing " + apply.Count + " disabled feature group(s) (PC untouched)", 4.0); return; }
-                int n = apply.Sum(m => _compat.EnableAndFix(m, _hw.IsAdmin));
+                int restoredServices = apply.Sum(m => _compat.EnableAndFix(m, _hw.IsAdmin));
                 RefreshCompatibilityList();
-                ShowToast("Fixed " + apply.Count + " feature group(s) — " + n + " service(s) restored", 4.0);
+                ShowToast("Fixed " + apply.Count + " feature group(s) — " + restoredServices + " service(s) restored", 4.0);
             };
             heroRight.Children.Add(refreshBtn); heroRight.Children.Add(fixAllBtn);
             Grid.SetColumn(heroRight, 1); heroLeft.Children.Add(heroRight);
