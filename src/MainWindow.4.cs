@@ -46,7 +46,7 @@ namespace KineticApp
 
             for (int i = 0; i < _cleaner.Targets.Count; i++)
             {
-                var t = _cleaner.Targets[i];
+                var target = _cleaner.Targets[i];
                 // The last row gets no bottom divider, so the list does not end with a stray line
                 // below the final entry.
                 bool last = i == _cleaner.Targets.Count - 1;
@@ -76,7 +76,7 @@ namespace KineticApp
                 {
                     Width = 6,
                     Height = 6,
-                    Fill = t.IsSelected ? Theme.PlasmaMagenta : Theme.BorderDim,
+                    Fill = target.IsSelected ? Theme.PlasmaMagenta : Theme.BorderDim,
                     VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Left
                 };
@@ -89,14 +89,14 @@ namespace KineticApp
                 };
                 nameStack.Children.Add(new TextBlock
                 {
-                    Text = t.Name,
+                    Text = target.Name,
                     FontSize = 14,
                     FontWeight = FontWeights.SemiBold,
                     Foreground = Theme.TextPure
                 });
                 nameStack.Children.Add(new TextBlock
                 {
-                    Text = t.Description,
+                    Text = target.Description,
                     FontSize = 12,
                     Foreground = Theme.TextMuted,
                     TextTrimming = TextTrimming.CharacterEllipsis,
@@ -108,7 +108,7 @@ namespace KineticApp
                 var badge = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 // Targets flagged as shader caches get an amber tag, and every other target gets
                 // the mint "Safe" tag.
-                if (t.IsShaderWarning)
+                if (target.IsShaderWarning)
                 {
                     badge.Children.Add(Theme.MakeTag("Shader Cache", Theme.KineticAmber, Theme.AmberGlowFill, Theme.KineticAmber));
                 }
@@ -122,15 +122,15 @@ namespace KineticApp
                 var sizeStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
                 sizeStack.Children.Add(new TextBlock
                 {
-                    Text = CleanerEngine.FormatBytes(t.BytesFound),
+                    Text = CleanerEngine.FormatBytes(target.BytesFound),
                     FontSize = 14,
                     FontWeight = FontWeights.Bold,
-                    Foreground = t.BytesFound > 0 ? Theme.TextPure : Theme.TextMuted,
+                    Foreground = target.BytesFound > 0 ? Theme.TextPure : Theme.TextMuted,
                     HorizontalAlignment = HorizontalAlignment.Right
                 });
                 sizeStack.Children.Add(new TextBlock
                 {
-                    Text = t.FilesFound.ToString("N0") + " files",
+                    Text = target.FilesFound.ToString("N0") + " files",
                     FontSize = 11.5,
                     Foreground = Theme.TextMuted,
                     HorizontalAlignment = HorizontalAlignment.Right
@@ -138,13 +138,13 @@ namespace KineticApp
                 Grid.SetColumn(sizeStack, 3);
                 grid.Children.Add(sizeStack);
 
-                var sw = new KineticSwitch(t.IsSelected)
+                var sw = new KineticSwitch(target.IsSelected)
                 {
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
-                sw.Toggled += val =>
+                sw.Toggled += isOn =>
                 {
-                    t.IsSelected = val;
+                    target.IsSelected = isOn;
                     // Every toggle rebuilds the whole list rather than patching one row. That is
                     // how the selected total, the progress bar and this row's dot colour stay in
                     // step with IsSelected. The handler belongs to a switch that the rebuild
@@ -344,10 +344,10 @@ namespace KineticApp
             if (_backupCountText != null) _backupCountText.Text = _backups.Count + " settings";
             if (_backupDateText != null)
             {
-                var ts = _backups.LastSavedUtc;
+                var lastSaved = _backups.LastSavedUtc;
                 // The time is stored in UTC and converted to local time only for display. When
                 // nothing has been saved, the placeholder text from BuildBackupsPage is kept.
-                _backupDateText.Text = ts.HasValue ? ts.Value.ToLocalTime().ToString("MMM dd, yyyy  HH:mm") : "No backup yet";
+                _backupDateText.Text = lastSaved.HasValue ? lastSaved.Value.ToLocalTime().ToString("MMM dd, yyyy  HH:mm") : "No backup yet";
             }
         }
     }
