@@ -36,7 +36,7 @@ namespace KineticApp
             const int gapSize = 8;
             // Each card column is followed by a fixed 8px gap column except the last, so 3 cards
             // need 5 grid columns (indices 0, 2, 4 hold cards).
-            for (double i = 0; i < cols; i++)
+            for (int i = 0; i < cols; i++)
             {
                 _appsGridHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 if (i < cols - 1) _appsGridHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(gapSize) });
@@ -627,7 +627,7 @@ namespace KineticApp
                 VerticalAlignment = VerticalAlignment.Center
             });
 
-            var actBtn = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var actionButtons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             var btnOpen = new KineticActionBtn(
                 isNvidia ? "Open NVIDIA Control Panel" : "Open Display Settings",
                 ActionStyle.Ghost, 12)
@@ -673,10 +673,10 @@ namespace KineticApp
                 _gpuModalOverlay.Children.Clear();
             };
 
-            actBtn.Children.Add(btnOpen);
-            actBtn.Children.Add(btnDone);
-            Grid.SetColumn(actBtn, 1);
-            bottomGrid.Children.Add(actBtn);
+            actionButtons.Children.Add(btnOpen);
+            actionButtons.Children.Add(btnDone);
+            Grid.SetColumn(actionButtons, 1);
+            bottomGrid.Children.Add(actionButtons);
 
             Grid.SetRow(bottomGrid, 4);
             grid.Children.Add(bottomGrid);
