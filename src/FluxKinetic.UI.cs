@@ -46,7 +46,7 @@ namespace KineticApp {
         /// </summary>
         private void ApplyLook(bool hover) {
             if (_style == ActionStyle.Primary) {
-                Background = hover ? Theme.EnergyBtnHover : (Brush)Theme.EnergyBtnGrad;
+                Background = hover ? Theme.EnergyBtnHover : Theme.EnergyBtnGrad;
                 BorderBrush = hover ? Theme.VibBright : Theme.VibViolet;
                 _txt.Foreground = Brushes.White;
             } else if (_style == ActionStyle.Danger) {
@@ -106,9 +106,9 @@ namespace KineticApp {
         }
 
         private void RefreshVisual(bool animate) {
-            Background = _checked ? Theme.VibCore : (Brush)Theme.SurfaceRecess;
-            BorderBrush = _checked ? Theme.VibViolet : (Brush)Theme.BorderLit;
-            _orb.Background = _checked ? (Brush)Brushes.White : Theme.TextMuted;
+            Background = _checked ? Theme.VibCore : Theme.SurfaceRecess;
+            BorderBrush = _checked ? Theme.VibViolet : Theme.BorderLit;
+            _orb.Background = _checked ? Brushes.White : Theme.TextMuted;
             double target = _checked ? 18 : 0;
             if (animate) {
                 var slide = new DoubleAnimation(target, TimeSpan.FromMilliseconds(130)) {
