@@ -85,8 +85,8 @@ namespace KineticApp
             {
                 // Fonts are unpacked under the app data folder so later runs can reuse the files
                 // instead of writing them again.
-                string tempBase = System.IO.Path.Combine(BackupStore.DataDir, "fonts");
-                System.IO.Directory.CreateDirectory(tempBase);
+                string fontsDir = System.IO.Path.Combine(BackupStore.DataDir, "fonts");
+                System.IO.Directory.CreateDirectory(fontsDir);
                 string[] fonts = {
                     "SpaceGrotesk-500.ttf", "SpaceGrotesk-700.ttf",
                     "Inter-400.ttf", "Inter-500.ttf", "Inter-600.ttf", "Inter-700.ttf",
@@ -95,7 +95,7 @@ namespace KineticApp
                 var asm = System.Reflection.Assembly.GetExecutingAssembly();
                 foreach (string f in fonts)
                 {
-                    string dest = System.IO.Path.Combine(tempBase, f);
+                    string dest = System.IO.Path.Combine(fontsDir, f);
                     // Only extract if missing or too small
                     bool needsExtract = !System.IO.File.Exists(dest) || new System.IO.FileInfo(dest).Length <= 10000;
                     if (!needsExtract) continue;
@@ -110,7 +110,7 @@ namespace KineticApp
                 }
                 // The directory is cached only after the loop finishes; a failure part way leaves
                 // earlier files on disk.
-                _extractedFontsDir = tempBase;
+                _extractedFontsDir = fontsDir;
             }
             catch
             {
@@ -402,7 +402,7 @@ namespace KineticApp
         {
             // Non-solid accents, such as gradients, fall back to this violet for the tinted
             // background and border; the icon still strokes with the given brush.
-            Color a = Color.FromRgb(129, 140, 248);
+            Color a = VibViolet.Color;
             SolidColorBrush sb = accent as SolidColorBrush;
             if (sb != null) a = sb.Color;
 
