@@ -253,8 +253,8 @@ namespace KineticApp
         {
             var sp = new StackPanel();
             sp.Children.Add(new TextBlock { Text = title, FontFamily = Theme.MonoFont, FontSize = 9.5, FontWeight = FontWeights.Bold, Foreground = Theme.TextMuted });
-            var valTmp = new TextBlock { Text = initialVal, FontFamily = Theme.MonoFont, FontSize = 13.5, FontWeight = FontWeights.Bold, Foreground = valBrush, Margin = new Thickness(0, 3, 0, 0) };
-            sp.Children.Add(valTmp);
+            var valueText = new TextBlock { Text = initialVal, FontFamily = Theme.MonoFont, FontSize = 13.5, FontWeight = FontWeights.Bold, Foreground = valBrush, Margin = new Thickness(0, 3, 0, 0) };
+            sp.Children.Add(valueText);
             var bdr = new Border
             {
                 Background = Theme.SurfaceRecess,
@@ -265,7 +265,7 @@ namespace KineticApp
             };
             Grid.SetColumn(bdr, col);
             host.Children.Add(bdr);
-            return valTmp;
+            return valueText;
         }
 
         /// <summary>
@@ -598,7 +598,7 @@ namespace KineticApp
             else ShowToast(error, 4.5);
         }
 
-        private void ShowMandatoryUpdateModal(ReleaseManifest m)
+        private void ShowMandatoryUpdateModal(ReleaseManifest manifest)
         {
             // The modal host is optional. Clearing its children first means repeated mandatory
             // detections show a single panel, not stacked ones.
@@ -610,9 +610,9 @@ namespace KineticApp
 
             var modalStack = new StackPanel();
             modalStack.Children.Add(new TextBlock { Text = "MANDATORY UPDATE REQUIRED", FontFamily = Theme.MonoFont, FontSize = 11, FontWeight = FontWeights.Bold, Foreground = Theme.KineticAmber, Margin = new Thickness(0, 0, 0, 6) });
-            modalStack.Children.Add(new TextBlock { Text = "KINETIC v" + m.version + " is required to continue", FontFamily = Theme.DisplayFont, FontSize = 18, FontWeight = FontWeights.Bold, Foreground = Theme.TextPure, Margin = new Thickness(0, 0, 0, 8) });
+            modalStack.Children.Add(new TextBlock { Text = "KINETIC v" + manifest.version + " is required to continue", FontFamily = Theme.DisplayFont, FontSize = 18, FontWeight = FontWeights.Bold, Foreground = Theme.TextPure, Margin = new Thickness(0, 0, 0, 8) });
             // Blank or whitespace-only notes fall back to a generic message.
-            modalStack.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(m.release_notes) ? "Important security and compatibility update." : m.release_notes, FontSize = 12.5, Foreground = Theme.TextSilver, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 14) });
+            modalStack.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(manifest.release_notes) ? "Important security and compatibility update." : manifest.release_notes, FontSize = 12.5, Foreground = Theme.TextSilver, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 14) });
 
             var mandateBtn = new KineticActionBtn("Download & Install Now", ActionStyle.Primary, 13) { HorizontalAlignment = HorizontalAlignment.Left };
             mandateBtn.Clicked += () => { HandleUpdateInstallClickAsync(); };

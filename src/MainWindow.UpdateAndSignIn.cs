@@ -151,7 +151,7 @@ namespace KineticApp
                         if (_updBannerText != null) _updBannerText.Text = txt;
                         if (_updProgFill != null && _updProgTrack != null)
                             _updProgFill.Width = Math.Max(4, (_updProgTrack.ActualWidth > 10 ? _updProgTrack.ActualWidth : 520) * (pct / 100.0));
-                    }), new object[] { });
+                    }));
                 }, CancellationToken.None);
 
                 if (!verifyResult.Item1)
