@@ -301,19 +301,19 @@ namespace KineticApp
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            var txt = new StackPanel();
-            txt.Children.Add(new TextBlock
+            var textStack = new StackPanel();
+            textStack.Children.Add(new TextBlock
             {
                 Text = "KINETIC AI Technician (Read-Only Evidence Diagnostics)",
                 FontFamily = Theme.DisplayFont, FontSize = 16, FontWeight = FontWeights.Bold, Foreground = Theme.TextPure
             });
-            txt.Children.Add(new TextBlock
+            textStack.Children.Add(new TextBlock
             {
                 Text = "Inspects PnP driver errors, memory pressure, power scheme, storage headroom, crash logs, and network stability. Never executes changes without your approval.",
                 FontSize = 12, Foreground = Theme.TextMuted, TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 3, 14, 0)
             });
-            row.Children.Add(txt);
+            row.Children.Add(textStack);
 
             var scanBtn = new KineticActionBtn("Run System Diagnosis", ActionStyle.Primary, 12.5) { VerticalAlignment = VerticalAlignment.Center };
             scanBtn.Clicked += () => RunTechnicianScanAsync();
@@ -350,9 +350,9 @@ namespace KineticApp
             {
                 // Severity is matched as exact, case-sensitive text. "Critical" is crimson,
                 // "Warning" is amber, and every other value, including unexpected ones, is mint.
-                var col = f.Severity == "Critical" ? Theme.KineticCrimson : (f.Severity == "Warning" ? Theme.KineticAmber : Theme.KineticMint);
+                var severityBrush = f.Severity == "Critical" ? Theme.KineticCrimson : (f.Severity == "Warning" ? Theme.KineticAmber : Theme.KineticMint);
                 var card = new StackPanel();
-                card.Children.Add(new TextBlock { Text = $"[{f.Severity.ToUpperInvariant()}]  {f.WhatDetected}", FontSize = 13.5, FontWeight = FontWeights.Bold, Foreground = col });
+                card.Children.Add(new TextBlock { Text = $"[{f.Severity.ToUpperInvariant()}]  {f.WhatDetected}", FontSize = 13.5, FontWeight = FontWeights.Bold, Foreground = severityBrush });
                 card.Children.Add(new TextBlock { Text = $"Why it matters: {f.WhyItMatters}", FontSize = 12, Foreground = Theme.TextPure, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 2) });
                 card.Children.Add(new TextBlock { Text = $"Evidence: {f.SupportingEvidence}", FontFamily = Theme.MonoFont, FontSize = 11.2, Foreground = Theme.TextSilver, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 4) });
                 card.Children.Add(new TextBlock { Text = string.Concat("Recommended Action: ", f.RecommendedAction, "\nExpected Benefit: ", f.ExpectedBenefit, "\nPotential Risks: ", f.PotentialRisks, "\nRollback: ", f.RollbackInstructions), FontSize = 11.8, Foreground = Theme.TextMuted, TextWrapping = TextWrapping.Wrap });
@@ -380,19 +380,19 @@ namespace KineticApp
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            var txt = new StackPanel();
-            txt.Children.Add(new TextBlock
+            var textStack = new StackPanel();
+            textStack.Children.Add(new TextBlock
             {
                 Text = "KINETIC Crash Detective (Event Viewer Forensics)",
                 FontFamily = Theme.DisplayFont, FontSize = 16, FontWeight = FontWeights.Bold, Foreground = Theme.TextPure
             });
-            txt.Children.Add(new TextBlock
+            textStack.Children.Add(new TextBlock
             {
                 Text = "Analyses Application crashes (1000), BSOD BugChecks (1001), GPU Driver TDR resets (4101), Kernel-Power (41), and Service crashes (7031/7034). Never deletes system files.",
                 FontSize = 12, Foreground = Theme.TextMuted, TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 3, 14, 0)
             });
-            row.Children.Add(txt);
+            row.Children.Add(textStack);
 
             var rightStack = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             var scanBtn = new KineticActionBtn("Scan Last 7 Days", ActionStyle.Primary, 12) { Margin = new Thickness(0, 0, 8, 0) };

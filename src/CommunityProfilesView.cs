@@ -83,7 +83,7 @@ namespace KineticApp
 
             rightStack.Children.Add(new TextBlock { Text = "SELECT APPROVED SAFE OPERATIONS", FontFamily = Theme.MonoFont, FontSize = 10.5, FontWeight = FontWeights.Bold, Foreground = Theme.TextMuted, Margin = new Thickness(0, 0, 0, 6) });
 
-            var opsRow = new StackPanel();
+            var opsList = new StackPanel();
             foreach (var op in CommunityProfilesEngine.ApprovedOperations)
             {
                 var cb = new CheckBox
@@ -96,9 +96,9 @@ namespace KineticApp
                 // Keyed by operation ID while the checkbox shows the display text, so publishing
                 // sends IDs rather than labels.
                 _opChecks[op.Key] = cb;
-                opsRow.Children.Add(cb);
+                opsList.Children.Add(cb);
             }
-            rightStack.Children.Add(new ScrollViewer { Content = opsRow, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 0, 0, 12) });
+            rightStack.Children.Add(new ScrollViewer { Content = opsList, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 0, 0, 12) });
 
             var publishBtn = new KineticActionBtn("Validate & Publish Profile", ActionStyle.Primary, 12.5);
             publishBtn.Clicked += delegate { PublishAsync(); };
