@@ -230,8 +230,8 @@ namespace KineticApp
 
             // 100 minus the coefficient of variation in percent: a perfectly even series scores
             // 100, and 1 in 50 frames at three times the average already falls under 78.
-            double var = frameTimesMs.Sum(v => (v - avg) * (v - avg)) / n;
-            double cv = avg > 0 ? Math.Sqrt(var) / avg : 0;
+            double variance = frameTimesMs.Sum(v => (v - avg) * (v - avg)) / n;
+            double cv = avg > 0 ? Math.Sqrt(variance) / avg : 0;
             m.ConsistencyScore = Math.Round(Math.Max(0, Math.Min(100, 100.0 * (1.0 - cv))), 1);
 
             // A stutter is a frame taking more than twice the median frame time.
