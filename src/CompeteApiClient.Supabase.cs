@@ -113,7 +113,7 @@ namespace KineticApp
                 // stream read or write.
                 req.Timeout = 15000;
                 req.ReadWriteTimeout = 15000;
-                req.Headers.Add("apikey", "YOUR_SUPABASE_PUBLISHABLE_KEY");
+                req.Headers.Add("apikey", AuthManager.SupabasePublishableKey);
                 // HasRealJwt is checked again because the refresh above may have replaced the
                 // token; with useBearer false the request goes out with the apikey header only.
                 if (useBearer && HasRealJwt(session))
