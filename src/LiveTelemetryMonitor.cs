@@ -240,14 +240,14 @@ namespace KineticApp
                 if (string.IsNullOrEmpty(line)) return;
                 var f = line.Split(',').Select(x => x.Trim()).ToArray();
                 double v;
-                Func<int, bool> num = i => i < f.Length && double.TryParse(f[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v);
-                if (num(0)) s.GpuUtilPct = double.Parse(f[0], CultureInfo.InvariantCulture);
-                if (num(1)) s.GpuClockMhz = (int)double.Parse(f[1], CultureInfo.InvariantCulture);
-                if (num(2)) s.GpuMemClockMhz = (int)double.Parse(f[2], CultureInfo.InvariantCulture);
-                if (num(3)) s.GpuTempC = double.Parse(f[3], CultureInfo.InvariantCulture);
-                if (num(4)) s.GpuPowerWatts = double.Parse(f[4], CultureInfo.InvariantCulture);
-                if (num(5)) s.VramUsedMb = (int)double.Parse(f[5], CultureInfo.InvariantCulture);
-                if (num(6)) s.VramTotalMb = (int)double.Parse(f[6], CultureInfo.InvariantCulture);
+                Func<int, bool> isNumber = i => i < f.Length && double.TryParse(f[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+                if (isNumber(0)) s.GpuUtilPct = double.Parse(f[0], CultureInfo.InvariantCulture);
+                if (isNumber(1)) s.GpuClockMhz = (int)double.Parse(f[1], CultureInfo.InvariantCulture);
+                if (isNumber(2)) s.GpuMemClockMhz = (int)double.Parse(f[2], CultureInfo.InvariantCulture);
+                if (isNumber(3)) s.GpuTempC = double.Parse(f[3], CultureInfo.InvariantCulture);
+                if (isNumber(4)) s.GpuPowerWatts = double.Parse(f[4], CultureInfo.InvariantCulture);
+                if (isNumber(5)) s.VramUsedMb = (int)double.Parse(f[5], CultureInfo.InvariantCulture);
+                if (isNumber(6)) s.VramTotalMb = (int)double.Parse(f[6], CultureInfo.InvariantCulture);
                 if (f.Length > 7)
                 {
                     ulong mask;
