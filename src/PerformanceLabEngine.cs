@@ -25,7 +25,7 @@ namespace KineticApp
         public static string BenchmarksFile { get { return Path.Combine(LabDataDir, "benchmarks.json"); } }
         public static string NetworkHistoryFile { get { return Path.Combine(LabDataDir, "network_history.json"); } }
 
-        // ─── 1. COMPREHENSIVE PRESENTMON CSV PARSING ────────────────────
+        // ─── COMPREHENSIVE PRESENTMON CSV PARSING ───────────────────────
         public static ExtendedFrameLatencyMetrics ParseExtendedPresentMonCsv(string csvPath)
         {
             var res = new ExtendedFrameLatencyMetrics();
@@ -221,7 +221,7 @@ namespace KineticApp
             return res;
         }
 
-        // ─── 2. NETWORK LATENCY & JITTER ANALYZER ─────────────────────
+        // ─── NETWORK LATENCY & JITTER ANALYZER ────────────────────────
         public static async Task<NetworkBenchmarkRecord> RunNetworkTestAsync(string host, string label, int pingCount, bool includeDownloadSpeed, Action<string> onStatus)
         {
             return await Task.Run(() =>
@@ -262,7 +262,7 @@ namespace KineticApp
                             var reply = ping.Send(rec.TargetHost, 1500);
                             if (reply != null && reply.Status == IPStatus.Success)
                             {
-                                rtts.Add((double)reply.RoundtripTime);
+                                rtts.Add(reply.RoundtripTime);
                                 rec.PingSeriesMs.Add(reply.RoundtripTime);
                                 rec.SamplesReceived++;
                             }
@@ -352,7 +352,7 @@ namespace KineticApp
             });
         }
 
-        // ─── 3. CPU/GPU BOTTLENECK ENGINE ─────────────────────────────
+        // ─── CPU/GPU BOTTLENECK ENGINE ────────────────────────────────
         public static List<BottleneckFinding> AnalyzeBottlenecks(
             ExtendedFrameLatencyMetrics fm, LiveHardwareSnapshot hw, NetworkBenchmarkRecord net)
         {
