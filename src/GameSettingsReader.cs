@@ -49,10 +49,10 @@ namespace KineticApp
             {
                 return new DetectedGameSettings { IsGameRunning = false, SummaryLine = "No supported game detected running yet. Launch your game and KINETIC will read its settings automatically." };
             }
-            DetectedGameSettings composite = ReadSettingsForGame(hit);
-            composite.IsGameRunning = true;
-            composite.ProcessName = hitProc;
-            return composite;
+            DetectedGameSettings settings = ReadSettingsForGame(hit);
+            settings.IsGameRunning = true;
+            settings.ProcessName = hitProc;
+            return settings;
         }
 
         /// <summary>Reads settings for a specific game profile (e.g. when the user picks a game manually).</summary>
@@ -383,7 +383,7 @@ namespace KineticApp
             d.ConfigSource = latest.Name;
             d.RenderingMode = "DirectX 12";
             d.GraphicsPreset = "Competitive";
-            d.SummaryLine = "DirectX 12 • Detected from " + (latest.Name);
+            d.SummaryLine = "DirectX 12 • Detected from " + latest.Name;
         }
 
         private static int ExtractXmlInt(string xml, string tag, int defVal)
