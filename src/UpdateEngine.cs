@@ -45,7 +45,7 @@ namespace KineticApp
             // Release notes are bound by their digest, so an empty or missing text hashes the
             // empty string rather than being left out.
             string releaseNotesSha = ComputeSha256Hex(Encoding.UTF8.GetBytes(m.release_notes ?? ""));
-            var sb = new List<string>
+            var fields = new List<string>
             {
                 "KINETIC-RELEASE-V1",
                 "version=" + (m.version ?? ""),
@@ -60,7 +60,7 @@ namespace KineticApp
                 "release_notes_sha256=" + releaseNotesSha
             };
             // No trailing newline is appended after the last field.
-            return string.Join("\n", sb.ToArray());
+            return string.Join("\n", fields.ToArray());
         }
 
         public static bool VerifyManifestSignature(ReleaseManifest m, string publicKeyBlobB64 = null)
