@@ -7,7 +7,7 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32;
-using SJ = System.Web.Script.Serialization.JavaScriptSerializer;
+using System.Web.Script.Serialization;
 
 namespace KineticApp
 {
@@ -30,7 +30,7 @@ namespace KineticApp
             {
                 if (File.Exists(CacheFile))
                 {
-                    var cached = new SJ().Deserialize<HardwareProfile>(File.ReadAllText(CacheFile, Encoding.UTF8));
+                    var cached = new JavaScriptSerializer().Deserialize<HardwareProfile>(File.ReadAllText(CacheFile, Encoding.UTF8));
                     if (cached != null)
                     {
                         // Elevation belongs to this process, not to the run that wrote the cache.
@@ -229,7 +229,7 @@ namespace KineticApp
             try
             {
                 Directory.CreateDirectory(BackupStore.DataDir);
-                File.WriteAllText(CacheFile, new SJ().Serialize(hw), Encoding.UTF8);
+                File.WriteAllText(CacheFile, new JavaScriptSerializer().Serialize(hw), Encoding.UTF8);
             }
             catch { }
             return hw;

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Microsoft.Win32;
-using SJ = System.Web.Script.Serialization.JavaScriptSerializer;
+using System.Web.Script.Serialization;
 
 namespace KineticApp
 {
     public static class OptimisationLedger
     {
-        private static readonly SJ Json = new SJ();
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
         public static readonly OptimisationTweakDef[] Catalog = new[]
         {
