@@ -70,7 +70,7 @@ namespace KineticApp
                 Description = "Re-enables Camera Frame Server, Windows Audio, and ensures microphone app permissions stay Allowed.",
                 Category = "Devices",
                 Services = new[] { "FrameServer", "FrameServerMonitor", "Audiosrv", "AudioEndpointBuilder", "camsvc" },
-                ExtraFix = IsAdmin =>
+                ExtraFix = isAdmin =>
                 {
                     // Registry failures are swallowed so one failing fix never stops the rest of
                     // EnableAndFix.
@@ -82,7 +82,7 @@ namespace KineticApp
                         }
                         // The per-user consent value is always written; the machine-wide one needs
                         // elevation.
-                        if (IsAdmin)
+                        if (isAdmin)
                         {
                             using (RegistryKey lm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                             using (RegistryKey sub = lm.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone"))
@@ -111,10 +111,10 @@ namespace KineticApp
                 Description = "Sets Windows Updates to Manual & enables Microsoft Store downloads while keeping Auto-Updates & Driver Updates disabled.",
                 Category = "System",
                 Services = new[] { "wuauserv", "UsoSvc", "WaaSMedicSvc", "BITS", "DoSvc", "InstallService", "ClipSVC", "AppXSvc", "PushToInstall" },
-                ExtraFix = IsAdmin =>
+                ExtraFix = isAdmin =>
                 {
                     // Writes HKLM policy, so no-op without elevation.
-                    if (!IsAdmin) return;
+                    if (!isAdmin) return;
                     try
                     {
                         using (RegistryKey lm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
@@ -207,7 +207,7 @@ namespace KineticApp
                 Description = "Re-enables Windows Search indexing and restores the default taskbar search bar.",
                 Category = "System",
                 Services = new[] { "WSearch" },
-                ExtraFix = IsAdmin =>
+                ExtraFix = isAdmin =>
                 {
                     // Per-user taskbar search box mode (2 = the full search box); needs no elevation.
                     try
@@ -229,9 +229,9 @@ namespace KineticApp
                 Description = "Re-enables NDU, GPU performance counters, and Resource Monitor / Task Manager GPU & Network usage graphs.",
                 Category = "System",
                 Services = new[] { "Ndu", "GpuEnergyDrv", "GraphicsPerfSvc", "DusmSvc" },
-                ExtraFix = IsAdmin =>
+                ExtraFix = isAdmin =>
                 {
-                    if (!IsAdmin) return;
+                    if (!isAdmin) return;
                     try
                     {
                         using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
@@ -359,7 +359,7 @@ namespace KineticApp
 
         // --------- system file integrity (DISM + SFC) ---------
 
-        /// <summary>Apex one-click: DISM online repair pipeline + SFC /scannow (hidden consoles, progress labels).</summary>
+        /// <summary>One-click DISM online repair pipeline + SFC /scannow (hidden consoles, progress labels).</summary>
         public bool RunSystemIntegrityRepair(bool dryRunPreview, bool isAdmin, Action<double, string> onProgress)
         {
             // Preview runs without elevation and only sleeps; a real run needs admin and returns
