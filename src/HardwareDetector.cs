@@ -58,9 +58,9 @@ namespace KineticApp
                     hw.PhysicalCores = Convert.ToInt32(o["NumberOfCores"]);
                     hw.LogicalProcessors = Convert.ToInt32(o["NumberOfLogicalProcessors"]);
                     hw.CpuMaxClockMhz = Convert.ToInt32(o["MaxClockSpeed"]);
-                    string man = Str(o["Manufacturer"]);
-                    hw.CpuVendor = man.IndexOf("Intel", StringComparison.OrdinalIgnoreCase) >= 0 ? "Intel"
-                        : man.IndexOf("AMD", StringComparison.OrdinalIgnoreCase) >= 0 ? "AMD" : man;
+                    string manufacturer = Str(o["Manufacturer"]);
+                    hw.CpuVendor = manufacturer.IndexOf("Intel", StringComparison.OrdinalIgnoreCase) >= 0 ? "Intel"
+                        : manufacturer.IndexOf("AMD", StringComparison.OrdinalIgnoreCase) >= 0 ? "AMD" : manufacturer;
                     hw.IsX3D = hw.CpuName.IndexOf("X3D", StringComparison.OrdinalIgnoreCase) >= 0;
                     break;
                 }
@@ -74,8 +74,8 @@ namespace KineticApp
                 int bestRank = -1;
                 foreach (var o in Query("SELECT Name, AdapterCompatibility, DriverVersion, AdapterRAM, CurrentHorizontalResolution, CurrentVerticalResolution, CurrentRefreshRate FROM Win32_VideoController"))
                 {
-                    string v = GpuVendorOf(Str(o["Name"]) + " " + Str(o["AdapterCompatibility"]));
-                    int rank = v == "NVIDIA" || v == "AMD" ? 2 : v == "Intel" ? 1 : 0;
+                    string vendor = GpuVendorOf(Str(o["Name"]) + " " + Str(o["AdapterCompatibility"]));
+                    int rank = vendor == "NVIDIA" || vendor == "AMD" ? 2 : vendor == "Intel" ? 1 : 0;
                     if (rank > bestRank) { best = o; bestRank = rank; }
                 }
                 if (best != null)

@@ -134,13 +134,13 @@ namespace KineticApp
                 {
                     if (proc == null) return -1;
                     // Both pipes drain on their own tasks so a chatty tool never blocks on a full pipe.
-                    var so = proc.StandardOutput.ReadToEndAsync();
-                    var se = proc.StandardError.ReadToEndAsync();
+                    var stdOut = proc.StandardOutput.ReadToEndAsync();
+                    var stdErr = proc.StandardError.ReadToEndAsync();
                     if (!proc.WaitForExit(timeoutMs)) return -2;
-                    Task.WaitAll(new Task[] { so, se }, 5000);
+                    Task.WaitAll(new Task[] { stdOut, stdErr }, 5000);
                     // SFC writes UTF-16; read as a single-byte code page its text has a NUL after
                     // every character.
-                    output = ((so.IsCompleted ? so.Result : "") + (se.IsCompleted ? se.Result : "")).Replace("\0", "");
+                    output = ((stdOut.IsCompleted ? stdOut.Result : "") + (stdErr.IsCompleted ? stdErr.Result : "")).Replace("\0", "");
                     return proc.ExitCode;
                 }
             }
@@ -181,9 +181,9 @@ namespace KineticApp
                         inParams["EventType"] = 100;        // BEGIN_SYSTEM_CHANGE
                         using (var outParams = cls.InvokeMethod("CreateRestorePoint", inParams, null))
                         {
-                            uint rv = Convert.ToUInt32(outParams["ReturnValue"]);
-                            if (rv == 1058) return "System Protection is turned off for the system drive.";
-                            if (rv != 0) return "Windows could not create the restore point (error " + rv + ").";
+                            uint returnValue = Convert.ToUInt32(outParams["ReturnValue"]);
+                            if (returnValue == 1058) return "System Protection is turned off for the system drive.";
+                            if (returnValue != 0) return "Windows could not create the restore point (error " + returnValue + ").";
                         }
                     }
                     // Windows returns success without a new point when one was made in the last
@@ -239,12 +239,12 @@ namespace KineticApp
 
         public static int GetInt(string name, int defaultValue)
         {
-            int v;
+            int parsed;
             lock (Lock)
             {
                 if (_values == null) Load();
-                string s;
-                return _values.TryGetValue(name, out s) && int.TryParse(s, out v) ? v : defaultValue;
+                string text;
+                return _values.TryGetValue(name, out text) && int.TryParse(text, out parsed) ? parsed : defaultValue;
             }
         }
 
