@@ -359,7 +359,7 @@ namespace KineticApp
 
         // --------- system file integrity (DISM + SFC) ---------
 
-        /// <summary>One-click DISM online repair pipeline + SFC /scannow (hidden consoles, progress labels).</summary>
+        /// <summary>Apex one-click: DISM online repair pipeline + SFC /scannow (hidden consoles, progress labels).</summary>
         public bool RunSystemIntegrityRepair(bool dryRunPreview, bool isAdmin, Action<double, string> onProgress)
         {
             // Preview runs without elevation and only sleeps; a real run needs admin and returns
