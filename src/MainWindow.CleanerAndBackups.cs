@@ -252,7 +252,7 @@ namespace KineticApp
                 _rpStatusText.Foreground = Theme.TextSilver;
                 // The status text is set before the await and replaced after it, so the user sees
                 // progress while the restore point is being created.
-                string result = await RestorePointService.CreateRestorePointAsync802();
+                string result = await RestorePointService.CreateRestorePointAsync();
                 _rpStatusText.Text = result;
                 // Success is judged by matching words in the returned message. If that wording
                 // changes, a successful result will show in amber.

@@ -166,7 +166,7 @@ namespace KineticApp
         /// "successfully" or "already" on success (the caller colours by those words), otherwise
         /// the reason.
         /// </summary>
-        public static Task<string> CreateRestorePointAsync802()
+        public static Task<string> CreateRestorePointAsync()
         {
             return Task.Run(() =>
             {
