@@ -14,7 +14,7 @@ namespace KineticApp
         /// Indexes 0 to 9 match the stages of the run in order. Any other index, including a
         /// negative one, gives the completion message.
         /// </summary>
-        private static string GetCleanStageCaption(int stageIdx)
+        private static string GetOptimiseStageCaption(int stageIdx)
         {
             switch(stageIdx)
             {

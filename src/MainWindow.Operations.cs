@@ -307,7 +307,7 @@ namespace KineticApp
                     int p = (int)Math.Round(pct * 100);
                     // Changes-only runs show one fixed caption, since they have no stage index to
                     // map.
-                    string runCap = deltaOnly ? "Applying latest KINETIC performance improvements..." : GetCleanStageCaption(stageIdx);
+                    string runCap = deltaOnly ? "Applying latest KINETIC performance improvements..." : GetOptimiseStageCaption(stageIdx);
 
                     _optButtonMainText.Text = p + "%";
                     _optPctText.Text = p + "%";

@@ -204,7 +204,7 @@ namespace KineticApp
                     {
                         if (_optButtonSubText != null) _optButtonSubText.Text = Math.Round(frac * 100) + "%";
                         UpdateOptProgressArc(frac);
-                        if (_optStatusText != null) _optStatusText.Text = GetCleanStageCaption(stage) + " — " + msg;
+                        if (_optStatusText != null) _optStatusText.Text = GetOptimiseStageCaption(stage) + " — " + msg;
                     }));
                 };
 
