@@ -336,7 +336,7 @@ namespace KineticApp
                 new ScrollViewer { Content = technicianHost, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
                 communityHost
             };
-            return BuildCleanSubHub(
+            return BuildSubTabHub(
                 new[] { "Optimise", "Game Autopilot", "AI Technician", "Community Profiles" },
                 tabs,
                 idx =>

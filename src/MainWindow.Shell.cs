@@ -235,7 +235,7 @@ namespace KineticApp
         /// A sub-tab strip over pages that share one host; select switches tabs from code as the
         /// strip does on click, and onSelected (may be null) hears every switch.
         /// </summary>
-        private UIElement BuildCleanSubHub(string[] labels, UIElement[] pages, Action<int> onSelected, out Action<int> select)
+        private UIElement BuildSubTabHub(string[] labels, UIElement[] pages, Action<int> onSelected, out Action<int> select)
         {
             var root = new Grid();
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });

@@ -732,7 +732,7 @@ namespace KineticApp
             RunCleanerScanAsync(true);
             // The out parameter gives back a selector that other code can use to switch the tools
             // sub-tab.
-            return BuildCleanSubHub(
+            return BuildSubTabHub(
                 new[] { "Fix", "Cleaner", "Quick Actions", "Crash Detective", "Backups" },
                 pages, null, out _selectToolsSubTab);
         }
