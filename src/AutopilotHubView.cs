@@ -98,13 +98,13 @@ namespace KineticApp
             Switch(0);
         }
 
-        // --- Public factories for embedding single panels elsewhere ---
+        // --- Single panels for embedding elsewhere ---
         // They hand out the hub's own pages rather than build copies, because a copy would take
         // over the shared control fields and the hub's pages would stop getting status, log and
         // scan results.
-        public UIElement CreateAutopilotPanel()     => TakePage(0);
-        public UIElement CreateTechnicianPanel()    => TakePage(1);
-        public UIElement CreateCrashPanel()         => TakePage(2);
+        public UIElement TakeAutopilotPanel()       => TakePage(0);
+        public UIElement TakeTechnicianPanel()      => TakePage(1);
+        public UIElement TakeCrashPanel()           => TakePage(2);
 
         /// <summary>A page shown elsewhere must first leave the hub's host, since an element has one parent.</summary>
         private UIElement TakePage(int idx)

@@ -344,12 +344,12 @@ namespace KineticApp
                     if (idx == 1 && autopilotHost.Child == null)
                     {
                         EnsureAutopilotView();
-                        autopilotHost.Child = _autopilotView.CreateAutopilotPanel();
+                        autopilotHost.Child = _autopilotView.TakeAutopilotPanel();
                     }
                     else if (idx == 2 && technicianHost.Child == null)
                     {
                         EnsureAutopilotView();
-                        technicianHost.Child = _autopilotView.CreateTechnicianPanel();
+                        technicianHost.Child = _autopilotView.TakeTechnicianPanel();
                     }
                     else if (idx == 3)
                     {

@@ -725,7 +725,7 @@ namespace KineticApp
                 BuildCompatibilityPage(),  // Fix
                 BuildCleanerPage(),        // Cleaner
                 BuildQuickPage(),          // Quick Actions
-                _autopilotView.CreateCrashPanel(),// Crash Detective
+                _autopilotView.TakeCrashPanel(),// Crash Detective
                 BuildBackupsPage()         // Backups
             };
             // The cleaner's size text reads "Scanning..." until this first silent scan fills it.
