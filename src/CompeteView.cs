@@ -24,7 +24,7 @@ namespace KineticApp
         /// Set in the constructor before any sub-page is built. SwitchSub relies on it being
         /// non-null.
         /// </summary>
-        private Grid _subHost = null!;
+        private Grid _subHost = null;
         private readonly List<Border> _subTabs = new();
         private readonly List<TextBlock> _subTabLabels = new();
         /// <summary>
@@ -46,15 +46,15 @@ namespace KineticApp
         private CancellationTokenSource _capCts;
 
         // Leaderboard UI refs
-        private ComboBox _lbGameBox = null!;
-        private ComboBox _lbResBox = null!;
-        private ComboBox _lbModeBox = null!;
-        private ComboBox _lbPresetBox = null!;
-        private ComboBox _lbSortBox = null!;
-        private Border _lbBanner = null!;
-        private TextBlock _lbBannerText = null!;
-        private StackPanel _lbListHost = null!;
-        private Grid _reportModal = null!;
+        private ComboBox _lbGameBox = null;
+        private ComboBox _lbResBox = null;
+        private ComboBox _lbModeBox = null;
+        private ComboBox _lbPresetBox = null;
+        private ComboBox _lbSortBox = null;
+        private Border _lbBanner = null;
+        private TextBlock _lbBannerText = null;
+        private StackPanel _lbListHost = null;
+        private Grid _reportModal = null;
         /// <summary>
         /// The last leaderboard result. The Compare page reads it, and the compare combo indices
         /// map one-to-one onto this list.
@@ -67,41 +67,41 @@ namespace KineticApp
         private int _lbRefreshSeq, _histRefreshSeq, _compRefreshSeq;
 
         // Benchmark UI refs
-        private ComboBox _bmGameBox = null!;
-        private ComboBox _bmResBox = null!;
-        private ComboBox _bmModeBox = null!;
-        private ComboBox _bmPresetBox = null!;
-        private ComboBox _bmDurBox = null!;
-        private TextBlock _bmPmStatus = null!;
-        private TextBlock _bmProcStatus = null!;
-        private TextBlock _bmCaptureStatus = null!;
-        private Border _bmBarTrack = null!;
-        private Border _bmBarFill = null!;
-        private TextBlock _bmVerdictText = null!;
+        private ComboBox _bmGameBox = null;
+        private ComboBox _bmResBox = null;
+        private ComboBox _bmModeBox = null;
+        private ComboBox _bmPresetBox = null;
+        private ComboBox _bmDurBox = null;
+        private TextBlock _bmPmStatus = null;
+        private TextBlock _bmProcStatus = null;
+        private TextBlock _bmCaptureStatus = null;
+        private Border _bmBarTrack = null;
+        private Border _bmBarFill = null;
+        private TextBlock _bmVerdictText = null;
 
         // My Ranking refs
-        private StackPanel _histHost = null!;
-        private StackPanel _achHost = null!;
+        private StackPanel _histHost = null;
+        private StackPanel _achHost = null;
 
         // Competitions refs
-        private StackPanel _compEventsHost = null!;
+        private StackPanel _compEventsHost = null;
 
         // Compare refs
-        private ComboBox _cmpLeftBox = null!;
-        private ComboBox _cmpRightBox = null!;
-        private Grid _cmpTableHost = null!;
+        private ComboBox _cmpLeftBox = null;
+        private ComboBox _cmpRightBox = null;
+        private Grid _cmpTableHost = null;
 
         // Privacy refs
         private CompetePrivacySettings _privacy = new();
-        private KineticSwitch _swOptIn = null!;
-        private KineticSwitch _swPublic = null!;
-        private KineticSwitch _swMobo = null!;
-        private KineticSwitch _swRamSpeed = null!;
-        private KineticSwitch _swDriver = null!;
-        private KineticSwitch _swOs = null!;
-        private KineticSwitch _swTemps = null!;
-        private KineticInput _countryInput = null!;
-        private TextBlock _hwPreviewText = null!;
+        private KineticSwitch _swOptIn = null;
+        private KineticSwitch _swPublic = null;
+        private KineticSwitch _swMobo = null;
+        private KineticSwitch _swRamSpeed = null;
+        private KineticSwitch _swDriver = null;
+        private KineticSwitch _swOs = null;
+        private KineticSwitch _swTemps = null;
+        private KineticInput _countryInput = null;
+        private TextBlock _hwPreviewText = null;
 
         public CompeteView(HardwareProfile hw, Func<AuthSession> getSession, Action<string, double> toast, bool embeddedInLab = false)
         {
@@ -730,7 +730,7 @@ HARDWARE PROFILE ({row.HardwareTier})
                 // The challenge's session id and nonce go into the capture, tying the submitted
                 // run to this single challenge.
                 var captured = await CompeteBenchmarkEngine.RunPresentMonCaptureAsync(
-                    game, runningProcess, res, preset, mode, dur, ch.Data!.SessionId, ch.Data.ChallengeNonce, _hw, _privacy, progressFn, _capCts.Token);
+                    game, runningProcess, res, preset, mode, dur, ch.Data.SessionId, ch.Data.ChallengeNonce, _hw, _privacy, progressFn, _capCts.Token);
 
                 _bmCaptureStatus.Text = "Uploading telemetry & running server-side verification...";
                 // Shows 96% while uploading, leaving the last 4% for server confirmation. If the
@@ -747,7 +747,7 @@ HARDWARE PROFILE ({row.HardwareTier})
 
                 // The bar fills completely only after a successful submission.
                 _bmBarFill.Width = _bmBarTrack.ActualWidth > 10 ? _bmBarTrack.ActualWidth : 600;
-                _bmCaptureStatus.Text = "Server verification complete (" + submit.Data!.Status.ToUpperInvariant() + ").";
+                _bmCaptureStatus.Text = "Server verification complete (" + submit.Data.Status.ToUpperInvariant() + ").";
                 // The 0.1% low and consistency figures come from the local capture, while the
                 // other figures come from the server's response.
                 _bmVerdictText.Text = $"Status: {submit.Data.Status.ToUpperInvariant()}  •  Level {submit.Data.VerificationLevel}  •  Avg: {submit.Data.AvgFps:0.0} FPS  •  1% Low: {submit.Data.Low1Fps:0.0} FPS  •  0.1% Low: {captured.FrameStats.Low01Fps:0.0} FPS  •  Consistency: {captured.FrameStats.ConsistencyScore:0.0}/100  •  Anomaly Score: {submit.Data.AnomalyScore}";
@@ -822,8 +822,8 @@ HARDWARE PROFILE ({row.HardwareTier})
 
             var history = await CompeteApiClient.FetchMyHistoryAsync(sess);
             if (seq != _histRefreshSeq) return;
-            // On failure Data is not read, because the || short-circuits before Data!.Count.
-            if (!history.Success || history.Data!.Count == 0)
+            // On failure Data is not read, because the || short-circuits before Data.Count.
+            if (!history.Success || history.Data.Count == 0)
                 _histHost.Children.Add(new TextBlock { Text = history.SchemaNotInitialized ? "Run 001_kinetic_compete.sql in Supabase first." : "No personal benchmark runs recorded yet.", FontSize = 12, Foreground = Theme.TextMuted });
             else
                 foreach (var row in history.Data)
@@ -836,7 +836,7 @@ HARDWARE PROFILE ({row.HardwareTier})
 
             var achievements = await CompeteApiClient.FetchMyAchievementsAsync(sess);
             if (seq != _histRefreshSeq) return;
-            if (!achievements.Success || achievements.Data!.Count == 0)
+            if (!achievements.Success || achievements.Data.Count == 0)
                 _achHost.Children.Add(new TextBlock { Text = "Complete verified benchmarks to unlock badges (KINETIC Verified, Frame-Pacing Master, Latency Tuner).", FontSize = 12, Foreground = Theme.TextMuted, TextWrapping = TextWrapping.Wrap });
             else
                 foreach (var badge in achievements.Data)
@@ -869,7 +869,7 @@ HARDWARE PROFILE ({row.HardwareTier})
             var r = await CompeteApiClient.FetchCompetitionsAsync(_getSession());
             if (seq != _compRefreshSeq) return;
             // Data is read only when the request succeeded.
-            if (!r.Success || r.Data!.Count == 0)
+            if (!r.Success || r.Data.Count == 0)
             {
                 _compEventsHost.Children.Add(new TextBlock { Text = r.SchemaNotInitialized ? "Run 001_kinetic_compete.sql in Supabase to seed active Weekly & Monthly competitions." : "No active competition events.", FontSize = 12.5, Foreground = Theme.TextMuted });
                 return;
