@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -242,8 +241,7 @@ namespace KineticApp
         private static string Fingerprint(CommunityProfileDto p)
         {
             string canonical = string.Join("\n", new[] { p.Title, p.GameSlug, p.TargetCpu, p.TargetGpu }.Concat(p.Operations));
-            using (var sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(canonical))).Replace("-", "").ToLowerInvariant();
+            return UpdateCrypto.ComputeSha256Hex(Encoding.UTF8.GetBytes(canonical));
         }
 
         private static CommunityProfileDto ParseProfile(Dictionary<string, object> d)

@@ -241,11 +241,7 @@ namespace KineticApp
             var sb = new StringBuilder(n * 8);
             foreach (double v in frameTimesMs) sb.Append(v.ToString("0.000", CultureInfo.InvariantCulture)).Append(',');
             sb.Append(nonce ?? "");
-            using (var sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString()));
-                m.FrameTimeDigestSha256 = string.Concat(hash.Select(b => b.ToString("x2")));
-            }
+            m.FrameTimeDigestSha256 = UpdateCrypto.ComputeSha256Hex(Encoding.UTF8.GetBytes(sb.ToString()));
             return m;
         }
 

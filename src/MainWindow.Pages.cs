@@ -324,8 +324,8 @@ namespace KineticApp
             var orbTab = new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
             // The other tabs are filled when first shown, so their views get the fully detected
-            // profile rather than the quick one this page is built with. Each factory is called
-            // once: every call rebinds the autopilot view's fields to the panel it returns.
+            // profile rather than the quick one this page is built with. Each page is taken once,
+            // as an element has one parent.
             var autopilotHost = new Border();
             var technicianHost = new Border();
             var communityHost = new Border();
