@@ -101,7 +101,7 @@ namespace KineticServices
         private void AuthRefresh(HttpListenerContext ctx)
         {
             var body = ReadJsonObject(ctx);
-            string refresh = body.ContainsKey("refresh_token") ? Convert.ToString(body["refresh_token"]) : "";
+            string refresh = Str(body, "refresh_token");
             string uid;
             lock (_sync)
             {
@@ -202,10 +202,7 @@ namespace KineticServices
 
         private static void WriteJwtError(HttpListenerContext ctx, string message)
         {
-            WriteJson(ctx, 401, new Dictionary<string, object>
-            {
-                { "code", message == "JWT expired" ? "PGRST303" : "PGRST301" }, { "details", null }, { "hint", null }, { "message", message }
-            });
+            WritePg(ctx, 401, message == "JWT expired" ? "PGRST303" : "PGRST301", message);
         }
 
         private string Sign(string data)

@@ -118,7 +118,7 @@ namespace KineticServices
                 if (table == "compete_profiles") existing = rows.FirstOrDefault(r => Equals(r["user_id"], uid));
                 else if (table == "user_follows")
                 {
-                    string target = row.ContainsKey("following_id") ? Convert.ToString(row["following_id"]) : "";
+                    string target = Str(row, "following_id");
                     if (!_users.ContainsKey(target))
                     {
                         WritePg(ctx, 409, "23503", "insert or update on table \"user_follows\" violates foreign key constraint \"user_follows_following_id_fkey\"");
@@ -149,8 +149,7 @@ namespace KineticServices
                     row["created_at"] = Now();
                     rows.Add(row);
                 }
-                if (prefer.Contains("return=representation")) WriteJson(ctx, 201, new[] { row });
-                else WriteBytes(ctx, 201, "application/json", new byte[0]);
+                WriteBytes(ctx, 201, "application/json", new byte[0]);
             }
         }
 
