@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using Xunit;
-using SJ = System.Web.Script.Serialization.JavaScriptSerializer;
+using System.Web.Script.Serialization;
 
 namespace KineticApp.Tests
 {
@@ -77,7 +77,7 @@ namespace KineticApp.Tests
 
             string cache = Path.Combine(BackupStore.DataDir, "hardware_profile.json");
             Assert.True(File.Exists(cache));
-            var json = new SJ();
+            var json = new JavaScriptSerializer();
             var saved = json.Deserialize<HardwareProfile>(File.ReadAllText(cache));
             saved.GpuName = "NVIDIA GeForce RTX 4070";
             File.WriteAllText(cache, json.Serialize(saved));

@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using KineticServices;
 using Xunit;
 
 namespace KineticApp.Tests

@@ -136,16 +136,10 @@ namespace KineticApp.Tests
 
     public class SystemRepairTests
     {
-        private sealed class Reports : IProgress<SystemRepairResult>
-        {
-            public readonly List<SystemRepairResult> Items = new List<SystemRepairResult>();
-            public void Report(SystemRepairResult value) { lock (Items) Items.Add(value); }
-        }
-
         [Fact]
         public async System.Threading.Tasks.Task LiveRepairWithoutDismOrSfcFailsWithAReason()
         {
-            var result = await PerformanceEngine.RunSystemIntegrityRepairAsync(new Reports());
+            var result = await PerformanceEngine.RunSystemIntegrityRepairAsync(null);
 
             Assert.False(result.Success);
             Assert.Equal(RepairStatus.Failed, result.RepairStatus);

@@ -24,7 +24,6 @@ namespace KineticApp.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Init()
         {
-            if (Root != null) return;
             Root = Path.Combine(Path.GetTempPath(), "kinetic-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("HOME", Root);
