@@ -31,7 +31,7 @@ namespace KineticApp
         internal const string NvidiaWingetId = "Nvidia.GeForceExperience";
         internal const string AmdWingetId = "AMD.AdrenalinEdition";
 
-        private const string DisplayClassKey = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
+        internal const string DisplayClassKey = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
         private const string GpuPreferenceKey = @"Software\Microsoft\DirectX\UserGpuPreferences";
 
         // App id -> uninstall display name, then the executables under its install folder that

@@ -54,11 +54,11 @@ namespace KineticApp
             {
                 foreach (var o in Query("SELECT Name, Manufacturer, NumberOfCores, NumberOfLogicalProcessors, MaxClockSpeed FROM Win32_Processor"))
                 {
-                    hw.CpuName = Str(o["Name"]).Trim();
+                    hw.CpuName = Convert.ToString(o["Name"]).Trim();
                     hw.PhysicalCores = Convert.ToInt32(o["NumberOfCores"]);
                     hw.LogicalProcessors = Convert.ToInt32(o["NumberOfLogicalProcessors"]);
                     hw.CpuMaxClockMhz = Convert.ToInt32(o["MaxClockSpeed"]);
-                    string manufacturer = Str(o["Manufacturer"]);
+                    string manufacturer = Convert.ToString(o["Manufacturer"]);
                     hw.CpuVendor = manufacturer.IndexOf("Intel", StringComparison.OrdinalIgnoreCase) >= 0 ? "Intel"
                         : manufacturer.IndexOf("AMD", StringComparison.OrdinalIgnoreCase) >= 0 ? "AMD" : manufacturer;
                     hw.IsX3D = hw.CpuName.IndexOf("X3D", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -74,15 +74,15 @@ namespace KineticApp
                 int bestRank = -1;
                 foreach (var o in Query("SELECT Name, AdapterCompatibility, DriverVersion, AdapterRAM, CurrentHorizontalResolution, CurrentVerticalResolution, CurrentRefreshRate FROM Win32_VideoController"))
                 {
-                    string vendor = GpuVendorOf(Str(o["Name"]) + " " + Str(o["AdapterCompatibility"]));
+                    string vendor = GpuVendorOf(Convert.ToString(o["Name"]) + " " + Convert.ToString(o["AdapterCompatibility"]));
                     int rank = vendor == "NVIDIA" || vendor == "AMD" ? 2 : vendor == "Intel" ? 1 : 0;
                     if (rank > bestRank) { best = o; bestRank = rank; }
                 }
                 if (best != null)
                 {
-                    hw.GpuName = Str(best["Name"]).Trim();
-                    hw.GpuVendor = GpuVendorOf(hw.GpuName + " " + Str(best["AdapterCompatibility"]));
-                    hw.GpuDriverVersion = GpuDriverEngine.VendorDriverVersion(hw.GpuVendor, Str(best["DriverVersion"]));
+                    hw.GpuName = Convert.ToString(best["Name"]).Trim();
+                    hw.GpuVendor = GpuVendorOf(hw.GpuName + " " + Convert.ToString(best["AdapterCompatibility"]));
+                    hw.GpuDriverVersion = GpuDriverEngine.VendorDriverVersion(hw.GpuVendor, Convert.ToString(best["DriverVersion"]));
                     // AdapterRAM is a 32-bit value that stops at 4 GB; the registry size below
                     // replaces it when present.
                     hw.GpuVramGb = Math.Round(Convert.ToDouble(best["AdapterRAM"] ?? 0) / 1073741824.0, 1);
@@ -97,7 +97,7 @@ namespace KineticApp
                 foreach (var sub in GpuDriverEngine.DisplayClassSubKeys())
                     using (var k = Registry.LocalMachine.OpenSubKey(sub))
                     {
-                        if (k == null || !string.Equals(Str(k.GetValue("DriverDesc")), hw.GpuName, StringComparison.OrdinalIgnoreCase)) continue;
+                        if (k == null || !string.Equals(Convert.ToString(k.GetValue("DriverDesc")), hw.GpuName, StringComparison.OrdinalIgnoreCase)) continue;
                         object size = k.GetValue("HardwareInformation.qwMemorySize");
                         if (size is long) hw.GpuVramGb = Math.Round((long)size / 1073741824.0, 1);
                         else if (size is byte[] && ((byte[])size).Length == 8) hw.GpuVramGb = Math.Round(BitConverter.ToInt64((byte[])size, 0) / 1073741824.0, 1);
@@ -127,7 +127,7 @@ namespace KineticApp
             {
                 foreach (var o in Query("SELECT Caption, BuildNumber, TotalVisibleMemorySize, FreePhysicalMemory FROM Win32_OperatingSystem"))
                 {
-                    hw.OsName = Str(o["Caption"]).Trim();
+                    hw.OsName = Convert.ToString(o["Caption"]).Trim();
                     hw.OsBuild = Convert.ToInt32(o["BuildNumber"]);
                     double totalKb = Convert.ToDouble(o["TotalVisibleMemorySize"]), freeKb = Convert.ToDouble(o["FreePhysicalMemory"]);
                     hw.RamUsedGb = Math.Round((totalKb - freeKb) / 1048576.0, 1);
@@ -141,7 +141,7 @@ namespace KineticApp
             {
                 foreach (var o in Query("SELECT Manufacturer, Product FROM Win32_BaseBoard"))
                 {
-                    hw.MotherboardName = (Str(o["Manufacturer"]) + " " + Str(o["Product"])).Trim();
+                    hw.MotherboardName = (Convert.ToString(o["Manufacturer"]) + " " + Convert.ToString(o["Product"])).Trim();
                     break;
                 }
             }
@@ -149,7 +149,7 @@ namespace KineticApp
 
             try
             {
-                foreach (var o in Query("SELECT SMBIOSBIOSVersion FROM Win32_BIOS")) { hw.BiosVersion = Str(o["SMBIOSBIOSVersion"]).Trim(); break; }
+                foreach (var o in Query("SELECT SMBIOSBIOSVersion FROM Win32_BIOS")) { hw.BiosVersion = Convert.ToString(o["SMBIOSBIOSVersion"]).Trim(); break; }
             }
             catch { }
 
@@ -222,7 +222,7 @@ namespace KineticApp
                 // System drive -> partition -> physical disk model.
                 foreach (ManagementObject part in Query("ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + hw.PrimaryDriveLetter + "'} WHERE AssocClass=Win32_LogicalDiskToPartition"))
                     foreach (var disk in Query("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + part["DeviceID"] + "'} WHERE AssocClass=Win32_DiskDriveToDiskPartition"))
-                        hw.PrimaryDriveModel = Str(disk["Model"]).Trim();
+                        hw.PrimaryDriveModel = Convert.ToString(disk["Model"]).Trim();
             }
             catch { }
 
@@ -253,7 +253,7 @@ namespace KineticApp
                 using (var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                     if (k != null && k.GetValue("ProductName") != null)
                     {
-                        hw.OsName = Str(k.GetValue("ProductName"));
+                        hw.OsName = Convert.ToString(k.GetValue("ProductName"));
                         hw.OsBuild = Convert.ToInt32(k.GetValue("CurrentBuildNumber"));
                     }
             }
@@ -284,7 +284,5 @@ namespace KineticApp
             if (text.IndexOf("Intel", StringComparison.OrdinalIgnoreCase) >= 0) return "Intel";
             return "Unknown";
         }
-
-        private static string Str(object o) { return o == null ? "" : Convert.ToString(o); }
     }
 }
